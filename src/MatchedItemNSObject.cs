@@ -1,0 +1,20 @@
+using System;
+
+using Monobjc;
+using Monobjc.Foundation;
+using PrivoLix.StyleGuard.Core;
+
+namespace StyleGuard
+{
+	[ObjectiveCClass]
+	public class MatchedItemNSObject : NSObject
+	{
+        public MatchedItemNSObject() { }
+
+        public MatchedItemNSObject(IntPtr nativePointer) : base(nativePointer) { }
+
+        public MatchedItemNSObject(MatchedItem newItem) { item = newItem; }
+
+        public PrivoLix.StyleGuard.Core.MatchedItem item { get; set; }
+	}
+}
