@@ -8,7 +8,7 @@ using Monobjc.Foundation;
 using Monobjc.AppKit;
 using Monobjc.CoreServices;
 using Monobjc.WebKit;
-using JalvetiaLabs.StyleGuard.Core;
+using PrivoLix.StyleGuard.Core;
 
 namespace StyleGuard
 {

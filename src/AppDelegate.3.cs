@@ -699,15 +699,15 @@ namespace StyleGuard {
 						EncodeHtmlText(ssg.price),
 						ssg.status == CollectionStatus.EXPIRED ? "Expired " + ssg.expires.ToLocalTime().ToShortDateString() :
 						ssg.status == CollectionStatus.DISABLED ? "Disabled" :
-						ssg.status == CollectionStatus.ACTIVE ? "Enabled" :
+						ssg.status == CollectionStatus.ENABLED ? "Enabled" :
 						ssg.status == CollectionStatus.UPDATE ? "Update" :
 						ssg.status == CollectionStatus.DOWNLOAD ? "Download" : "Inactive",
 						EncodeJsArgument(ssg.collectionId),
 						EncodeJsArgument(ssg.status == CollectionStatus.UPDATE || ssg.status == CollectionStatus.INACTIVE_UPDATE ? ssg.updateurl : ssg.filename),
-						ssg.status == CollectionStatus.ACTIVE ? "Disable" : "Enable",
+						ssg.status == CollectionStatus.ENABLED ? "Disable" : "Enable",
 						ssg.status == CollectionStatus.DOWNLOAD ? "Download" : "Update",
 						ssg.status != CollectionStatus.DOWNLOAD ? "" : "none",
-						ssg.status == CollectionStatus.ACTIVE || ssg.status == CollectionStatus.DISABLED ? "" : "none",
+						ssg.status == CollectionStatus.ENABLED || ssg.status == CollectionStatus.DISABLED ? "" : "none",
 						ssg.status == CollectionStatus.DOWNLOAD || ssg.status == CollectionStatus.UPDATE || ssg.status == CollectionStatus.INACTIVE_UPDATE ? "" : "none",
 						EncodeJsArgument(ssg.name),
 						n,

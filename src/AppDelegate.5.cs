@@ -303,8 +303,8 @@ namespace StyleGuard
                             Console.WriteLine("[INFO] A newer version ({2}) of the style collection {0} ({1}) is available for download.",
                                 c.name, curcol.version, c.version);
 						
-                            curcol.status = curcol.status == CollectionStatus.INACTIVE ? CollectionStatus.NEW_AVAILABLE_INACTIVE :
-                                CollectionStatus.NEW_AVAILABLE;
+                            curcol.status = curcol.status == CollectionStatus.INACTIVE ? CollectionStatus.INACTIVE_UPDATE :
+                                CollectionStatus.UPDATE;
                             curcol.updateurl = c.filename;
                         }
                     }

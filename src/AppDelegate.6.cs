@@ -9,7 +9,7 @@ using Monobjc.Foundation;
 using Monobjc.AppKit;
 using Monobjc.WebKit;
 
-using JalvetiaLabs.StyleGuard.Core;
+using PrivoLix.StyleGuard.Core;
 
 namespace StyleGuard
 {
@@ -316,17 +316,17 @@ namespace StyleGuard
 		/// </param>
 		private string GetMatchDescriptionHtml(StyleGuard.AdjustedMatchItem ami)
 		{
-			JalvetiaLabs.StyleGuard.Core.MatchedItem m = ami.Match;
-			JalvetiaLabs.StyleGuard.Core.Style parentStyle = m.styleRule.ParentStyle;
+			PrivoLix.StyleGuard.Core.MatchedItem m = ami.Match;
+			PrivoLix.StyleGuard.Core.Style parentStyle = m.styleRule.ParentStyle;
 			string ruleSuggestion = m.suggestion;
 			string styleDescription = parentStyle.FormattedDescription;
-			string styleImage = ((JalvetiaLabs.StyleGuard.Core.StyleBase)parentStyle).ParentCollection.LogoFileRuntime;
+			string styleImage = ((PrivoLix.StyleGuard.Core.StyleBase)parentStyle).ParentCollection.LogoFileRuntime;
 			styleImage = string.IsNullOrEmpty(styleImage) ? DEFAULT_STYLE_COLLECTION_LOGO : styleImage;
-			string styleName = ((JalvetiaLabs.StyleGuard.Core.StyleBase)parentStyle).Name;
+			string styleName = ((PrivoLix.StyleGuard.Core.StyleBase)parentStyle).Name;
 			// Later assignments win: a disabled category overrides the priority message, which
 			// overrides the style name.
-			styleName = parentStyle.Importance < JalvetiaLabs.StyleGuard.Core.UserSettings.Importance ? "This style is inactive because the priority is below your setting." : styleName;
-			styleName = !((JalvetiaLabs.StyleGuard.Core.StyleBase)parentStyle).ParentCollection.CategoryList[parentStyle.Category] ? "This style is inactive because its category is disabled." : styleName;
+			styleName = parentStyle.Importance < PrivoLix.StyleGuard.Core.UserSettings.Importance ? "This style is inactive because the priority is below your setting." : styleName;
+			styleName = !((PrivoLix.StyleGuard.Core.StyleBase)parentStyle).ParentCollection.CategoryList[parentStyle.Category] ? "This style is inactive because its category is disabled." : styleName;
 			Boolean selectedTextMatchesError = StyleGuard.ScriptHelper.GetTextInWord(this, ami.AdjustedStart, ami.AdjustedStart + m.length) == m.text;
 			Boolean hasSuggestion = !String.IsNullOrEmpty(m.suggestion) && !m.suggestion.Equals(m.text);
 			Boolean noReplace = selectedTextMatchesError && hasSuggestion;
@@ -346,9 +346,9 @@ namespace StyleGuard
 				ruleSuggestion = "Follow usage guideline";
 			}
 			
-			string html = String.Format(JalvetiaLabs.StyleGuard.Core.StyleGuardSystem.SuggestionTemplate,
-				JalvetiaLabs.StyleGuard.Core.StyleGuardSystem.DataPath,
-				((JalvetiaLabs.StyleGuard.Core.StyleBase)m.styleRule.ParentStyle).Name, //ST_0
+			string html = String.Format(PrivoLix.StyleGuard.Core.StyleGuardSystem.SuggestionTemplate,
+				PrivoLix.StyleGuard.Core.StyleGuardSystem.DataPath,
+				((PrivoLix.StyleGuard.Core.StyleBase)m.styleRule.ParentStyle).Name, //ST_0
 				ruleSuggestion, //ST_1
 				m.styleRule.AdditionalDescription, //ST_2
 				styleDescription,
@@ -756,10 +756,10 @@ namespace StyleGuard
 						}
 						strToProcess = sb.ToString();
 					}
-					List<JalvetiaLabs.StyleGuard.Core.MatchedItem> matchedItems = JalvetiaLabs.StyleGuard.Core.ProcessDocument.AnalyzeText(strToProcess, 0);
+					List<PrivoLix.StyleGuard.Core.MatchedItem> matchedItems = PrivoLix.StyleGuard.Core.ProcessDocument.AnalyzeText(strToProcess, 0);
 					if (matchedItems.Count > 0)
 					{
-						foreach (JalvetiaLabs.StyleGuard.Core.MatchedItem mi in matchedItems)
+						foreach (PrivoLix.StyleGuard.Core.MatchedItem mi in matchedItems)
 						{
 							StyleGuard.AdjustedMatchItem ami = new StyleGuard.AdjustedMatchItem(mi, para.s, para.n);
 							listTempMatches.Add(ami);
@@ -842,21 +842,21 @@ namespace StyleGuard
 				{
 					// IDs are compared lowercased against the string as given, so callers must
 					// pass a lowercase ID.
-					List<JalvetiaLabs.StyleGuard.Core.StyleCollection> Matches = JalvetiaLabs.StyleGuard.Core.UserSettings.AllUserStyleCollections.Where(cc => 0 == cc.ID.ToString().ToLower().CompareTo((String)collectionId)).ToList();
+					List<PrivoLix.StyleGuard.Core.StyleCollection> Matches = PrivoLix.StyleGuard.Core.UserSettings.AllUserStyleCollections.Where(cc => 0 == cc.ID.ToString().ToLower().CompareTo((String)collectionId)).ToList();
 					
 					if (Matches.Count > 0)
 					{
 						AppDelegate.IsContextValid = false;
 						
-						JalvetiaLabs.StyleGuard.Core.StyleCollection sc = Matches[0];
+						PrivoLix.StyleGuard.Core.StyleCollection sc = Matches[0];
 						sc.Enabled = !sc.Enabled;
-						JalvetiaLabs.StyleGuard.Core.UserSettings.Save(false);
+						PrivoLix.StyleGuard.Core.UserSettings.Save(false);
 						List<Collection> colMatches = listCollections.Where(cc => 0 == sc.ID.ToString().ToLower().CompareTo(cc.collectionId)).ToList();
 						if (colMatches.Count > 0)
-							colMatches[0].status = (colMatches[0].status == CollectionStatus.DISABLED) ? CollectionStatus.LOCAL : CollectionStatus.DISABLED;
+							colMatches[0].status = (colMatches[0].status == CollectionStatus.DISABLED) ? CollectionStatus.ENABLED : CollectionStatus.DISABLED;
 						// The search dictionary is rebuilt before reprocessing so the toggled
 						// collection is honoured.
-						JalvetiaLabs.StyleGuard.Core.ProcessDocument.BuildSearchDictionary();
+						PrivoLix.StyleGuard.Core.ProcessDocument.BuildSearchDictionary();
 						
 						//	2015-03-18 - the recorded search string needs to
 						//	be cleared, so that when the user refreshes the match detail after a collection has

@@ -2,9 +2,8 @@ using System;
 using Monobjc;
 using Monobjc.AppKit;
 using Monobjc.Foundation;
-using JalvetiaLabs.StyleGuard.Core;
+using PrivoLix.StyleGuard.Core;
 using System.IO;
-using JalvetiaLabs.StyleGuard.Core.Utils;
 using Newtonsoft.Json.Linq;
 using System.Collections.Generic;
 using System.Linq;
@@ -13,61 +12,8 @@ using Ionic.Zip;
 
 namespace StyleGuard
 {
-	[ObjectiveCClass()]
 	public partial class AppDelegate : NSObject, IFileChooser, INSNibAwaking
 	{
-		static bool IsUninstalling = false;
-		static bool IsContextValid = false;
-		static bool IsProcessingText = false;
-
-		public AppDelegate ()
-		{
-		}
-		
-		public virtual NSWindow NoProxyWindow {
-			get;
-			set;
-		}
-		
-		public virtual ButtonHover btnClose {
-			get ;
-			set ;
-		}
-
-		public virtual ButtonHover btnMinimize {
-			get;
-			set ;
-		}
-		
-
-		const string API_KEY = "YOUR_API_KEY";
-				
-		private System.Collections.Generic.List<JalvetiaLabs.StyleGuard.Core.Collection> listCollections = null;
-		DataStore dataStore;
-		
-		public virtual NSTableView indexTable {
-			get;
-			set;
-		}
-		
-		public virtual NSTableView refTable {
-			get;
-			set;
-		}
-
-		public virtual NSTextField tfNoProxyResult {
-			get;
-			set;
-		}
-		
-		public virtual AppWindow window {
-			get ;
-			set ;
-		}
-		
-		int visibleMatchIndex = 0;
-		int visibleCollectionIndex = 0;
-		
 		[ObjectiveCMessage("DeleteCollection:")]
 		public void DeleteCollection(NSString collectionId)
 		{
@@ -174,8 +120,6 @@ namespace StyleGuard
 				}
 			}
 		}
-		
-		static readonly string STR_APP_DATA_ROOT_PATH  = Path.Combine(Environment.GetFolderPath (Environment.SpecialFolder.ApplicationData), "StyleGuardStudio");
 		
 		void UninstallStyleGuard(Id sender)
 		{			

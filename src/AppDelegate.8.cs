@@ -3,7 +3,6 @@ using Monobjc;
 using Monobjc.Foundation;
 using Monobjc.AppKit;
 using PrivoLix.StyleGuard.Core;
-using PrivoLix.StyleGuard.Core.Workers;
 using Monobjc.WebKit;
 
 namespace StyleGuard

@@ -27,7 +27,7 @@ namespace StyleGuard
 	public partial class AppDelegate : NSObject, IFileChooser
 	{
 		#region Initialization
-		public const string URL_STYLE_GUARD_WEBSITE = "https://www.vendor-site.example";
+		public static readonly string URL_STYLE_GUARD_WEBSITE = Environment.GetEnvironmentVariable("STYLEGUARD_WEBSITE") ?? "https://www.vendor-site.example";
 		public static readonly string URL_STYLE_GUARD_DOWNLOAD_COLLECTIONS = Path.Combine(Path.Combine(URL_STYLE_GUARD_WEBSITE, "download"), "StyleCollections");
 		
 		private const string API_KEY = "<API_KEY>";

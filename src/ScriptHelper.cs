@@ -8,8 +8,7 @@ using System.Text;
 using Newtonsoft.Json;
 
 using StyleGuard;
-using StyleGuard.Core;
-using StyleGuard.Core.WordDocument;
+using PrivoLix.StyleGuard.Core;
 
 namespace StyleGuard {
     public static class ScriptHelper {

@@ -1,0 +1,259 @@
+// Stand-in for the Monobjc runtime (the .NET bridge to the Objective-C runtime): managed objects
+// stand for Objective-C objects, selectors are names, and sending a selector calls the managed
+// method that carries [ObjectiveCMessage] with that selector.
+using System;
+using System.Collections.Generic;
+using System.Collections.Concurrent;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+
+namespace Monobjc
+{
+	[AttributeUsage(AttributeTargets.Class)]
+	public class ObjectiveCClassAttribute : Attribute
+	{
+		public ObjectiveCClassAttribute() { }
+		public ObjectiveCClassAttribute(string name) { Name = name; }
+		public string Name { get; private set; }
+	}
+
+	[AttributeUsage(AttributeTargets.Method | AttributeTargets.Property, AllowMultiple = true)]
+	public class ObjectiveCMessageAttribute : Attribute
+	{
+		public ObjectiveCMessageAttribute(string selector) { Selector = selector; }
+		public string Selector { get; private set; }
+	}
+
+	[AttributeUsage(AttributeTargets.Property | AttributeTargets.Field)]
+	public class ObjectiveCIVarAttribute : Attribute
+	{
+		public ObjectiveCIVarAttribute(string name) { Name = name; }
+		public string Name { get; private set; }
+	}
+
+	[AttributeUsage(AttributeTargets.Property | AttributeTargets.Field)]
+	public class IBOutletAttribute : Attribute { }
+
+	[AttributeUsage(AttributeTargets.Method)]
+	public class IBActionAttribute : Attribute { }
+
+	public interface IManagedWrapper
+	{
+		IntPtr NativePointer { get; set; }
+	}
+
+	/// <summary>The class object of a managed type.</summary>
+	public class Class : Id
+	{
+		static readonly ConcurrentDictionary<Type, Class> classes = new ConcurrentDictionary<Type, Class>();
+
+		Class(Type type) { ManagedType = type; }
+
+		public Type ManagedType { get; private set; }
+
+		public static Class Get(Type type)
+		{
+			return classes.GetOrAdd(type, t => new Class(t));
+		}
+	}
+
+	/// <summary>The root of every object: instance variables and message sending.</summary>
+	public class Id : IManagedWrapper
+	{
+		static long nextPointer = 1;
+		readonly Dictionary<string, object> ivars = new Dictionary<string, object>();
+
+		public Id()
+		{
+			NativePointer = new IntPtr(Interlocked.Increment(ref nextPointer));
+		}
+
+		public Id(IntPtr nativePointer)
+		{
+			NativePointer = nativePointer;
+		}
+
+		public IntPtr NativePointer { get; set; }
+
+		public T GetInstanceVariable<T>(string name)
+		{
+			lock (ivars)
+			{
+				object value;
+				return ivars.TryGetValue(name, out value) ? (T)value : default(T);
+			}
+		}
+
+		public void SetInstanceVariable<T>(string name, T value)
+		{
+			lock (ivars)
+			{
+				ivars[name] = value;
+			}
+		}
+
+		/// <summary>Sends a selector to this object: the method carrying [ObjectiveCMessage(selector)].</summary>
+		public object SendMessage(string selector, params object[] args)
+		{
+			return ObjectiveCRuntime.Send(this, selector, args);
+		}
+
+		public T SendMessage<T>(string selector, params object[] args)
+		{
+			object result = SendMessage(selector, args);
+			return result == null ? default(T) : (T)result;
+		}
+
+		/// <summary>The base class implementation of a selector does nothing here; the object itself is the result.</summary>
+		public void SendMessageSuper(Class cls, string selector, params object[] args)
+		{
+		}
+
+		public T SendMessageSuper<T>(Class cls, string selector, params object[] args)
+		{
+			if (typeof(T) == typeof(IntPtr))
+			{
+				return (T)(object)NativePointer;
+			}
+			return default(T);
+		}
+
+		public virtual void Release() { }
+
+		public virtual Id Retain() { return this; }
+
+		public virtual Id Autorelease() { return this; }
+	}
+
+	public static class IdExtensions
+	{
+		public static T CastTo<T>(this Id obj) where T : class
+		{
+			return (T)(object)obj;
+		}
+
+		public static T SafeCastTo<T>(this Id obj) where T : class
+		{
+			return obj as T;
+		}
+	}
+
+	public static class ObjectiveCRuntime
+	{
+		static readonly object selectorLock = new object();
+		static readonly Dictionary<string, IntPtr> selectorsByName = new Dictionary<string, IntPtr>();
+		static readonly List<string> selectorNames = new List<string>();
+
+		public static void LoadFramework(string name) { }
+
+		public static void Initialize() { }
+
+		public static IntPtr Selector(string name)
+		{
+			lock (selectorLock)
+			{
+				IntPtr sel;
+				if (!selectorsByName.TryGetValue(name, out sel))
+				{
+					selectorNames.Add(name);
+					sel = new IntPtr(selectorNames.Count);
+					selectorsByName[name] = sel;
+				}
+				return sel;
+			}
+		}
+
+		public static string Selector(IntPtr selector)
+		{
+			lock (selectorLock)
+			{
+				int index = selector.ToInt32() - 1;
+				return (index >= 0 && index < selectorNames.Count) ? selectorNames[index] : null;
+			}
+		}
+
+		/// <summary>The method of the target's type (or a base type) that carries [ObjectiveCMessage(selector)].</summary>
+		public static MethodInfo FindMethod(Type type, string selector)
+		{
+			const BindingFlags flags = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+			for (Type t = type; t != null; t = t.BaseType)
+			{
+				foreach (MethodInfo m in t.GetMethods(flags | BindingFlags.DeclaredOnly))
+				{
+					if (m.GetCustomAttributes<ObjectiveCMessageAttribute>().Any(a => a.Selector == selector))
+					{
+						return m;
+					}
+				}
+				foreach (PropertyInfo p in t.GetProperties(flags | BindingFlags.DeclaredOnly))
+				{
+					foreach (MethodInfo m in new[] { p.GetGetMethod(true), p.GetSetMethod(true) })
+					{
+						if (m != null && m.GetCustomAttributes<ObjectiveCMessageAttribute>().Any(a => a.Selector == selector))
+						{
+							return m;
+						}
+					}
+				}
+			}
+			return null;
+		}
+
+		public static bool RespondsTo(object target, string selector)
+		{
+			return target != null && FindMethod(target.GetType(), selector) != null;
+		}
+
+		/// <summary>Calls the method for the selector; missing arguments are filled with defaults, extra ones dropped.</summary>
+		public static object Send(object target, string selector, params object[] args)
+		{
+			if (target == null)
+			{
+				return null;
+			}
+			MethodInfo method = FindMethod(target.GetType(), selector);
+			if (method == null)
+			{
+				throw new MissingMethodException(target.GetType().Name, selector);
+			}
+			ParameterInfo[] parameters = method.GetParameters();
+			object[] values = new object[parameters.Length];
+			for (int i = 0; i < parameters.Length; i++)
+			{
+				object arg = (args != null && i < args.Length) ? args[i] : null;
+				values[i] = Convert(arg, parameters[i].ParameterType);
+			}
+			try
+			{
+				return method.Invoke(method.IsStatic ? null : target, values);
+			}
+			catch (TargetInvocationException ex)
+			{
+				System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
+				throw;
+			}
+		}
+
+		static object Convert(object arg, Type type)
+		{
+			if (arg == null)
+			{
+				return type.IsValueType ? Activator.CreateInstance(type) : null;
+			}
+			if (type.IsInstanceOfType(arg))
+			{
+				return arg;
+			}
+			MethodInfo op = type.GetMethods(BindingFlags.Public | BindingFlags.Static)
+				.Concat(arg.GetType().GetMethods(BindingFlags.Public | BindingFlags.Static))
+				.FirstOrDefault(m => (m.Name == "op_Implicit" || m.Name == "op_Explicit") && m.ReturnType == type
+					&& m.GetParameters()[0].ParameterType.IsInstanceOfType(arg));
+			if (op != null)
+			{
+				return op.Invoke(null, new[] { arg });
+			}
+			return System.Convert.ChangeType(arg, type);
+		}
+	}
+}
