@@ -271,7 +271,7 @@ namespace StyleGuard
 									// root, and Save rewrites the temp AP file in place.
 									using (ZipFile newApZip = new ZipFile (tempApFile)) {
 										newApZip.Password = PrivoLix.StyleGuard.Core.StyleGuardSystem.ZipPassword;
-										newApZip.UpdateEntry ("license.xml", ".", licenseText);
+										newApZip.UpdateEntry ("license.xml", licenseText);
 										newApZip.Save ();
 										Console.WriteLine ("[INFO] Updated license file: {0}", tempApFile);
 									}

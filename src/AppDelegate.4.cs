@@ -436,7 +436,7 @@ namespace StyleGuard
 											using (ZipFile newZip = new ZipFile(strFilename))
 											{
 												newZip.Password = StyleGuardSystem.ZipPassword;
-												newZip.UpdateEntry("license.xml", ".", savedLicenseContent);
+												newZip.UpdateEntry("license.xml", savedLicenseContent);
 												newZip.Save();
 											}
 

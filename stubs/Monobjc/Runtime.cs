@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Reflection;
+using System.Reflection.Emit;
 using System.Threading;
 
 namespace Monobjc
@@ -105,18 +106,21 @@ namespace Monobjc
 			return result == null ? default(T) : (T)result;
 		}
 
-		/// <summary>The base class implementation of a selector does nothing here; the object itself is the result.</summary>
+		/// <summary>Calls the implementation of the selector in the base classes of cls (nothing when there is none).</summary>
 		public void SendMessageSuper(Class cls, string selector, params object[] args)
 		{
+			ObjectiveCRuntime.SendSuper(this, cls, selector, args);
 		}
 
+		/// <summary>As above; an IntPtr result is this object's pointer (the object stays the same).</summary>
 		public T SendMessageSuper<T>(Class cls, string selector, params object[] args)
 		{
+			object result = ObjectiveCRuntime.SendSuper(this, cls, selector, args);
 			if (typeof(T) == typeof(IntPtr))
 			{
 				return (T)(object)NativePointer;
 			}
-			return default(T);
+			return result is T ? (T)result : default(T);
 		}
 
 		public virtual void Release() { }
@@ -233,6 +237,84 @@ namespace Monobjc
 				System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
 				throw;
 			}
+		}
+
+		/// <summary>
+		/// Calls, without virtual dispatch, the method of the first base class of cls that implements the
+		/// selector: the one carrying [ObjectiveCMessage(selector)], else the one named after it
+		/// ("drawRect:" DrawRect, "setContentView:" the ContentView setter, "contentView" its getter).
+		/// </summary>
+		public static object SendSuper(object target, Class cls, string selector, object[] args)
+		{
+			MethodInfo method = null;
+			for (Type t = cls.ManagedType.BaseType; t != null && method == null; t = t.BaseType)
+			{
+				method = FindDeclared(t, selector);
+			}
+			if (method == null || method.IsAbstract)
+			{
+				return null;
+			}
+			ParameterInfo[] parameters = method.GetParameters();
+			object[] values = new object[parameters.Length];
+			for (int i = 0; i < parameters.Length; i++)
+			{
+				values[i] = Convert((args != null && i < args.Length) ? args[i] : null, parameters[i].ParameterType);
+			}
+			return superCalls.GetOrAdd(method, MakeSuperCall)(target, values);
+		}
+
+		static readonly ConcurrentDictionary<MethodInfo, Func<object, object[], object>> superCalls = new ConcurrentDictionary<MethodInfo, Func<object, object[], object>>();
+
+		static MethodInfo FindDeclared(Type type, string selector)
+		{
+			const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+			MethodInfo[] methods = type.GetMethods(flags);
+			MethodInfo found = methods.FirstOrDefault(m => m.GetCustomAttributes<ObjectiveCMessageAttribute>().Any(a => a.Selector == selector));
+			if (found != null)
+			{
+				return found;
+			}
+			string[] parts = selector.Split(new[] { ':' }, StringSplitOptions.RemoveEmptyEntries);
+			string name = string.Concat(parts.Select(p => char.ToUpperInvariant(p[0]) + p.Substring(1)));
+			int count = selector.Count(c => c == ':');
+			found = methods.FirstOrDefault(m => m.Name == name && m.GetParameters().Length == count);
+			if (found == null && count == 1 && name.StartsWith("Set"))
+			{
+				found = methods.FirstOrDefault(m => m.Name == "set_" + name.Substring(3) && m.GetParameters().Length == 1);
+			}
+			if (found == null && count == 0)
+			{
+				found = methods.FirstOrDefault(m => m.Name == "get_" + name && m.GetParameters().Length == 0);
+			}
+			return found;
+		}
+
+		static Func<object, object[], object> MakeSuperCall(MethodInfo method)
+		{
+			DynamicMethod dm = new DynamicMethod("super_" + method.Name, typeof(object), new[] { typeof(object), typeof(object[]) }, method.DeclaringType.Module, true);
+			ILGenerator il = dm.GetILGenerator();
+			il.Emit(OpCodes.Ldarg_0);
+			il.Emit(OpCodes.Castclass, method.DeclaringType);
+			ParameterInfo[] parameters = method.GetParameters();
+			for (int i = 0; i < parameters.Length; i++)
+			{
+				il.Emit(OpCodes.Ldarg_1);
+				il.Emit(OpCodes.Ldc_I4, i);
+				il.Emit(OpCodes.Ldelem_Ref);
+				il.Emit(OpCodes.Unbox_Any, parameters[i].ParameterType);
+			}
+			il.Emit(OpCodes.Call, method);
+			if (method.ReturnType == typeof(void))
+			{
+				il.Emit(OpCodes.Ldnull);
+			}
+			else if (method.ReturnType.IsValueType)
+			{
+				il.Emit(OpCodes.Box, method.ReturnType);
+			}
+			il.Emit(OpCodes.Ret);
+			return (Func<object, object[], object>)dm.CreateDelegate(typeof(Func<object, object[], object>));
 		}
 
 		static object Convert(object arg, Type type)

@@ -1,0 +1,104 @@
+// Stand-in for Foundation's NSBundle: the main bundle is the program's output folder, its
+// Info.plist gives the info dictionary and its files are the resources.
+using System;
+using System.IO;
+using System.Linq;
+using System.Xml;
+using System.Xml.Linq;
+
+namespace Monobjc.Foundation
+{
+	public class NSBundle : NSObject
+	{
+		static NSBundle mainBundle;
+		NSDictionary info;
+
+		public NSBundle() : this(AppContext.BaseDirectory) { }
+
+		public NSBundle(string path)
+		{
+			BundlePath = path;
+		}
+
+		public static NSBundle MainBundle
+		{
+			get { return mainBundle ?? (mainBundle = new NSBundle()); }
+		}
+
+		public NSString BundlePath { get; private set; }
+
+		public NSString ResourcePath
+		{
+			get { return BundlePath; }
+		}
+
+		public NSString BundleIdentifier
+		{
+			get { return ObjectForInfoDictionaryKey("CFBundleIdentifier") as NSString; }
+		}
+
+		/// <summary>The keys of Info.plist (strings as NSString, numbers and booleans as NSNumber).</summary>
+		public NSDictionary InfoDictionary
+		{
+			get { return info ?? (info = ReadPlist(Path.Combine(BundlePath, "Info.plist"))); }
+		}
+
+		public Id ObjectForInfoDictionaryKey(NSString key)
+		{
+			return InfoDictionary.ObjectForKey(key);
+		}
+
+		public NSString PathForResourceOfType(NSString name, NSString type)
+		{
+			return PathForResourceOfTypeInDirectory(name, type, null);
+		}
+
+		/// <summary>The full path of the resource file, or null when it does not exist.</summary>
+		public NSString PathForResourceOfTypeInDirectory(NSString name, NSString type, NSString directory)
+		{
+			if (name == null)
+			{
+				return null;
+			}
+			string file = string.IsNullOrEmpty(type) ? (string)name : name + "." + type;
+			string path = string.IsNullOrEmpty(directory) ? Path.Combine(BundlePath, file) : Path.Combine(BundlePath, directory, file);
+			return File.Exists(path) ? new NSString(path) : null;
+		}
+
+		static NSDictionary ReadPlist(string path)
+		{
+			NSMutableDictionary dict = new NSMutableDictionary();
+			if (!File.Exists(path))
+			{
+				return dict;
+			}
+			XElement root;
+			using (XmlReader reader = XmlReader.Create(path, new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = null }))
+			{
+				root = XDocument.Load(reader).Root.Element("dict");
+			}
+			XElement[] nodes = root == null ? new XElement[0] : root.Elements().ToArray();
+			for (int i = 0; i + 1 < nodes.Length; i += 2)
+			{
+				XElement value = nodes[i + 1];
+				Id obj;
+				switch (value.Name.LocalName)
+				{
+					case "integer":
+					case "real":
+						obj = new NSNumber(double.Parse(value.Value, System.Globalization.CultureInfo.InvariantCulture));
+						break;
+					case "true":
+					case "false":
+						obj = NSNumber.NumberWithBool(value.Name.LocalName == "true");
+						break;
+					default:
+						obj = new NSString(value.Value);
+						break;
+				}
+				dict.SetObjectForKey(obj, new NSString(nodes[i].Value));
+			}
+			return dict;
+		}
+	}
+}
