@@ -1,0 +1,149 @@
+// Jobs J1, J2, J10, J12, J22, J23: the program started as the README starts it, driven by the console.
+using System.IO;
+using System.Linq;
+using Ionic.Zip;
+using Xunit;
+
+namespace StyleGuard.Tests
+{
+	[Xunit.Collection("Program")]
+	public class StartTests
+	{
+		const string NoDocument = "No Microsoft Word document is currently active.";
+
+		[Fact]
+		public void FirstStartUnpacksDataAndShowsInstalledCollection()
+		{
+			using (ProgramRunner app = new ProgramRunner())
+			{
+				Assert.True(File.Exists(Path.Combine(app.DataRoot, "storage.xml")));
+				Assert.True(File.Exists(Path.Combine(app.DataRoot, "Data", "SuggestionTemplate.html")));
+				Assert.True(File.Exists(Path.Combine(app.DataRoot, "AP.styleguard")));
+				app.ShowUntil("matchView", NoDocument);
+				app.Send("segment viewSegment 2");
+				string list = app.ShowUntil("collectionListView", ">AP</div>");
+				Assert.Contains("Enabled", list);
+				Assert.Contains("Started", app.Log);
+			}
+		}
+
+		[Fact]
+		public void OlderVersionRefreshesDataAndKeepsApLicense()
+		{
+			string home = ProgramRunner.NewHome();
+			try
+			{
+				string root;
+				using (ProgramRunner first = new ProgramRunner(home))
+				{
+					root = first.DataRoot;
+					Assert.True(first.Quit());
+				}
+				string storage = Path.Combine(root, "storage.xml");
+				File.WriteAllText(storage, File.ReadAllText(storage).Replace("key=\"appver\" value=\"2.0\"", "key=\"appver\" value=\"1.0\""));
+				File.Delete(Path.Combine(root, "Data", "styles.css"));
+				using (ZipFile ap = new ZipFile(Path.Combine(root, "AP.styleguard")))
+				{
+					ap.AddEntry("license.xml", "<License code=\"kept\" expires=\"\"/>");
+					ap.Save();
+				}
+				using (ProgramRunner second = new ProgramRunner(home))
+				{
+					second.ShowUntil("matchView", NoDocument);
+					Assert.Contains("Software version update", second.Log);
+				}
+				Assert.True(File.Exists(Path.Combine(root, "Data", "styles.css")));
+				using (ZipFile ap = new ZipFile(Path.Combine(root, "AP.styleguard")))
+				{
+					Assert.Contains("kept", new StreamReader(ap["license.xml"].OpenReader(PrivoLix.StyleGuard.Core.StyleGuardSystem.ZipPassword)).ReadToEnd());
+				}
+			}
+			finally
+			{
+				Directory.Delete(home, true);
+			}
+		}
+
+		[Fact]
+		public void StorageWithoutNodesIsRepairedAfterWarning()
+		{
+			string home = ProgramRunner.NewHome();
+			try
+			{
+				string storage;
+				using (ProgramRunner first = new ProgramRunner(home))
+				{
+					storage = Path.Combine(first.DataRoot, "storage.xml");
+					Assert.True(first.Quit());
+				}
+				File.WriteAllText(storage, "<root></root>");
+				using (ProgramRunner second = new ProgramRunner(home))
+				{
+					Assert.Contains("[ALERT] Found corrupted StyleGuard storage file", second.Output);
+					Assert.Contains("DataPath", File.ReadAllText(storage));
+				}
+			}
+			finally
+			{
+				Directory.Delete(home, true);
+			}
+		}
+
+		[Fact]
+		public void CheckingTurnsOffAndOn()
+		{
+			using (ProgramRunner app = new ProgramRunner())
+			{
+				app.ShowUntil("matchView", NoDocument);
+				app.Send("segment mainSegment 1");
+				app.ShowUntil("matchView", "StyleGuard is currently disabled.");
+				app.Send("segment mainSegment 1");
+				app.ShowUntil("matchView", NoDocument);
+			}
+		}
+
+		[Fact]
+		public void SummaryAlertCountsStylesAndRules()
+		{
+			using (ProgramRunner app = new ProgramRunner())
+			{
+				app.ShowUntil("matchView", NoDocument);
+				app.Send("segment mainSegment 3");
+				string alert = app.WaitFor("buttons:");
+				Assert.Contains("Document: No Active Document", alert);
+				Assert.Contains("Styles: 6", alert);
+				Assert.Contains("Rules: 7", alert);
+			}
+		}
+
+		[Fact]
+		public void MinimizeThenCloseQuitsAndWritesStorage()
+		{
+			using (ProgramRunner app = new ProgramRunner())
+			{
+				string storage = Path.Combine(app.DataRoot, "storage.xml");
+				File.Delete(storage);
+				app.Send("click btnMinimize");
+				Assert.Contains("miniaturized", app.Show("window"));
+				app.Send("click btnClose");
+				Assert.True(app.Quit());
+				Assert.Contains("appver", File.ReadAllText(storage));
+			}
+		}
+
+		[Fact]
+		public void UninstallDeletesDataAndQuits()
+		{
+			using (ProgramRunner app = new ProgramRunner())
+			{
+				File.WriteAllText(Path.Combine(app.Home, "tmp", "left.styleguard"), "x");
+				app.Send("click menuUninstall");
+				app.WaitFor("buttons:");
+				app.Send("Uninstall");
+				Assert.True(app.Quit());
+				Assert.False(Directory.Exists(app.DataRoot));
+				Assert.False(Directory.GetFiles(Path.Combine(app.Home, "tmp"), "*.styleguard").Any());
+			}
+		}
+	}
+}
