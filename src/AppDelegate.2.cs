@@ -429,7 +429,7 @@ namespace StyleGuard
 				Console.WriteLine ("[ERROR] SafeUpdateSGFrameAndDisplay Failed: " + ex.Message);
 			}
 
-			ReleaseLock ();
+			if (System.Threading.Monitor.IsEntered (timerLock)) ReleaseLock ();
 		}
 		
 		/// <summary>
