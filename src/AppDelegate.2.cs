@@ -173,7 +173,7 @@ namespace StyleGuard
 					z.ExtractAll (Path.Combine (STR_USER_APP_DATA_PATH, ".."), ExtractExistingFileAction.OverwriteSilently);
 				} else if (updateVersion ||
 				           !Directory.Exists (Path.Combine (STR_USER_APP_DATA_PATH, "Data")) ||
-				           !File.Exists (Path.Combine (STR_USER_APP_DATA_PATH, "ap.styleguard"))) {
+				           !File.Exists (Path.Combine (STR_USER_APP_DATA_PATH, "AP.styleguard"))) {
 					// It's possible that the app is being relaunched after the user has deleted all user data
 					if (updateVersion) {
 						Console.WriteLine ("[INFO] Software version update: Copy Data folder and also update the AP.styleguard file.");
@@ -198,7 +198,7 @@ namespace StyleGuard
 						} else if (!Directory.Exists (Path.Combine (STR_USER_APP_DATA_PATH, "Data"))) {
 							Console.Write ("Data directory -->{0}<--", Path.Combine (STR_USER_APP_DATA_PATH, "Data"));
 						} else {
-							Console.Write ("ap.styleguard -->{0}<--", Path.Combine(STR_USER_APP_DATA_PATH, "ap.styleguard"));
+							Console.Write ("ap.styleguard -->{0}<--", Path.Combine(STR_USER_APP_DATA_PATH, "AP.styleguard"));
 						}
 						Console.WriteLine (" not found. Try recopying.");
 						#endregion

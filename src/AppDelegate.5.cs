@@ -157,7 +157,7 @@ namespace StyleGuard
             string filePath = GetStorageFilePath();
             try
             {
-                File.WriteAllText(filePath, xml, Encoding.Unicode);
+                File.WriteAllText(filePath, xml, Encoding.UTF8);
             }
             catch (Exception ex)
             {

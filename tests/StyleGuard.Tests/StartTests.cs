@@ -28,7 +28,7 @@ namespace StyleGuard.Tests
 		}
 
 		[Fact]
-		public void OlderVersionRefreshesDataAndKeepsApLicense()
+		public void LaterStartRefreshesOnlyAfterUpdateAndKeepsApLicense()
 		{
 			string home = ProgramRunner.NewHome();
 			try
@@ -39,9 +39,19 @@ namespace StyleGuard.Tests
 					root = first.DataRoot;
 					Assert.True(first.Quit());
 				}
-				string storage = Path.Combine(root, "storage.xml");
-				File.WriteAllText(storage, File.ReadAllText(storage).Replace("key=\"appver\" value=\"2.0\"", "key=\"appver\" value=\"1.0\""));
 				File.Delete(Path.Combine(root, "Data", "styles.css"));
+				using (ProgramRunner same = new ProgramRunner(home))
+				{
+					Assert.True(same.Quit());
+				}
+				Assert.False(File.Exists(Path.Combine(root, "Data", "styles.css")));
+				string storage = Path.Combine(root, "storage.xml");
+				using (StreamReader reader = new StreamReader(storage, true))
+				{
+					string text = reader.ReadToEnd();
+					reader.Close();
+					File.WriteAllText(storage, text.Replace("key=\"appver\" value=\"2.0\"", "key=\"appver\" value=\"1.0\""), reader.CurrentEncoding);
+				}
 				using (ZipFile ap = new ZipFile(Path.Combine(root, "AP.styleguard")))
 				{
 					ap.AddEntry("license.xml", "<License code=\"kept\" expires=\"\"/>");
