@@ -502,11 +502,12 @@ namespace StyleGuard
 			} else {
 				endPara = endDeltaPara - 1;
 			}
-			// remove items in the deleted paragraphs
+			// remove items in the deleted and re-read paragraphs
 			if (adjustment > 0) {
-				// The loop walks the removed paragraphs from the old list. For example, with 10
-				// old paragraphs, 8 new ones and a start of 3, indexes 4 and 3 are visited.
-				for (int i = startDeltaPara + adjustment - 1; i >= startDeltaPara; i--) {
+				// The loop walks the old paragraphs of the changed block: removed or read again, so
+				// none keeps its matches. For example, with 10 old paragraphs, 8 new ones, a start
+				// of 3 and an end of 5, indexes 7 down to 3 are visited.
+				for (int i = endDeltaPara + adjustment; i >= startDeltaPara; i--) {
 					int index = oldPara [i].n;
 					List<AdjustedMatchItem> arrToRemove;
 					

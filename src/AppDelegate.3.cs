@@ -75,7 +75,7 @@ namespace StyleGuard {
 								dictMatches.Clear();
 								dictContext.Clear();
 									
-								SafeShowMatchHtml(true);
+								SafeShowMatchHtml(false);
 								if (this.isMatchListVisible) {
 									this.UpdateTitle (string.Empty);
 									this.SafeClearDetailHtml();
@@ -354,12 +354,12 @@ namespace StyleGuard {
 															listChgEnd = k0 - 1;
 														}
 													}
-													else if (listCount > paraCount)
+													else if (listCount != paraCount)
 													{
-														// The existing paragraphs are all equal and only new
-														// ones were appended. Processing starts at the first
-														// new index.
-														listChgStart = paraCount;
+														// The paragraphs both lists hold are all equal: new ones
+														// were appended (processing starts at the first new
+														// index) or the last ones removed (their matches go).
+														listChgStart = Math.Min(listCount, paraCount);
 														bChanged = true;
 													}
 												}

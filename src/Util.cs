@@ -103,10 +103,10 @@ namespace StyleGuard
         {
             if (documentProperties >= 0)
             {
-                // The document cannot be checked if either the view-original bit (4) or the
-                // hidden-revisions bit (8) is set. For example, 6 & 12 = 4 gives false. Negative
-                // values count as checkable.
-                if ((documentProperties & (int)docProperty.docPropertyRevisionsProperties) > 0)
+                // The document cannot be checked if the protected bit (1), the view-original bit
+                // (4) or the hidden-revisions bit (8) is set. For example, 6 & 13 = 4 gives false.
+                // Negative values count as checkable.
+                if ((documentProperties & ((int)docProperty.docPropertyRevisionsProperties | (int)docProperty.docPropertyProtected)) > 0)
                 {
                     return false;
                 }

@@ -38,9 +38,7 @@ namespace Monobjc.AppKit
 			}
 			lock (StandInConsole.AlertLock)
 			{
-				StandInConsole.Out.WriteLine("[ALERT] {0}", (string)MessageText);
-				StandInConsole.Out.WriteLine("  buttons: {0}", string.Join(" | ", titles));
-				string line = StandInConsole.AskAlertAnswer();
+				string line = StandInConsole.AskAlertAnswer(string.Format("[ALERT] {0}\n  buttons: {1}", (string)MessageText, string.Join(" | ", titles)));
 				int index = Choose(line, titles);
 				StandInConsole.Out.WriteLine("  answer: {0}", titles[index]);
 				return NSAlertFirstButtonReturn + index;

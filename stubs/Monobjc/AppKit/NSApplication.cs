@@ -117,6 +117,11 @@ namespace Monobjc.AppKit
 				return;
 			}
 			running = false;
+			// Word keeps running after the program ends: the console shows what its front document then holds.
+			if (ConsoleEnabled && Monobjc.Word.WordApplication.ActiveDocument != null)
+			{
+				StandInConsole.Out.WriteLine("[console] Word after the program ended:\n" + Monobjc.Word.WordApplication.Command("show"));
+			}
 			Environment.Exit(0);
 		}
 

@@ -56,16 +56,18 @@ namespace Monobjc.AppKit
 			Out.WriteLine("[console] ready");
 		}
 
-		/// <summary>Waits for the next input line for an alert; null when the console does not run.</summary>
-		internal static string AskAlertAnswer()
+		/// <summary>Prints the alert, then waits for the next input line; null when the console does not run.</summary>
+		internal static string AskAlertAnswer(string alert)
 		{
 			lock (gate)
 			{
 				if (!running)
 				{
+					Out.WriteLine(alert);
 					return null;
 				}
 				alertWaiting = true;
+				Out.WriteLine(alert);
 				alertAnswer = null;
 				Monitor.PulseAll(gate);
 				while (alertWaiting)

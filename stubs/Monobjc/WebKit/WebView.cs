@@ -204,7 +204,7 @@ namespace Monobjc.WebKit
 			return m.Success ? new DOMElement { Tag = m.Value } : null;
 		}
 
-		/// <summary>The body's inner HTML (the whole page when it has no body element).</summary>
+		/// <summary>The body's inner HTML, up to its last closing body tag (the whole page when it has no body element).</summary>
 		internal string BodyHTML
 		{
 			get
@@ -222,7 +222,7 @@ namespace Monobjc.WebKit
 
 		Match BodyMatch()
 		{
-			return Regex.Match(Frame.HTML ?? string.Empty, "(<body\\b[^>]*>)(.*?)(</body\\s*>|$)", Options);
+			return Regex.Match(Frame.HTML ?? string.Empty, "(<body\\b[^>]*>)(.*(?=</body\\s*>)|.*$)", Options);
 		}
 	}
 
