@@ -94,18 +94,6 @@ namespace Monobjc
 			}
 		}
 
-		/// <summary>Sends a selector to this object: the method carrying [ObjectiveCMessage(selector)].</summary>
-		public object SendMessage(string selector, params object[] args)
-		{
-			return ObjectiveCRuntime.Send(this, selector, args);
-		}
-
-		public T SendMessage<T>(string selector, params object[] args)
-		{
-			object result = SendMessage(selector, args);
-			return result == null ? default(T) : (T)result;
-		}
-
 		/// <summary>Calls the implementation of the selector in the base classes of cls (nothing when there is none).</summary>
 		public void SendMessageSuper(Class cls, string selector, params object[] args)
 		{
@@ -124,10 +112,6 @@ namespace Monobjc
 		}
 
 		public virtual void Release() { }
-
-		public virtual Id Retain() { return this; }
-
-		public virtual Id Autorelease() { return this; }
 	}
 
 	public static class IdExtensions

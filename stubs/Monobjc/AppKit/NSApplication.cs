@@ -24,9 +24,6 @@ namespace Monobjc.AppKit
 		static readonly NSApplication shared = new NSApplication();
 		static bool running;
 
-		/// <summary>False: RunApplication reads no console input (tests).</summary>
-		public static bool ConsoleEnabled = true;
-
 		/// <summary>The objects of the loaded nib by their id in MainMenu.xib.</summary>
 		public static readonly Dictionary<string, Id> NibObjects = new Dictionary<string, Id>();
 
@@ -65,15 +62,12 @@ namespace Monobjc.AppKit
 			NSThread.MarkMainThread();
 		}
 
-		/// <summary>Runs the main loop on the calling thread (with the stand-in console unless disabled).</summary>
+		/// <summary>Runs the main loop on the calling thread, with the stand-in console.</summary>
 		public static void RunApplication()
 		{
 			NSThread.MarkMainThread();
 			running = true;
-			if (ConsoleEnabled)
-			{
-				StandInConsole.Start(Console.In);
-			}
+			StandInConsole.Start(Console.In);
 			Id appDelegate = shared.Delegate;
 			if (ObjectiveCRuntime.RespondsTo(appDelegate, "applicationDidFinishLaunching:"))
 			{
@@ -118,7 +112,7 @@ namespace Monobjc.AppKit
 			}
 			running = false;
 			// Word keeps running after the program ends: the console shows what its front document then holds.
-			if (ConsoleEnabled && Monobjc.Word.WordApplication.ActiveDocument != null)
+			if (Monobjc.Word.WordApplication.ActiveDocument != null)
 			{
 				StandInConsole.Out.WriteLine("[console] Word after the program ended:\n" + Monobjc.Word.WordApplication.Command("show"));
 			}
