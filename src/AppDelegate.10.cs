@@ -222,6 +222,7 @@ namespace StyleGuard
 				string url = StyleGuardSystem.GetActivationTokenUrl(id,true, false);
 				if (!String.IsNullOrEmpty(url))
 				{
+					noProxyCollectionId.StringValue = (NSString)id.ToString();
 					refDetail.StopLoading(null);
 					NSURLRequest req = new NSURLRequest(new NSURL((NSString)url));
 					// The flag is set before the load starts, so it is already in place when the

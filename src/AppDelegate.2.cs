@@ -39,7 +39,7 @@ namespace StyleGuard
 			cleanInstall = !Directory.Exists(STR_USER_APP_DATA_PATH);
 			if (cleanInstall) {
 				bool createLL = false;
-				string path = System.Environment.GetFolderPath (System.Environment.SpecialFolder.ApplicationData);
+				string path = System.Environment.GetFolderPath (System.Environment.SpecialFolder.ApplicationData, System.Environment.SpecialFolderOption.DoNotVerify);
 				
 				Console.WriteLine ("[INFO] Clean install: Create directory {0}", STR_USER_APP_DATA_PATH);
 				try {

@@ -615,6 +615,7 @@ namespace StyleGuard {
 							}
 						} else {
 							System.Console.WriteLine ("[ERROR] ImportParagraphs(listOld): NOT Found change at pMid {2}; (pStart = {0}; pEnd = {1}); n = {3}, s = {4}, e = {5}", pStart, pEnd, pMid, curPara.n, curPara.s, curPara.e);
+							listPara = null;
 						}
 					}
 

@@ -89,14 +89,11 @@ namespace StyleGuard
 		}
 		void NoProxyCopyUrl(Id sender)
 		{
-			int list_id = visibleCollectionIndex;
-			// The index is checked against listCollections but used on
-			// UserSettings.AllUserStyleCollections, so both lists must have the same order and
-			// length.
-			if (0 <= list_id && null != listCollections && listCollections.Count > list_id)
+			Guid id = Guid.Empty;
+			Guid.TryParse((string)noProxyCollectionId.StringValue, out id);
+			if (Guid.Empty != id)
 			{
-				StyleCollection list = UserSettings.AllUserStyleCollections [list_id];
-				string url = StyleGuardSystem.GetActivationTokenUrl(list.ID, true, true);
+				string url = StyleGuardSystem.GetActivationTokenUrl(id, true, true);
 				NSPasteboard generalPasteboard = NSPasteboard.GeneralPasteboard;
 				// DeclareTypesOwner clears the pasteboard before the string is written; without it
 				// SetStringForType has no declared type to fill.

@@ -61,7 +61,7 @@ namespace StyleGuard
 		static Boolean isActivatingCollection = false;
 		static int delayIntervalActivationCheck = 200;
 		
-		static readonly String STR_APP_DATA_ROOT_PATH = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "PrivoLix");
+		static readonly String STR_APP_DATA_ROOT_PATH = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData, System.Environment.SpecialFolderOption.DoNotVerify), "PrivoLix");
 		static readonly String STR_USER_APP_DATA_PATH = System.IO.Path.Combine(STR_APP_DATA_ROOT_PATH, "StyleGuard");
 
 		List<Collection> InstalledSC = null;

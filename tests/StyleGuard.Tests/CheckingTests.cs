@@ -69,6 +69,19 @@ namespace StyleGuard.Tests
 				// The paragraph before the last removed, then the last: their matches go, none twice.
 				OpenIn(app, "We utilize tools.\nThis is literally alot.\n", "doc.txt", "of 2");
 				OpenIn(app, "We utilize tools.\n", "doc.txt", "1 of 1");
+				// Over 300 paragraphs, the first one edited: the whole document is read again.
+				string text = "";
+				for (int i = 0; i < 320; i++)
+				{
+					text += i % 40 == 0 ? "We utilize tools in line " + i + ".\n" : "Plain line " + i + ".\n";
+				}
+				OpenIn(app, text, "long.txt", "1 of 8");
+				text = text.Replace("tools in line 0.", "alot of tools in line 0.");
+				OpenIn(app, text, "long.txt", "of 9");
+				app.Send("js matchView window.external.SelectMatchRow(\"8\")");
+				WordUntil(app, Bookmark + text.LastIndexOf("utilize") + "-" + (text.LastIndexOf("utilize") + 7) + " \"utilize\"");
+				app.Send("js refDetail window.external.ApplyStyle()");
+				WordUntil(app, "We use tools in line 280.");
 			}
 		}
 

@@ -276,11 +276,17 @@ namespace StyleGuard.Tests
 				Assert.Contains("hidden", app.Show("NoProxyWindow"));
 				app.Send("open " + WriteCollection(Path.Combine(app.Home, "Pro.styleguard"), ProDictionary));
 				app.ShowUntil("collectionListView", ">Inactive<");
-				app.Send("js collectionListView external.SelectCollectionRow('Pro')");
+				// Activate on a row never selected: the URL names that row's collection, then the next one's.
 				app.Send("js collectionListView external.GetActivationForm('" + ProId + "')");
 				app.ShowUntil("NoProxyWindow", "visible");
 				app.Send("click btnNoProxyCopy");
 				Assert.Matches("/activate\\.aspx\\?id=" + ProId + "&machine=[^&\\s]+&manual=1", app.Show("pasteboard"));
+				string otherId = "55555555-5555-5555-5555-555555555555";
+				app.Send("open " + WriteCollection(Path.Combine(app.Home, "Other.styleguard"), ProDictionary.Replace(ProId, otherId).Replace("name=\"Pro\"", "name=\"Other\"")));
+				app.ShowUntil("collectionListView", ">Other<");
+				app.Send("js collectionListView external.GetActivationForm('" + otherId + "')");
+				app.Send("click btnNoProxyCopy");
+				Assert.Contains("id=" + otherId + "&", app.Show("pasteboard"));
 				app.Send("type tfNoProxyResult not-a-token");
 				app.Send("click btnNoProxyActivate");
 				Assert.Contains("Invalid response returned from the server", app.WaitFor("buttons: OK"));

@@ -85,11 +85,10 @@ namespace StyleGuard.Tests
 			}
 		}
 
-		/// <summary>A new temporary HOME with the folders a user's home has.</summary>
+		/// <summary>A new temporary HOME with ~/Documents and no ~/.config.</summary>
 		public static string NewHome()
 		{
 			string home = Path.Combine(Path.GetTempPath(), "sg-test-" + Guid.NewGuid().ToString("N"));
-			Directory.CreateDirectory(Path.Combine(home, ".config"));
 			Directory.CreateDirectory(Path.Combine(home, "Documents"));
 			return home;
 		}

@@ -20,6 +20,10 @@ namespace StyleGuard.Tests
 				Assert.True(File.Exists(Path.Combine(app.DataRoot, "Data", "SuggestionTemplate.html")));
 				Assert.True(File.Exists(Path.Combine(app.DataRoot, "AP.styleguard")));
 				app.ShowUntil("matchView", NoDocument);
+				// The home had no ~/.config: made, and a document is checked.
+				File.WriteAllText(Path.Combine(app.Home, "doc.txt"), "We utilize tools.\n");
+				app.Send("word open " + Path.Combine(app.Home, "doc.txt"));
+				app.ShowUntil("matchView", "1 of 1");
 				app.Send("segment viewSegment 2");
 				string list = app.ShowUntil("collectionListView", ">AP</div>");
 				Assert.Contains("Enabled", list);
