@@ -8,7 +8,6 @@ using System.Text;
 using Newtonsoft.Json;
 
 using StyleGuard;
-using PrivoLix.StyleGuard.Core;
 
 namespace StyleGuard {
     public static class ScriptHelper {

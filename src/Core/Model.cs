@@ -10,7 +10,6 @@ namespace PrivoLix.StyleGuard.Core
 		Undetermined,
 		Usage,
 		Capitalization,
-		Punctuation,
 		SpellCheck
 	}
 

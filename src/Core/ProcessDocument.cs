@@ -20,7 +20,7 @@ namespace PrivoLix.StyleGuard.Core
 			List<StyleRule> rules = new List<StyleRule>();
 			foreach (StyleCollection col in UserSettings.EnabledCollections)
 				foreach (Style style in col.EnabledStyles)
-					rules.AddRange(style.Rules.Where(r => r.Regex != null && !r.Ignored
+					rules.AddRange(style.Rules.Where(r => !r.Ignored
 						&& (!r.IsInformational || UserSettings.ShowInformational)
 						&& (!r.IsIssue || UserSettings.ShowIssues)));
 			lock (sync)
@@ -67,16 +67,9 @@ namespace PrivoLix.StyleGuard.Core
 				{
 					foreach (StyleRule rule in rules)
 					{
-						try
-						{
-							for (Match m = rule.Regex.Match(text, segment, i - segment); m.Success; m = m.NextMatch())
-								if (m.Length > 0)
-									result.Add(CreateItem(text, m, rule, offset));
-						}
-						catch (RegexMatchTimeoutException)
-						{
-							Console.WriteLine("[ERROR] Rule {0} timed out.", rule.ID);
-						}
+						for (Match m = rule.Regex.Match(text, segment, i - segment); m.Success; m = m.NextMatch())
+							if (m.Length > 0)
+								result.Add(CreateItem(text, m, rule, offset));
 					}
 				}
 				segment = i + 1;

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Ionic.Zip;
@@ -120,8 +118,7 @@ namespace PrivoLix.StyleGuard.Core
 			LicenseLengthInDays = (int?)root.Attribute("license") ?? 0;
 			Logo = (string)root.Attribute("logo") ?? string.Empty;
 			PurchaseURL = (string)root.Attribute("purchaseUrl") ?? string.Empty;
-			Guid id;
-			ID = Guid.TryParse((string)root.Attribute("id"), out id) ? id : NameGuid(Name);
+			ID = (Guid)root.Attribute("id");
 			foreach (XElement cat in root.Elements("Category"))
 				CategoryList[(string)cat.Attribute("name") ?? string.Empty] = (bool?)cat.Attribute("enabled") ?? true;
 			foreach (XElement st in root.Elements("Style"))
@@ -141,7 +138,7 @@ namespace PrivoLix.StyleGuard.Core
 				{
 					StyleRule rule = new StyleRule
 					{
-						ID = Guid.TryParse((string)ru.Attribute("id"), out id) ? id : NameGuid(Name + "|" + style.SourceID + "|" + style.Rules.Count),
+						ID = (Guid)ru.Attribute("id"),
 						ParentStyle = style,
 						MatchExpression = (string)ru.Attribute("match") ?? string.Empty,
 						Suggestion = (string)ru.Attribute("suggestion") ?? string.Empty,
@@ -151,14 +148,7 @@ namespace PrivoLix.StyleGuard.Core
 					};
 					RuleCategory category;
 					rule.Category = Enum.TryParse((string)ru.Attribute("category"), true, out category) ? category : RuleCategory.Undetermined;
-					try
-					{
-						rule.Regex = new Regex(rule.MatchExpression, RegexOptions.None, TimeSpan.FromSeconds(1));
-					}
-					catch (ArgumentException ex)
-					{
-						Console.WriteLine("[ERROR] {0}: bad match expression in style {1}: {2}", Name, style.Name, ex.Message);
-					}
+					rule.Regex = new Regex(rule.MatchExpression);
 					style.Rules.Add(rule);
 				}
 				AllStyles.Add(style);
@@ -173,11 +163,6 @@ namespace PrivoLix.StyleGuard.Core
 				ms.Position = 0;
 				return XDocument.Load(ms).Root;
 			}
-		}
-
-		static Guid NameGuid(string text)
-		{
-			return new Guid(MD5.HashData(Encoding.UTF8.GetBytes(text ?? string.Empty)));
 		}
 	}
 }

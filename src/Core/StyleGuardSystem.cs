@@ -67,28 +67,20 @@ namespace PrivoLix.StyleGuard.Core
 			store.StoreValue(name, value);
 		}
 
-		/// <summary>
-		/// The style reference page. title: heading (null: the style's name); cssPath: folder of
-		/// styles.css (null: DataPath); category: only rules of it (Undetermined: all);
-		/// selectedRule: rule to mark; bodyOnly: the fragment without html/head.
-		/// </summary>
+		/// <summary>The style reference page: the style and its rules (its one caller passes no title, css path, category or selected rule).</summary>
 		public static string StyleToHtml(Style style, string title, string cssPath, RuleCategory category, StyleRule selectedRule, bool bodyOnly)
 		{
 			StringBuilder sb = new StringBuilder();
 			sb.AppendFormat("<h2 class='stylename'>{0}</h2><div class='styleinfo'>{1} &middot; {2}</div><div class='description'>{3}</div><table class='rules'>",
-				Html(title ?? style.Name), Html(style.ParentCollection == null ? string.Empty : style.ParentCollection.Name), Html(style.Category), style.FormattedDescription);
-			foreach (StyleRule rule in style.Rules.Where(r => category == RuleCategory.Undetermined || r.Category == category))
+				Html(style.Name), Html(style.ParentCollection.Name), Html(style.Category), style.FormattedDescription);
+			foreach (StyleRule rule in style.Rules)
 			{
-				sb.AppendFormat("<tr class='{0}'><td class='match'>{1}</td><td class='suggestion'>{2}</td><td class='note'>{3}</td></tr>",
-					rule == selectedRule ? "rule selected" : "rule", Html(rule.MatchExpression),
-					rule.IsInformational || string.IsNullOrEmpty(rule.Suggestion) ? "Follow usage guideline" : Html(rule.Suggestion),
+				sb.AppendFormat("<tr class='rule'><td class='match'>{0}</td><td class='suggestion'>{1}</td><td class='note'>{2}</td></tr>",
+					Html(rule.MatchExpression), rule.IsInformational || string.IsNullOrEmpty(rule.Suggestion) ? "Follow usage guideline" : Html(rule.Suggestion),
 					Html(rule.AdditionalDescription));
 			}
-			sb.Append("</table>");
-			if (bodyOnly)
-				return sb.ToString();
-			return string.Format("<html xmlns='http://www.w3.org/1999/xhtml'><head><link href='{0}/styles.css' rel='stylesheet' type='text/css' /></head><body>{1}</body></html>",
-				cssPath ?? DataPath, sb);
+			return string.Format("<html xmlns='http://www.w3.org/1999/xhtml'><head><link href='{0}/styles.css' rel='stylesheet' type='text/css' /></head><body>{1}</table></body></html>",
+				DataPath, sb);
 		}
 
 		/// <summary>Text of a Word comment for a match of the style's rule matchExpression.</summary>

@@ -35,7 +35,7 @@ namespace PrivoLix.StyleGuard.Core
 			get { return Path.Combine(StyleGuardSystem.StylesPath, "Preferences.xml"); }
 		}
 
-		/// <summary>Writes Preferences.xml; with reloadCollections, reads everything back in.</summary>
+		/// <summary>Writes Preferences.xml (every caller passes reloadCollections false).</summary>
 		public static void Save(bool reloadCollections)
 		{
 			try
@@ -51,8 +51,6 @@ namespace PrivoLix.StyleGuard.Core
 			{
 				Console.WriteLine("[ERROR] UserSettings.Save failed. " + ex.Message);
 			}
-			if (reloadCollections)
-				Load(true);
 		}
 
 		/// <summary>Reads Preferences.xml (defaults when missing); with reloadCollections, also rereads the collection files.</summary>

@@ -32,21 +32,6 @@ namespace StyleGuard.Tests
 			get { return File.ReadAllText(Path.Combine(Root, "stubs", "vendor-site", "collections", "Pro", "dictionary.xml")); }
 		}
 
-		/// <summary>Zips dictionary.xml (and license.xml) into a collection file.</summary>
-		static string WriteCollection(string path, string dictionary, string license = null)
-		{
-			using (ZipFile zip = new ZipFile())
-			{
-				zip.AddEntry("dictionary.xml", dictionary);
-				if (license != null)
-				{
-					zip.AddEntry("license.xml", license);
-				}
-				zip.Save(path);
-			}
-			return path;
-		}
-
 		/// <summary>The collection list's row for one collection.</summary>
 		static string Row(string list, string name)
 		{
@@ -126,7 +111,7 @@ namespace StyleGuard.Tests
 				Assert.Contains("* 5: toward", app.Show("refTable"));
 				app.Send("js refDetail external.ShowAllStyles('', '', 'months')");
 				Assert.Contains("* 2: months", app.Show("refTable"));
-				app.Send("open " + WriteCollection(Path.Combine(app.Home, "Extra.styleguard"), Extra));
+				app.Send("open " + ProgramRunner.WriteCollection(Path.Combine(app.Home, "Extra.styleguard"), Extra));
 				app.ShowUntil("refCollection", "1: Extra");
 				app.Send("combo refCollection 1");
 				rows = app.Show("refTable");
@@ -189,7 +174,7 @@ namespace StyleGuard.Tests
 					Assert.True(first.Quit());
 				}
 				string storage = Path.Combine(root, "storage.xml");
-				string pro = WriteCollection(Path.Combine(root, "Pro.styleguard"), ProDictionary);
+				string pro = ProgramRunner.WriteCollection(Path.Combine(root, "Pro.styleguard"), ProDictionary);
 				File.WriteAllText(storage, File.ReadAllText(storage).Replace("</root>", "<node key=\"Pro.styleguard\" value=\"stored\"></node></root>"));
 				using (ProgramRunner second = new ProgramRunner(home))
 				{
@@ -247,7 +232,7 @@ namespace StyleGuard.Tests
 			using (ProgramRunner app = new ProgramRunner())
 			{
 				app.ShowUntil("matchView", NoDocument);
-				app.Send("open " + WriteCollection(Path.Combine(app.Home, "Extra.styleguard"), Extra));
+				app.Send("open " + ProgramRunner.WriteCollection(Path.Combine(app.Home, "Extra.styleguard"), Extra));
 				Assert.Contains(">Enabled<", Row(app.ShowUntil("collectionListView", ">Extra</div>"), "Extra"));
 				Assert.True(File.Exists(Path.Combine(app.DataRoot, "Extra.styleguard")));
 			}
@@ -259,7 +244,7 @@ namespace StyleGuard.Tests
 			using (VendorSite site = new VendorSite())
 			using (ProgramRunner app = new ProgramRunner(website: site.Url))
 			{
-				app.Send("open " + WriteCollection(Path.Combine(app.Home, "Pro.styleguard"), ProDictionary));
+				app.Send("open " + ProgramRunner.WriteCollection(Path.Combine(app.Home, "Pro.styleguard"), ProDictionary));
 				app.ShowUntil("collectionListView", ">Inactive<");
 				app.Send("js collectionListView external.GetActivationForm('" + ProId + "')");
 				Until(() => app.Log.Contains("[ERROR] checkAndUpdateLicense: Invalid activation result: null or empty"), "refusal logged");
@@ -274,7 +259,7 @@ namespace StyleGuard.Tests
 			using (ProgramRunner app = new ProgramRunner())
 			{
 				Assert.Contains("hidden", app.Show("NoProxyWindow"));
-				app.Send("open " + WriteCollection(Path.Combine(app.Home, "Pro.styleguard"), ProDictionary));
+				app.Send("open " + ProgramRunner.WriteCollection(Path.Combine(app.Home, "Pro.styleguard"), ProDictionary));
 				app.ShowUntil("collectionListView", ">Inactive<");
 				// Activate on a row never selected: the URL names that row's collection, then the next one's.
 				app.Send("js collectionListView external.GetActivationForm('" + ProId + "')");
@@ -282,7 +267,7 @@ namespace StyleGuard.Tests
 				app.Send("click btnNoProxyCopy");
 				Assert.Matches("/activate\\.aspx\\?id=" + ProId + "&machine=[^&\\s]+&manual=1", app.Show("pasteboard"));
 				string otherId = "55555555-5555-5555-5555-555555555555";
-				app.Send("open " + WriteCollection(Path.Combine(app.Home, "Other.styleguard"), ProDictionary.Replace(ProId, otherId).Replace("name=\"Pro\"", "name=\"Other\"")));
+				app.Send("open " + ProgramRunner.WriteCollection(Path.Combine(app.Home, "Other.styleguard"), ProDictionary.Replace(ProId, otherId).Replace("name=\"Pro\"", "name=\"Other\"")));
 				app.ShowUntil("collectionListView", ">Other<");
 				app.Send("js collectionListView external.GetActivationForm('" + otherId + "')");
 				app.Send("click btnNoProxyCopy");
@@ -302,7 +287,7 @@ namespace StyleGuard.Tests
 			using (ProgramRunner app = new ProgramRunner())
 			{
 				app.ShowUntil("matchView", NoDocument);
-				string file = WriteCollection(Path.Combine(app.Home, "Pro.styleguard"), ProDictionary, "<License code=\"old\" expires=\"2020-01-01T00:00:00\"/>");
+				string file = ProgramRunner.WriteCollection(Path.Combine(app.Home, "Pro.styleguard"), ProDictionary, "<License code=\"old\" expires=\"2020-01-01T00:00:00\"/>");
 				app.Send("open " + file);
 				Assert.Contains("Your subscription for the style collection \"Pro\" expired", app.WaitFor("buttons: OK"));
 				app.Send("OK");

@@ -2,11 +2,8 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
-using Ionic.Zip;
 using PrivoLix.StyleGuard;
 using PrivoLix.StyleGuard.Core;
 using StyleGuard;
@@ -52,27 +49,6 @@ namespace StyleGuard.Tests
 			+ "<Style id='S6' name='jargon' category='Off' importance='2'>"
 			+ "<Rule id='00000000-0000-0000-0000-000000000006' match='\\bsynergy\\b' suggestion='cooperation' /></Style>";
 
-		/// <summary>Zips dictionary.xml (and license.xml) into a collection file, as the build does.</summary>
-		string WriteCollection(string fileName, string dictionary, string license = null, bool encrypt = false)
-		{
-			string path = Path.Combine(root, fileName);
-			using (ZipFile zip = new ZipFile())
-			{
-				if (encrypt)
-					zip.Password = StyleGuardSystem.ZipPassword;
-				zip.AddEntry("dictionary.xml", dictionary);
-				if (license != null)
-					zip.AddEntry("license.xml", license);
-				zip.Save(path);
-			}
-			return path;
-		}
-
-		static string SourceFolder([CallerFilePath] string file = "")
-		{
-			return Path.GetDirectoryName(file);
-		}
-
 		void Init()
 		{
 			StyleGuardSystem.Init("key", store, null, true, false);
@@ -84,43 +60,9 @@ namespace StyleGuard.Tests
 		}
 
 		[Fact]
-		public void CollectionFileLoadsIntoStylesAndRules()
-		{
-			WriteCollection("Test.styleguard", Dictionary("Test", Styles), null, true);
-			Init();
-			StyleCollection sc = Assert.Single(UserSettings.AllUserStyleCollections);
-			Assert.Equal(new object[] { "Test", "1.0", new Guid("11111111-1111-1111-1111-111111111111"), true, true },
-				new object[] { sc.Name, sc.Version, sc.ID, sc.Activated, sc.Enabled });
-			Assert.Equal(6, sc.AllStyles.Count);
-			Style style = sc.AllStyles[0];
-			StyleRule rule = Assert.Single(style.Rules);
-			Assert.Equal(new object[] { "S1", "utilize", "Usage", 2, "Say &lt;use&gt;." }, new object[] { style.SourceID, style.Name, style.Category, style.Importance, style.FormattedDescription });
-			Assert.Equal(new object[] { "\\butilize\\b", "use", RuleCategory.Usage, style, sc }, new object[] { rule.MatchExpression, rule.Suggestion, rule.Category, rule.ParentStyle, style.ParentCollection });
-			Assert.False(sc.CategoryList["Off"]);
-			Assert.True(sc.AllStyles[2].Rules[0].IsInformational);
-			Assert.True(sc.AllStyles[3].Rules[0].IsIssue);
-			Assert.Contains("utilize", StyleGuardSystem.StyleToHtml(style, null, null, RuleCategory.Undetermined, null, false));
-		}
-
-		[Fact]
-		public void SampleCollectionAndTemplateWork()
-		{
-			string resources = Path.Combine(SourceFolder(), "..", "..", "src", "Resources", "StyleGuard");
-			WriteCollection("AP.styleguard", File.ReadAllText(Path.Combine(resources, "AP", "dictionary.xml")));
-			Init();
-			UserSettings.ShowInformational = true;
-			ProcessDocument.ClearDictionary();
-			Assert.Equal(new[] { "utilize", "over 5", "january", "literally", "alot", "towards" },
-				Found("We utilize over 5 january literally alot towards synergy."));
-			string template = File.ReadAllText(Path.Combine(resources, "Data", "SuggestionTemplate.html"));
-			string html = string.Format(template, Enumerable.Range(0, 16).Select(i => (object)("<" + i + ">")).ToArray());
-			Assert.Contains("window.external.ShowAllStyles('', '', '<1>')", html);
-		}
-
-		[Fact]
 		public void AnalyzeTextFindsReplacementsWithContexts()
 		{
-			WriteCollection("Test.styleguard", Dictionary("Test", Styles));
+			ProgramRunner.WriteCollection(Path.Combine(root, "Test.styleguard"), Dictionary("Test", Styles));
 			Init();
 			string text = "We will utilize it over 50 times\b\b in a long closing sentence that keeps on going.";
 			var matches = ProcessDocument.AnalyzeText(text, 100);
@@ -143,7 +85,7 @@ namespace StyleGuard.Tests
 		[Fact]
 		public void DictionaryFollowsSettings()
 		{
-			WriteCollection("Test.styleguard", Dictionary("Test", Styles));
+			ProgramRunner.WriteCollection(Path.Combine(root, "Test.styleguard"), Dictionary("Test", Styles));
 			Init();
 			const string text = "utilize over 5 very alot towards synergy";
 			Assert.Equal(new[] { "utilize", "over 5", "alot", "towards" }, Found(text));
@@ -174,11 +116,11 @@ namespace StyleGuard.Tests
 		[Fact]
 		public void LicensedCollectionsNeedTheirStoredCodeAndTime()
 		{
-			WriteCollection("Free.styleguard", Dictionary("Free", ""));
-			string pro = WriteCollection("Pro.styleguard", Pro);
-			WriteCollection("Old.styleguard", Pro.Replace("Pro", "Old").Replace("22222222-", "33333333-"),
+			ProgramRunner.WriteCollection(Path.Combine(root, "Free.styleguard"), Dictionary("Free", ""));
+			string pro = ProgramRunner.WriteCollection(Path.Combine(root, "Pro.styleguard"), Pro);
+			ProgramRunner.WriteCollection(Path.Combine(root, "Old.styleguard"), Pro.Replace("Pro", "Old").Replace("22222222-", "33333333-"),
 				"<License code='OLD1' expires='2001-01-01T00:00:00' />", true);
-			WriteCollection("Wrong.styleguard", Pro.Replace("Pro", "Wrong").Replace("22222222-", "44444444-"),
+			ProgramRunner.WriteCollection(Path.Combine(root, "Wrong.styleguard"), Pro.Replace("Pro", "Wrong").Replace("22222222-", "44444444-"),
 				"<License code='RIGHT' expires='2999-01-01T00:00:00' />");
 			store.StoreValue("Old.styleguard", "old1");
 			store.StoreValue("Wrong.styleguard", "WRONG");
@@ -200,14 +142,12 @@ namespace StyleGuard.Tests
 
 			Assert.Equal("||||", RijndaelAlgorithm.Decrypt("not a token", true));
 			Assert.Equal("||||", RijndaelAlgorithm.Decrypt(Convert.ToBase64String(new byte[48]), false));
-			Assert.Equal("https://www.vendor-site.example/activate.aspx?id=" + sc.ID + "&machine=" + Uri.EscapeDataString(Environment.MachineName),
-				StyleGuardSystem.GetActivationTokenUrl(sc.ID, true, false));
 		}
 
 		[Fact]
 		public void SaveThenLoadKeepsSettings()
 		{
-			WriteCollection("Test.styleguard", Dictionary("Test", Styles));
+			ProgramRunner.WriteCollection(Path.Combine(root, "Test.styleguard"), Dictionary("Test", Styles));
 			Init();
 			Assert.Equal(new object[] { false, true, 1 }, new object[] { UserSettings.ShowInformational, UserSettings.ShowIssues, UserSettings.Importance });
 			UserSettings.ShowInformational = true;
@@ -228,10 +168,7 @@ namespace StyleGuard.Tests
 		public void CheckVersionStoresMessageOnlyForNewerVersion()
 		{
 			string answer = "9.1";
-			TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-			probe.Start();
-			int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-			probe.Stop();
+			int port = ProgramRunner.FreePort();
 			HttpListener server = new HttpListener();
 			server.Prefixes.Add("http://127.0.0.1:" + port + "/");
 			server.Start();

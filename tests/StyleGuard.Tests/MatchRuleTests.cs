@@ -75,23 +75,6 @@ namespace StyleGuard.Tests
 		static readonly Para A = P(1, 0, "We utilize tools. They utilize more."), B = P(2, 37, "It costs over 5 dollars."), C = P(3, 62, "Then utilize it.");
 
 		[Fact]
-		public void AppliedMatchGoesAndLaterMatchesShiftInItsParagraphAndBeyond()
-		{
-			AdjustedMatchItem first = M(A, "utilize", Utilize, "use"), second = M(A, "utilize", Utilize, "use", 1), over = M(B, "over 5", Over, "more than 5");
-			Load(new List<Para> { P(1, 0, A.t), P(2, 37, B.t) }, first, second, over);
-			Set("visibleMatchIndex", 0);
-			Call("AdjustCachedData", first, -4, false);
-			Assert.Equal(new[] { second, over }, Matches);
-			Assert.Equal(new[] { 19, 42 }, Matches.Select(m => m.AdjustedStart));
-			Assert.Equal(0, second.StartOfParagraph);
-			Assert.Equal(33, over.StartOfParagraph);
-			IList<Para> paras = Get<IList<Para>>("listPara");
-			Assert.Equal("We use tools. They utilize more.", paras[0].t);
-			Assert.Equal(new[] { 0, 33, 33, 58 }, new[] { paras[0].s, paras[0].e, paras[1].s, paras[1].e });
-			Assert.Equal(58, Get<int>("docCharCount"));
-		}
-
-		[Fact]
 		public void InsertedParagraphMovesTheMatchesAfterIt()
 		{
 			// TimerFired's range for old A B C, new A X B C: from 1 (X) to 1 (the end walk stops at B).

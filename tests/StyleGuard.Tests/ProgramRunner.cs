@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using Ionic.Zip;
 
 namespace StyleGuard.Tests
 {
@@ -91,6 +92,25 @@ namespace StyleGuard.Tests
 			string home = Path.Combine(Path.GetTempPath(), "sg-test-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(Path.Combine(home, "Documents"));
 			return home;
+		}
+
+		/// <summary>Zips dictionary.xml (and license.xml) into a collection file, as the build does.</summary>
+		public static string WriteCollection(string path, string dictionary, string license = null, bool encrypt = false)
+		{
+			using (ZipFile zip = new ZipFile())
+			{
+				if (encrypt)
+				{
+					zip.Password = PrivoLix.StyleGuard.Core.StyleGuardSystem.ZipPassword;
+				}
+				zip.AddEntry("dictionary.xml", dictionary);
+				if (license != null)
+				{
+					zip.AddEntry("license.xml", license);
+				}
+				zip.Save(path);
+			}
+			return path;
 		}
 
 		public static int FreePort()

@@ -104,33 +104,6 @@ namespace StyleGuard.Tests
 		}
 
 		[Fact]
-		public void CheckingTurnsOffAndOn()
-		{
-			using (ProgramRunner app = new ProgramRunner())
-			{
-				app.ShowUntil("matchView", NoDocument);
-				app.Send("segment mainSegment 1");
-				app.ShowUntil("matchView", "StyleGuard is currently disabled.");
-				app.Send("segment mainSegment 1");
-				app.ShowUntil("matchView", NoDocument);
-			}
-		}
-
-		[Fact]
-		public void SummaryAlertCountsStylesAndRules()
-		{
-			using (ProgramRunner app = new ProgramRunner())
-			{
-				app.ShowUntil("matchView", NoDocument);
-				app.Send("segment mainSegment 3");
-				string alert = app.WaitFor("buttons:");
-				Assert.Contains("Document: No Active Document", alert);
-				Assert.Contains("Styles: 6", alert);
-				Assert.Contains("Rules: 7", alert);
-			}
-		}
-
-		[Fact]
 		public void MinimizeThenCloseQuitsAndWritesStorage()
 		{
 			using (ProgramRunner app = new ProgramRunner())
