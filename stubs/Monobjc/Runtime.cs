@@ -12,12 +12,7 @@ using System.Threading;
 namespace Monobjc
 {
 	[AttributeUsage(AttributeTargets.Class)]
-	public class ObjectiveCClassAttribute : Attribute
-	{
-		public ObjectiveCClassAttribute() { }
-		public ObjectiveCClassAttribute(string name) { Name = name; }
-		public string Name { get; private set; }
-	}
+	public class ObjectiveCClassAttribute : Attribute { }
 
 	[AttributeUsage(AttributeTargets.Method | AttributeTargets.Property, AllowMultiple = true)]
 	public class ObjectiveCMessageAttribute : Attribute
@@ -161,28 +156,23 @@ namespace Monobjc
 			}
 		}
 
+		/// <summary>The type's methods (property accessors among them) that carry [ObjectiveCMessage], each with its selector.</summary>
+		internal static IEnumerable<KeyValuePair<string, MethodInfo>> Messages(Type type, BindingFlags flags)
+		{
+			return type.GetMethods(flags).SelectMany(m => m.GetCustomAttributes<ObjectiveCMessageAttribute>()
+				.Select(a => new KeyValuePair<string, MethodInfo>(a.Selector, m)));
+		}
+
 		/// <summary>The method of the target's type (or a base type) that carries [ObjectiveCMessage(selector)].</summary>
 		public static MethodInfo FindMethod(Type type, string selector)
 		{
-			const BindingFlags flags = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+			const BindingFlags flags = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
 			for (Type t = type; t != null; t = t.BaseType)
 			{
-				foreach (MethodInfo m in t.GetMethods(flags | BindingFlags.DeclaredOnly))
+				MethodInfo found = Messages(t, flags).FirstOrDefault(m => m.Key == selector).Value;
+				if (found != null)
 				{
-					if (m.GetCustomAttributes<ObjectiveCMessageAttribute>().Any(a => a.Selector == selector))
-					{
-						return m;
-					}
-				}
-				foreach (PropertyInfo p in t.GetProperties(flags | BindingFlags.DeclaredOnly))
-				{
-					foreach (MethodInfo m in new[] { p.GetGetMethod(true), p.GetSetMethod(true) })
-					{
-						if (m != null && m.GetCustomAttributes<ObjectiveCMessageAttribute>().Any(a => a.Selector == selector))
-						{
-							return m;
-						}
-					}
+					return found;
 				}
 			}
 			return null;
@@ -226,7 +216,7 @@ namespace Monobjc
 		/// <summary>
 		/// Calls, without virtual dispatch, the method of the first base class of cls that implements the
 		/// selector: the one carrying [ObjectiveCMessage(selector)], else the one named after it
-		/// ("drawRect:" DrawRect, "setContentView:" the ContentView setter, "contentView" its getter).
+		/// ("drawRect:" DrawRect, "setContentView:" the ContentView setter).
 		/// </summary>
 		public static object SendSuper(object target, Class cls, string selector, object[] args)
 		{
@@ -253,12 +243,12 @@ namespace Monobjc
 		static MethodInfo FindDeclared(Type type, string selector)
 		{
 			const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
-			MethodInfo[] methods = type.GetMethods(flags);
-			MethodInfo found = methods.FirstOrDefault(m => m.GetCustomAttributes<ObjectiveCMessageAttribute>().Any(a => a.Selector == selector));
+			MethodInfo found = Messages(type, flags).FirstOrDefault(m => m.Key == selector).Value;
 			if (found != null)
 			{
 				return found;
 			}
+			MethodInfo[] methods = type.GetMethods(flags);
 			string[] parts = selector.Split(new[] { ':' }, StringSplitOptions.RemoveEmptyEntries);
 			string name = string.Concat(parts.Select(p => char.ToUpperInvariant(p[0]) + p.Substring(1)));
 			int count = selector.Count(c => c == ':');
@@ -266,10 +256,6 @@ namespace Monobjc
 			if (found == null && count == 1 && name.StartsWith("Set"))
 			{
 				found = methods.FirstOrDefault(m => m.Name == "set_" + name.Substring(3) && m.GetParameters().Length == 1);
-			}
-			if (found == null && count == 0)
-			{
-				found = methods.FirstOrDefault(m => m.Name == "get_" + name && m.GetParameters().Length == 0);
 			}
 			return found;
 		}

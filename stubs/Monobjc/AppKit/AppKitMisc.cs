@@ -1,8 +1,7 @@
 // Stand-in for the rest of AppKit the program uses: NSImage, NSColor, NSFont, NSRectFill, text layout
 // (NSTextStorage, NSTextContainer, NSLayoutManager), NSPasteboard and NSWorkspace. Images hold their
-// file, drawing does nothing, the pasteboard holds a string, and the workspace lists Word while the
-// Word stand-in runs.
-using System;
+// file, drawing and text layout do nothing, the pasteboard holds a string, and the workspace lists Word
+// while the Word stand-in runs.
 using System.IO;
 using Monobjc.Foundation;
 
@@ -10,8 +9,6 @@ namespace Monobjc.AppKit
 {
 	public class NSImage : NSObject
 	{
-		public NSImage() { }
-
 		/// <summary>The image in a file; null for a missing path or file.</summary>
 		public static NSImage ImageFromFile(NSString path)
 		{
@@ -30,8 +27,6 @@ namespace Monobjc.AppKit
 
 	public enum NSCompositingOperation
 	{
-		NSCompositeClear = 0,
-		NSCompositeCopy = 1,
 		NSCompositeSourceOver = 2
 	}
 
@@ -49,10 +44,8 @@ namespace Monobjc.AppKit
 	{
 		public static NSFont SystemFontOfSize(float size)
 		{
-			return new NSFont { PointSize = size };
+			return new NSFont();
 		}
-
-		public float PointSize { get; private set; }
 	}
 
 	public static class AppKitFramework
@@ -65,81 +58,40 @@ namespace Monobjc.AppKit
 		public static readonly NSString NSFontAttributeName = new NSString("NSFont");
 	}
 
-	/// <summary>Text to lay out; the layout is an estimate from the font size (no glyphs here).</summary>
+	/// <summary>Text layout: what Util.heightForStringDrawing needs, which nothing calls.</summary>
 	public class NSTextStorage : NSObject
 	{
-		public NSTextStorage() : this(new NSString()) { }
-
-		public NSTextStorage(NSString text)
-		{
-			Text = text ?? new NSString();
-		}
-
-		public NSString Text { get; private set; }
+		public NSTextStorage(NSString text) { }
 
 		public int Length
 		{
-			get { return Text.Length; }
+			get { return 0; }
 		}
 
-		public NSFont Font { get; private set; }
+		public void AddLayoutManager(NSLayoutManager manager) { }
 
-		public void AddLayoutManager(NSLayoutManager manager)
-		{
-			manager.Storage = this;
-		}
-
-		public void AddAttributeValueRange(NSString name, Id value, NSRange range)
-		{
-			if (value is NSFont)
-			{
-				Font = (NSFont)value;
-			}
-		}
+		public void AddAttributeValueRange(NSString name, Id value, NSRange range) { }
 	}
 
 	public class NSTextContainer : NSObject
 	{
-		public NSTextContainer() { }
-
-		public NSTextContainer(NSSize size)
-		{
-			ContainerSize = size;
-		}
-
-		public NSSize ContainerSize { get; set; }
+		public NSTextContainer(NSSize size) { }
 
 		public double LineFragmentPadding { get; set; }
 	}
 
 	public class NSLayoutManager : NSObject
 	{
-		NSTextContainer container;
-
-		internal NSTextStorage Storage { get; set; }
-
-		public void AddTextContainer(NSTextContainer textContainer)
-		{
-			container = textContainer;
-		}
+		public void AddTextContainer(NSTextContainer textContainer) { }
 
 		public NSRange GlyphRangeForTextContainer(NSTextContainer textContainer)
 		{
-			return new NSRange(0, (uint)(Storage == null ? 0 : Storage.Length));
+			return new NSRange();
 		}
 
-		/// <summary>Lines of about half an em per character, wrapped at the container width.</summary>
 		public NSRect UsedRectForTextContainer(NSTextContainer textContainer)
 		{
-			float size = (Storage == null || Storage.Font == null) ? 12f : Storage.Font.PointSize;
-			float width = (textContainer ?? container).ContainerSize.width;
-			int perLine = Math.Max(1, (int)(width / (size * 0.5f)));
-			int lines = 0;
-			foreach (string paragraph in ((string)(Storage == null ? new NSString() : Storage.Text)).Split('\n'))
-			{
-				lines += Math.Max(1, (paragraph.Length + perLine - 1) / perLine);
-			}
-			return new NSRect(0, 0, width, lines * size * 1.2f);
+			return NSRect.NSZeroRect;
 		}
 	}
 

@@ -69,7 +69,6 @@ namespace Monobjc.AppKit
 		Informational = 1,
 		Critical = 2,
 		NSWarningAlertStyle = 0,
-		NSInformationalAlertStyle = 1,
 		NSCriticalAlertStyle = 2
 	}
 }

@@ -6,7 +6,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using System.Xml.Linq;
 using Monobjc.Foundation;
 
@@ -15,8 +14,7 @@ namespace Monobjc.AppKit
 	public enum NSApplicationTerminateReply
 	{
 		NSTerminateCancel = 0,
-		NSTerminateNow = 1,
-		NSTerminateLater = 2
+		NSTerminateNow = 1
 	}
 
 	public class NSApplication : NSObject
@@ -47,11 +45,6 @@ namespace Monobjc.AppKit
 			IsHidden = true;
 		}
 
-		public void Unhide(Id sender)
-		{
-			IsHidden = false;
-		}
-
 		public void UnhideWithoutActivation()
 		{
 			IsHidden = false;
@@ -76,35 +69,20 @@ namespace Monobjc.AppKit
 			NSThread.RunMainLoop();
 		}
 
-		/// <summary>Asks the delegate (on the main thread) and ends the process unless it cancels.</summary>
+		/// <summary>Asks the delegate and ends the process unless it cancels (called on the main thread).</summary>
 		public void Terminate(Id sender)
 		{
 			object reply = NSApplicationTerminateReply.NSTerminateNow;
-			Action ask = () =>
+			try
 			{
-				try
+				if (ObjectiveCRuntime.RespondsTo(Delegate, "applicationShouldTerminate:"))
 				{
-					if (ObjectiveCRuntime.RespondsTo(Delegate, "applicationShouldTerminate:"))
-					{
-						reply = ObjectiveCRuntime.Send(Delegate, "applicationShouldTerminate:", this);
-					}
+					reply = ObjectiveCRuntime.Send(Delegate, "applicationShouldTerminate:", this);
 				}
-				catch (Exception ex)
-				{
-					Console.WriteLine("[ERROR] applicationShouldTerminate: {0}", ex.Message);
-				}
-			};
-			if (NSThread.CurrentThread.IsMainThread || !running)
-			{
-				ask();
 			}
-			else
+			catch (Exception ex)
 			{
-				using (ManualResetEventSlim done = new ManualResetEventSlim())
-				{
-					NSThread.PostToMainThread(() => { ask(); done.Set(); });
-					done.Wait(TimeSpan.FromSeconds(30));
-				}
+				Console.WriteLine("[ERROR] applicationShouldTerminate: {0}", ex.Message);
 			}
 			if (reply is NSApplicationTerminateReply && (NSApplicationTerminateReply)reply == NSApplicationTerminateReply.NSTerminateCancel)
 			{
@@ -179,11 +157,6 @@ namespace Monobjc.AppKit
 				{
 					property.SetValue(obj, Parse(attribute.Value, property.PropertyType));
 				}
-				else if (key == "frame")
-				{
-					// Windows without a frame setter: setFrame:display:
-					Call(obj, "SetFrameDisplay", new object[] { Parse(attribute.Value, typeof(NSRect)), true });
-				}
 				else
 				{
 					Console.WriteLine("[ERROR] MainMenu.xib: {0} has no settable {1}", obj.GetType().Name, key);
@@ -238,45 +211,22 @@ namespace Monobjc.AppKit
 			{
 				return ObjectiveCRuntime.Selector(text);
 			}
-			if (type == typeof(string) || type == typeof(NSString))
+			if (type == typeof(NSString))
 			{
-				return type == typeof(string) ? (object)text : new NSString(text);
-			}
-			if (type.IsEnum)
-			{
-				return Enum.Parse(type, text);
+				return new NSString(text);
 			}
 			if (typeof(Id).IsAssignableFrom(type))
 			{
 				return Lookup(text);
 			}
-			MethodInfo fromNumber = type.GetMethods(BindingFlags.Public | BindingFlags.Static).FirstOrDefault(m => (m.Name == "op_Implicit" || m.Name == "op_Explicit")
-				&& m.ReturnType == type && m.GetParameters()[0].ParameterType == typeof(double));
-			if (fromNumber != null)
-			{
-				return fromNumber.Invoke(null, new object[] { double.Parse(text, CultureInfo.InvariantCulture) });
-			}
-			fromNumber = type.GetMethods(BindingFlags.Public | BindingFlags.Static).FirstOrDefault(m => (m.Name == "op_Implicit" || m.Name == "op_Explicit")
-				&& m.ReturnType == type && m.GetParameters()[0].ParameterType == typeof(int));
-			if (fromNumber != null)
-			{
-				return fromNumber.Invoke(null, new object[] { int.Parse(text, CultureInfo.InvariantCulture) });
-			}
 			return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
 		}
 
-		/// <summary>A class by full name (program classes, loading their assembly if needed) or a stand-in class by name.</summary>
+		/// <summary>A stand-in class by name or a program class by full name.</summary>
 		static Type FindType(string name)
 		{
-			Type type = Type.GetType(name) ?? typeof(NSApplication).Assembly.GetTypes().FirstOrDefault(t => t.Name == name && t.IsPublic);
-			if (type == null)
-			{
-				type = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(name)).FirstOrDefault(t => t != null);
-			}
-			if (type == null && name.Contains("."))
-			{
-				type = Assembly.Load(name.Substring(0, name.IndexOf('.'))).GetType(name);
-			}
+			Type type = typeof(NSApplication).Assembly.GetTypes().FirstOrDefault(t => t.Name == name && t.IsPublic)
+				?? AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(name)).FirstOrDefault(t => t != null);
 			if (type == null)
 			{
 				throw new TypeLoadException("MainMenu.xib: unknown class " + name);

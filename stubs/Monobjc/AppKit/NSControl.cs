@@ -56,50 +56,26 @@ namespace Monobjc.AppKit
 
 	public class NSTextField : NSControl
 	{
-		public NSTextField() { }
-
-		public NSTextField(IntPtr nativePointer) : base(nativePointer) { }
-
 		public Id Delegate { get; set; }
 	}
 
-	public class NSSearchField : NSTextField
-	{
-		public NSSearchField() { }
-
-		public NSSearchField(IntPtr nativePointer) : base(nativePointer) { }
-	}
+	public class NSSearchField : NSTextField { }
 
 	public class NSImageView : NSControl
 	{
-		public NSImageView() { }
-
-		public NSImageView(IntPtr nativePointer) : base(nativePointer) { }
-
 		public NSImage Image { get; set; }
 	}
 
 	public class NSProgressIndicator : NSView
 	{
-		public NSProgressIndicator() { }
-
-		public NSProgressIndicator(IntPtr nativePointer) : base(nativePointer) { }
-
 		public double DoubleValue { get; set; }
 
-		public bool IsAnimating { get; private set; }
+		public void StartAnimation(Id sender) { }
 
-		public void StartAnimation(Id sender) { IsAnimating = true; }
-
-		public void StopAnimation(Id sender) { IsAnimating = false; }
+		public void StopAnimation(Id sender) { }
 	}
 
-	public class NSScrollView : NSView
-	{
-		public NSScrollView() { }
-
-		public NSScrollView(IntPtr nativePointer) : base(nativePointer) { }
-	}
+	public class NSScrollView : NSView { }
 
 	public class NSSegmentedControl : NSControl
 	{
@@ -107,10 +83,6 @@ namespace Monobjc.AppKit
 		readonly HashSet<int> disabled = new HashSet<int>();
 		readonly HashSet<int> selected = new HashSet<int>();
 		int selectedSegment = -1;
-
-		public NSSegmentedControl() { }
-
-		public NSSegmentedControl(IntPtr nativePointer) : base(nativePointer) { }
 
 		public int SegmentCount { get; set; }
 
@@ -175,8 +147,6 @@ namespace Monobjc.AppKit
 	public class NSComboBox : NSTextField
 	{
 		public NSComboBox() { IndexOfSelectedItem = -1; }
-
-		public NSComboBox(IntPtr nativePointer) : base(nativePointer) { IndexOfSelectedItem = -1; }
 
 		public Id DataSource { get; set; }
 
@@ -255,10 +225,6 @@ namespace Monobjc.AppKit
 			{
 				return (NSInteger)value;
 			}
-			if (value is NSNumber)
-			{
-				return ((NSNumber)value).IntValue;
-			}
 			return Convert.ToInt32(value);
 		}
 
@@ -268,7 +234,7 @@ namespace Monobjc.AppKit
 			{
 				return otherwise;
 			}
-			return value is NSNumber ? ((NSNumber)value).BoolValue : Convert.ToBoolean(value);
+			return Convert.ToBoolean(value);
 		}
 	}
 }

@@ -33,8 +33,6 @@ namespace Monobjc.AppKit
 
 		public NSTableView() { SelectedRow = -1; RowHeight = 17; }
 
-		public NSTableView(IntPtr nativePointer) : base(nativePointer) { SelectedRow = -1; RowHeight = 17; }
-
 		public Id DataSource { get; set; }
 
 		public Id Delegate { get; set; }

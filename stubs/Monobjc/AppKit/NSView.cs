@@ -1,7 +1,6 @@
 // Stand-in for AppKit's NSResponder and NSView (plus the layer, tracking areas and events views use):
 // views keep their frame, hidden flag, tool tip and place in the view tree; drawing does nothing.
 using System;
-using System.Collections.Generic;
 using Monobjc.Foundation;
 using Monobjc.QuartzCore;
 
@@ -22,8 +21,6 @@ namespace Monobjc.AppKit
 
 	public class NSView : NSResponder
 	{
-		readonly List<NSView> subviews = new List<NSView>();
-		readonly List<NSTrackingArea> trackingAreas = new List<NSTrackingArea>();
 		NSWindow window;
 
 		public NSView() { Layer = new CALayer(); }
@@ -84,19 +81,12 @@ namespace Monobjc.AppKit
 			{
 				return;
 			}
-			view.RemoveFromSuperview();
-			lock (subviews) { subviews.Add(view); }
 			view.Superview = this;
 		}
 
 		public void RemoveFromSuperview()
 		{
-			NSView parent = Superview;
-			if (parent != null)
-			{
-				lock (parent.subviews) { parent.subviews.Remove(this); }
-				Superview = null;
-			}
+			Superview = null;
 		}
 
 		public void Display() { }
@@ -105,15 +95,14 @@ namespace Monobjc.AppKit
 
 		public void ScrollRectToVisible(NSRect rect) { }
 
-		public void AddTrackingArea(NSTrackingArea area) { trackingAreas.Add(area); }
+		public void AddTrackingArea(NSTrackingArea area) { }
 
-		public void RemoveTrackingArea(NSTrackingArea area) { trackingAreas.Remove(area); }
+		public void RemoveTrackingArea(NSTrackingArea area) { }
 	}
 
 	[Flags]
 	public enum NSAutoresizingMask
 	{
-		NSViewNotSizable = 0,
 		NSViewMinXMargin = 1,
 		NSViewWidthSizable = 2,
 		NSViewMaxXMargin = 4,
@@ -124,20 +113,7 @@ namespace Monobjc.AppKit
 
 	public class NSTrackingArea : NSObject
 	{
-		public NSTrackingArea() { }
-
-		public NSTrackingArea(NSRect rect, NSTrackingAreaOptions options, Id owner, NSDictionary userInfo)
-		{
-			Rect = rect;
-			Options = options;
-			Owner = owner;
-		}
-
-		public NSRect Rect { get; private set; }
-
-		public NSTrackingAreaOptions Options { get; private set; }
-
-		public Id Owner { get; private set; }
+		public NSTrackingArea(NSRect rect, NSTrackingAreaOptions options, Id owner, NSDictionary userInfo) { }
 	}
 
 	[Flags]
@@ -151,8 +127,6 @@ namespace Monobjc.AppKit
 	/// <summary>An input event; the stand-in has no mouse, so events only come from code.</summary>
 	public class NSEvent : NSObject
 	{
-		public NSEvent() { }
-
 		public NSEvent(NSEventType type, NSPoint locationInWindow)
 		{
 			Type = type;
@@ -166,8 +140,7 @@ namespace Monobjc.AppKit
 
 	public enum NSEventType
 	{
-		NSLeftMouseUp = 2,
-		NSLeftMouseDragged = 6
+		NSLeftMouseUp = 2
 	}
 
 	[Flags]

@@ -14,7 +14,6 @@ namespace Monobjc.AppKit
 		public NSWindow()
 		{
 			Frame = new NSRect(100, 100, 750, 650);
-			IsReleasedWhenClosed = true;
 		}
 
 		public NSWindow(IntPtr nativePointer) : base(nativePointer)
@@ -127,8 +126,7 @@ namespace Monobjc.AppKit
 	[Flags]
 	public enum NSWindowStyleMask
 	{
-		Borderless = 0,
-		Titled = 1
+		Borderless = 0
 	}
 
 	public enum NSBackingStoreType

@@ -34,11 +34,6 @@ namespace Monobjc.AppKit
 		/// <summary>The real standard output (captured before the program sends Console.Out to its log).</summary>
 		public static TextWriter Out { get; set; }
 
-		public static bool IsRunning
-		{
-			get { lock (gate) { return running; } }
-		}
-
 		/// <summary>Reads commands from the input on a thread of its own; end of input quits.</summary>
 		public static void Start(TextReader reader)
 		{
@@ -346,7 +341,8 @@ namespace Monobjc.AppKit
 			}
 			string name = m.Groups[1].Value;
 			string selector = null;
-			foreach (string candidate in Selectors(external.GetType()))
+			const BindingFlags flags = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+			foreach (string candidate in ObjectiveCRuntime.Messages(external.GetType(), flags).Select(m => m.Key).Distinct())
 			{
 				IntPtr sel = ObjectiveCRuntime.Selector(candidate);
 				object scriptName = Native.Ask(external, "webScriptNameForSelector:", sel);
@@ -363,16 +359,6 @@ namespace Monobjc.AppKit
 			}
 			object[] args = Arguments(m.Groups[2].Value).Select(a => (object)new NSString(a)).ToArray();
 			ObjectiveCRuntime.Send(external, selector, args);
-		}
-
-		static IEnumerable<string> Selectors(Type type)
-		{
-			const BindingFlags flags = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
-			return type.GetMethods(flags)
-				.Concat(type.GetProperties(flags).SelectMany(p => p.GetAccessors(true)))
-				.SelectMany(method => method.GetCustomAttributes<ObjectiveCMessageAttribute>())
-				.Select(a => a.Selector)
-				.Distinct();
 		}
 
 		/// <summary>Arguments: "double" or 'single' quoted (with \ escapes), or bare words; commas between.</summary>

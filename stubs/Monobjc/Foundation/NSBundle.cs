@@ -13,11 +13,9 @@ namespace Monobjc.Foundation
 		static NSBundle mainBundle;
 		NSDictionary info;
 
-		public NSBundle() : this(AppContext.BaseDirectory) { }
-
-		public NSBundle(string path)
+		public NSBundle()
 		{
-			BundlePath = path;
+			BundlePath = AppContext.BaseDirectory;
 		}
 
 		public static NSBundle MainBundle
@@ -27,17 +25,7 @@ namespace Monobjc.Foundation
 
 		public NSString BundlePath { get; private set; }
 
-		public NSString ResourcePath
-		{
-			get { return BundlePath; }
-		}
-
-		public NSString BundleIdentifier
-		{
-			get { return ObjectForInfoDictionaryKey("CFBundleIdentifier") as NSString; }
-		}
-
-		/// <summary>The keys of Info.plist (strings as NSString, numbers and booleans as NSNumber).</summary>
+		/// <summary>The keys of Info.plist with their string values.</summary>
 		public NSDictionary InfoDictionary
 		{
 			get { return info ?? (info = ReadPlist(Path.Combine(BundlePath, "Info.plist"))); }
@@ -80,23 +68,7 @@ namespace Monobjc.Foundation
 			XElement[] nodes = root == null ? new XElement[0] : root.Elements().ToArray();
 			for (int i = 0; i + 1 < nodes.Length; i += 2)
 			{
-				XElement value = nodes[i + 1];
-				Id obj;
-				switch (value.Name.LocalName)
-				{
-					case "integer":
-					case "real":
-						obj = new NSNumber(double.Parse(value.Value, System.Globalization.CultureInfo.InvariantCulture));
-						break;
-					case "true":
-					case "false":
-						obj = NSNumber.NumberWithBool(value.Name.LocalName == "true");
-						break;
-					default:
-						obj = new NSString(value.Value);
-						break;
-				}
-				dict.SetObjectForKey(obj, new NSString(nodes[i].Value));
+				dict.SetObjectForKey(new NSString(nodes[i + 1].Value), new NSString(nodes[i].Value));
 			}
 			return dict;
 		}

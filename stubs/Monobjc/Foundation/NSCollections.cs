@@ -38,11 +38,6 @@ namespace Monobjc.Foundation
 			get { lock (items) { return items[index]; } }
 		}
 
-		public Id ObjectAtIndex(int index)
-		{
-			return this[index];
-		}
-
 		public IEnumerable<T> GetEnumerator<T>() where T : class
 		{
 			return this.Select(item => item as T);
@@ -60,27 +55,15 @@ namespace Monobjc.Foundation
 		{
 			return GetEnumerator();
 		}
-
-		public override NSString Description
-		{
-			get { return new NSString("(" + string.Join(", ", this.Select(i => i == null ? "(null)" : i.ToString())) + ")"); }
-		}
 	}
 
 	public class NSMutableArray : NSArray
 	{
-		public NSMutableArray() { }
-
 		public NSMutableArray(int capacity) { }
 
 		public void AddObject(Id obj)
 		{
 			lock (items) { items.Add(obj); }
-		}
-
-		public void RemoveAllObjects()
-		{
-			lock (items) { items.Clear(); }
 		}
 	}
 
@@ -89,13 +72,6 @@ namespace Monobjc.Foundation
 		protected readonly Dictionary<Id, Id> entries = new Dictionary<Id, Id>();
 
 		public NSDictionary() { }
-
-		public static NSDictionary DictionaryWithObjectForKey(Id obj, Id key)
-		{
-			NSDictionary dict = new NSDictionary();
-			dict.entries[key] = obj;
-			return dict;
-		}
 
 		public int Count
 		{
@@ -124,11 +100,6 @@ namespace Monobjc.Foundation
 		public T ObjectForKey<T>(Id key) where T : class
 		{
 			return ObjectForKey(key) as T;
-		}
-
-		public NSArray AllKeys
-		{
-			get { lock (entries) { return new NSArray(entries.Keys.ToList()); } }
 		}
 
 		public override NSString Description
@@ -161,18 +132,11 @@ namespace Monobjc.Foundation
 		{
 			lock (entries) { entries[key] = obj; }
 		}
-
-		public void RemoveObjectForKey(Id key)
-		{
-			lock (entries) { entries.Remove(key); }
-		}
 	}
 
 	public class NSIndexSet : NSObject
 	{
 		readonly SortedSet<int> indexes = new SortedSet<int>();
-
-		public NSIndexSet() { }
 
 		public NSIndexSet(IEnumerable<int> indexes)
 		{
@@ -184,25 +148,10 @@ namespace Monobjc.Foundation
 			return new NSIndexSet(new[] { index });
 		}
 
-		public int Count
-		{
-			get { return indexes.Count; }
-		}
-
 		/// <summary>The lowest index, or NSNotFound (-1 here) when empty.</summary>
 		public int FirstIndex
 		{
 			get { return indexes.Count == 0 ? -1 : indexes.Min; }
-		}
-
-		public bool ContainsIndex(int index)
-		{
-			return indexes.Contains(index);
-		}
-
-		public IEnumerable<int> Indexes
-		{
-			get { return indexes; }
 		}
 	}
 }

@@ -17,8 +17,6 @@ namespace Monobjc.Foundation
 			this.y = y;
 		}
 
-		public static NSPoint NSMakePoint(float x, float y) { return new NSPoint(x, y); }
-
 		public override string ToString()
 		{
 			return string.Format(CultureInfo.InvariantCulture, "{{{0}, {1}}}", x, y);
@@ -27,8 +25,6 @@ namespace Monobjc.Foundation
 
 	public struct NSSize
 	{
-		public static readonly NSSize NSZeroSize = new NSSize(0, 0);
-
 		public float width;
 		public float height;
 
@@ -81,11 +77,6 @@ namespace Monobjc.Foundation
 		public static NSRect NSInsetRect(NSRect rect, float dx, float dy)
 		{
 			return new NSRect(rect.origin.x + dx, rect.origin.y + dy, rect.size.width - 2 * dx, rect.size.height - 2 * dy);
-		}
-
-		public bool Contains(NSPoint point)
-		{
-			return point.x >= MinX && point.x < MaxX && point.y >= MinY && point.y < MaxY;
 		}
 
 		public override string ToString()

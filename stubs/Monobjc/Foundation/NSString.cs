@@ -3,7 +3,7 @@ using System;
 
 namespace Monobjc.Foundation
 {
-	public class NSString : NSObject, IComparable
+	public class NSString : NSObject
 	{
 		readonly string value;
 
@@ -50,16 +50,6 @@ namespace Monobjc.Foundation
 		{
 			int index = value.IndexOf(other.value, StringComparison.Ordinal);
 			return index < 0 ? new NSRange(NSRange.NSNotFound, 0) : new NSRange((uint)index, (uint)other.value.Length);
-		}
-
-		public override NSString Description
-		{
-			get { return this; }
-		}
-
-		public int CompareTo(object obj)
-		{
-			return string.CompareOrdinal(value, obj == null ? null : obj.ToString());
 		}
 
 		public override bool Equals(object obj)

@@ -4,7 +4,6 @@
 // questions from the held HTML with simple patterns. There is no script engine.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Text.RegularExpressions;
@@ -23,13 +22,7 @@ namespace Monobjc.WebKit
 			WindowScriptObject = new WebScriptObject();
 		}
 
-		public WebView(IntPtr nativePointer) : this() { NativePointer = nativePointer; }
-
 		public Id FrameLoadDelegate { get; set; }
-
-		public Id UIDelegate { get; set; }
-
-		public Id PolicyDelegate { get; set; }
 
 		public WebFrame MainFrame { get; private set; }
 
@@ -106,18 +99,10 @@ namespace Monobjc.WebKit
 				string error = null;
 				try
 				{
-					Uri uri = new Uri(address);
-					if (uri.IsFile)
+					using (HttpResponseMessage response = await http.GetAsync(new Uri(address), cancel.Token))
 					{
-						page = File.ReadAllText(uri.LocalPath);
-					}
-					else
-					{
-						using (HttpResponseMessage response = await http.GetAsync(uri, cancel.Token))
-						{
-							response.EnsureSuccessStatusCode();
-							page = await response.Content.ReadAsStringAsync();
-						}
+						response.EnsureSuccessStatusCode();
+						page = await response.Content.ReadAsStringAsync();
 					}
 				}
 				catch (Exception ex)
@@ -143,8 +128,7 @@ namespace Monobjc.WebKit
 					else
 					{
 						Console.WriteLine("[ERROR] WebFrame.LoadRequest {0}: {1}", address, error);
-						NSError nsError = new NSError(new NSString("NSURLErrorDomain"), -1004, new NSString(error));
-						Tell("webView:didFailProvisionalLoadWithError:forFrame:", WebView, nsError, this);
+						Tell("webView:didFailProvisionalLoadWithError:forFrame:", WebView, new NSError(), this);
 					}
 				});
 			});
@@ -176,8 +160,6 @@ namespace Monobjc.WebKit
 	public class DOMDocument : NSObject
 	{
 		const RegexOptions Options = RegexOptions.IgnoreCase | RegexOptions.Singleline;
-
-		public DOMDocument() { }
 
 		internal DOMDocument(WebFrame frame) { Frame = frame; }
 

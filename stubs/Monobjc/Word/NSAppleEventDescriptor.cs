@@ -11,8 +11,6 @@ namespace Monobjc.Foundation
 		// null, bool, int, string, List<object> (a list) or KeyValuePair<string, object>[] (a record)
 		readonly object value;
 
-		public NSAppleEventDescriptor() { }
-
 		public NSAppleEventDescriptor(object value)
 		{
 			this.value = value;

@@ -9,8 +9,6 @@ namespace Monobjc.Foundation
 	{
 		readonly string source;
 
-		public NSAppleScript() { }
-
 		public NSAppleScript(NSString source)
 		{
 			this.source = source;
