@@ -167,12 +167,7 @@ namespace StyleGuard.Tests
 			string home = ProgramRunner.NewHome();
 			try
 			{
-				string root;
-				using (ProgramRunner first = new ProgramRunner(home))
-				{
-					root = first.DataRoot;
-					Assert.True(first.Quit());
-				}
+				string root = ProgramRunner.StartOnce(home);
 				string storage = Path.Combine(root, "storage.xml");
 				string pro = ProgramRunner.WriteCollection(Path.Combine(root, "Pro.styleguard"), ProDictionary);
 				File.WriteAllText(storage, File.ReadAllText(storage).Replace("</root>", "<node key=\"Pro.styleguard\" value=\"stored\"></node></root>"));

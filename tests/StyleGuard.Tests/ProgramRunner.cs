@@ -94,6 +94,16 @@ namespace StyleGuard.Tests
 			return home;
 		}
 
+		/// <summary>Starts the program once in home and lets it end; returns the data folder it made.</summary>
+		public static string StartOnce(string home)
+		{
+			using (ProgramRunner first = new ProgramRunner(home))
+			{
+				Xunit.Assert.True(first.Quit());
+				return first.DataRoot;
+			}
+		}
+
 		/// <summary>Zips dictionary.xml (and license.xml) into a collection file, as the build does.</summary>
 		public static string WriteCollection(string path, string dictionary, string license = null, bool encrypt = false)
 		{

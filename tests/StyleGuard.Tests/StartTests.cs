@@ -37,12 +37,7 @@ namespace StyleGuard.Tests
 			string home = ProgramRunner.NewHome();
 			try
 			{
-				string root;
-				using (ProgramRunner first = new ProgramRunner(home))
-				{
-					root = first.DataRoot;
-					Assert.True(first.Quit());
-				}
+				string root = ProgramRunner.StartOnce(home);
 				File.Delete(Path.Combine(root, "Data", "styles.css"));
 				using (ProgramRunner same = new ProgramRunner(home))
 				{
@@ -84,12 +79,7 @@ namespace StyleGuard.Tests
 			string home = ProgramRunner.NewHome();
 			try
 			{
-				string storage;
-				using (ProgramRunner first = new ProgramRunner(home))
-				{
-					storage = Path.Combine(first.DataRoot, "storage.xml");
-					Assert.True(first.Quit());
-				}
+				string storage = Path.Combine(ProgramRunner.StartOnce(home), "storage.xml");
 				File.WriteAllText(storage, "<root></root>");
 				using (ProgramRunner second = new ProgramRunner(home))
 				{
