@@ -116,16 +116,16 @@ namespace StyleGuard
 									((XmlNode)node.Attributes ["value"]).Value);
 							}
 							
-							double previous = 0.0;
-							double currentver = 0.0;
+							Version previous = null;
+							Version currentver = null;
 							Console.WriteLine ("[INFO] old app version = {0}; new app version = {1}",
 							                   dataStore.GetStoredValue ("appver"), current);
 							// An update is detected only when both version strings parse as
-							// doubles and the bundle's value is larger. For example, "2.1" against
+							// versions and the bundle's value is larger. For example, "2.1" against
 							// a stored "2.0" is an update. If either value fails to parse,
 							// updateVersion stays false.
-							if (double.TryParse (dataStore.GetStoredValue ("appver"), out previous) &&
-								double.TryParse (current, out currentver)) {
+							if (Version.TryParse (dataStore.GetStoredValue ("appver"), out previous) &&
+								Version.TryParse (current, out currentver)) {
 								updateVersion = currentver > previous;
 							}
 						}
@@ -166,11 +166,11 @@ namespace StyleGuard
 					// Preferences.xml is deleted before extracting, so no old preferences survive
 					// when the archive does not contain one.
 					File.Delete (Path.Combine (STR_USER_APP_DATA_PATH, "Preferences.xml"));
-					ZipFile z = ZipFile.Read (zipPath);
 					// The archive's entries sit under a top-level "StyleGuard" folder, as
 					// zipApFile below shows. Extracting into the parent of the user data path
 					// therefore places them inside the user data path.
-					z.ExtractAll (Path.Combine (STR_USER_APP_DATA_PATH, ".."), ExtractExistingFileAction.OverwriteSilently);
+					using (ZipFile z = ZipFile.Read (zipPath))
+						z.ExtractAll (Path.Combine (STR_USER_APP_DATA_PATH, ".."), ExtractExistingFileAction.OverwriteSilently);
 				} else if (updateVersion ||
 				           !Directory.Exists (Path.Combine (STR_USER_APP_DATA_PATH, "Data")) ||
 				           !File.Exists (Path.Combine (STR_USER_APP_DATA_PATH, "AP.styleguard"))) {
@@ -230,7 +230,8 @@ namespace StyleGuard
 					// errorMsg is reassigned before each risky step, so the catch below reports
 					// the stage that failed.
 					errorMsg = "Failed to extract files from zip to temp dir.";
-					zip.ExtractAll (tempDir, ExtractExistingFileAction.OverwriteSilently);
+					using (zip)
+						zip.ExtractAll (tempDir, ExtractExistingFileAction.OverwriteSilently);
 					tempApFile = Path.Combine (tempDir, zipApFile);
 
 					errorMsg = "Initialization failed to overwrite existing data folder.";

@@ -396,6 +396,7 @@ namespace StyleGuard {
 													ProcessParagraphs(listChgStart, listChgEnd);
 												} catch (Exception e) {
 													System.Console.WriteLine ("[ERROR] ProcessParagraphs failed. " + e.Message);
+													this.forceProcess = true.ToString();
 												}
 											}
 											else {
@@ -427,6 +428,7 @@ namespace StyleGuard {
 					}
 				} catch (Exception e) {
 					System.Console.WriteLine("[ERROR] TimerFired main loop 1 failed. " + e.Message);
+					IsProcessingText = false;
 				} finally {
 					// This runs on every cycle that got the lock, including failed ones, so a
 					// pending bookmark request or app status change is consumed once.
@@ -507,8 +509,14 @@ namespace StyleGuard {
 				// The flag is set around the full pass so TimerFired does not start an import at
 				// the same time.
 				IsProcessingText = true;
-				ProcessParagraphs();
-				IsProcessingText = false;
+				try
+				{
+					ProcessParagraphs();
+				}
+				finally
+				{
+					IsProcessingText = false;
+				}
 
 				refTable.ReloadData();
 				indexTable.ReloadData();

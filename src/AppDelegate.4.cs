@@ -23,7 +23,7 @@ namespace StyleGuard
 		private string CreateMatchViewHtml(bool wordDocActive = true)
 		{
 			StringBuilder matchHtml = new StringBuilder();
-			matchHtml.Append(string.Format("<html xmlns='http://www.w3.org/1999/xhtml'><head><script type='text/javascript' src='{0}/script.js'></script><script type='text/javascript' src='http://code.jquery.com/jquery-latest.min.js'></script><link href='{0}/styles.css' rel='stylesheet' type='text/css' /></head><body><div style='background-color:'>", dataStore.GetStoredValue(STR_DATA_PATH_KEY)));
+			matchHtml.Append(string.Format("<html xmlns='http://www.w3.org/1999/xhtml'><head><script type='text/javascript' src='{0}/script.js'></script><script type='text/javascript' src='https://code.jquery.com/jquery-latest.min.js'></script><link href='{0}/styles.css' rel='stylesheet' type='text/css' /></head><body><div style='background-color:'>", dataStore.GetStoredValue(STR_DATA_PATH_KEY)));
 
 			try
 			{
@@ -510,6 +510,12 @@ namespace StyleGuard
 		{
 			NSAutoreleasePool pool = new NSAutoreleasePool();
 			this.UpdateFileDownloadStatus(true);
+			if (e.Error != null || e.Cancelled)
+			{
+				Console.WriteLine("[ERROR] StyleCollection file download failed. " + (e.Error != null ? e.Error.Message : "Cancelled"));
+				pool.Release();
+				return;
+			}
 			Console.WriteLine("[INFO] StyleCollection file download completed. " + e.UserState);
 			Console.WriteLine(Path.Combine(Path.GetTempPath(), (string)e.UserState));
 

@@ -403,7 +403,7 @@ namespace StyleGuard
             }
 
             string enabledStr = string.Empty;
-            if (0 >= UserSettings.AllUserStyleCollections.Count)
+            if (0 >= UserSettings.EnabledCollections.Count())
             {
                 enabledStr += "\nYour document has no active style collection.";
             }

@@ -348,7 +348,7 @@ namespace StyleGuard
 			
 			string html = String.Format(PrivoLix.StyleGuard.Core.StyleGuardSystem.SuggestionTemplate,
 				PrivoLix.StyleGuard.Core.StyleGuardSystem.DataPath,
-				((PrivoLix.StyleGuard.Core.StyleBase)m.styleRule.ParentStyle).Name, //ST_0
+				styleName, //ST_0
 				ruleSuggestion, //ST_1
 				m.styleRule.AdditionalDescription, //ST_2
 				styleDescription,
@@ -669,23 +669,24 @@ namespace StyleGuard
 		/// </summary>
 		private void SanitizeMatchList(ref List<StyleGuard.AdjustedMatchItem> matches)
 		{
-			// Needs the list sorted by AdjustedStart; only adjacent items with equal starts are
-			// compared. Indices are collected in ascending order and removed from the end, so
-			// earlier removals do not shift the later ones.
+			// Needs the list sorted by AdjustedStart; each item is compared with the one kept so
+			// far at its start. Indices are sorted and removed from the end, so earlier removals
+			// do not shift the later ones.
 			int[] removeIndices = new int[matches.Count];
 			int removeCount = 0;
 			StyleGuard.AdjustedMatchItem previous = null;
+			int previousIndex = -1;
 			for (int i = 0; i < matches.Count; ++i)
 			{
 				StyleGuard.AdjustedMatchItem current = matches[i];
 				if (previous != null && current.AdjustedStart == previous.AdjustedStart)
 				{
 					if (current.Length > previous.Length)
-						removeIndices[removeCount] = i - 1;
+						removeIndices[removeCount] = previousIndex;
 					else if (current.Length == previous.Length)
 					{
 						if (current.Match.suggestion.Length > previous.Match.suggestion.Length)
-							removeIndices[removeCount] = i - 1;
+							removeIndices[removeCount] = previousIndex;
 						else
 							removeIndices[removeCount] = i;
 					}
@@ -693,9 +694,14 @@ namespace StyleGuard
 						removeIndices[removeCount] = i;
 					++removeCount;
 				}
-				previous = current;
+				if (removeCount == 0 || removeIndices[removeCount - 1] != i)
+				{
+					previous = current;
+					previousIndex = i;
+				}
 			}
 			
+			Array.Sort(removeIndices, 0, removeCount);
 			for (int i = removeCount - 1; i >= 0; --i)
 				matches.RemoveAt(removeIndices[i]);
 		}
@@ -867,8 +873,14 @@ namespace StyleGuard
 						this.reloadStyles();
 						
 						IsProcessingText = true;
-						this.ProcessParagraphs();	
-						IsProcessingText = false;
+						try
+						{
+							this.ProcessParagraphs();
+						}
+						finally
+						{
+							IsProcessingText = false;
+						}
 	
 						this.refTable.ReloadData();
 						this.indexTable.ReloadData();

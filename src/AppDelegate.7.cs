@@ -60,11 +60,16 @@ namespace StyleGuard
 							
 							reloadStyles ();
 							
-							// The flag is set only around ProcessParagraphs; if it throws, the
-							// flag stays true because the catch does not reset it.
+							// The flag is set only around ProcessParagraphs.
 							IsProcessingText = true;
-							ProcessParagraphs ();
-							IsProcessingText = false;
+							try
+							{
+								ProcessParagraphs ();
+							}
+							finally
+							{
+								IsProcessingText = false;
+							}
 							refTable.ReloadData ();
 							indexTable.ReloadData ();
 							SafeShowMatchHtml (true);

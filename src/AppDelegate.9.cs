@@ -49,10 +49,8 @@ namespace StyleGuard
 				// Adjust the deletions locations
 				for (int i = 0; i < deletions.Count; i++) {
 					if (deletions[i].s >= cmiEnd) {
-						// Deletions move by exactly one character here, whatever delta is. They do
-						// not use the delta that hyperlinks and comments use.
-						deletions[i].s++;
-						deletions[i].e++;
+						deletions[i].s += delta;
+						deletions[i].e += delta;
 					}
 				}
 			}
@@ -497,8 +495,7 @@ namespace StyleGuard
 			}
 			
 			try {
-				// A negative index passes this check.
-				if (this.visibleMatchIndex < arrMatches.Count) {
+				if (0 <= this.visibleMatchIndex && this.visibleMatchIndex < arrMatches.Count) {
 					if (Util.IsWordLaunched() && ScriptHelper.IsWordDocActive(this)) {
 						if (!ScriptHelper.checkCommentsVisible(this)) {
 							ScriptHelper.SetCommentsVisibility(this, true);
@@ -606,8 +603,11 @@ namespace StyleGuard
 			                                             : "main_info_disabled.png"), 2);
 			visibleMatchIndex = -1;
 			IsProcessingText = true;
-			ProcessParagraphs();
-			IsProcessingText = false;
+			try {
+				ProcessParagraphs();
+			} finally {
+				IsProcessingText = false;
+			}
 			FindClosestMatchAndUpdateSGDisplay(false);
 		}
 		
@@ -665,9 +665,9 @@ namespace StyleGuard
 		[ObjectiveCMessage("tableView:heightOfRow:")]
 		public virtual CGFloat TableViewHeightOfRow (NSTableView tableView, NSInteger row)
 		{
-			CGFloat result = 0.0f;
+			CGFloat result = tableView.RowHeight;
 			if (tableView == indexTable) {
-				// A zero height is returned for tables other than indexTable.
+				// Other tables keep their own row height.
 				result = isSinglePageView ? 8.0f : 16.0f;
 			}			
 			return result;

@@ -373,7 +373,7 @@ namespace StyleGuard
 			
 			//Start off the NSPerformSelector so we can sleep at the end of the day when word is not active
 			//Also use this to start checks for the window being in active focus
-			PerformSelectorWithObjectAfterDelay(ObjectiveCRuntime.Selector("ActivationCheckTimerFired"), (NSObject)null, delayIntervalActivationCheck);
+			PerformSelectorWithObjectAfterDelay(ObjectiveCRuntime.Selector("ActivationCheckTimerFired"), (NSObject)null, delayIntervalActivationCheck / 1000.0);
 		}
 		#endregion
 	}

@@ -58,7 +58,7 @@ namespace StyleGuard
 			newSize.width -= oldViewSize.width;
 			newSize.height -= oldViewSize.height;
 			
-			AppWindowFrame contentView = (AppWindowFrame)base.ContentView;
+			AppWindowFrame contentView = (AppWindowFrame)childContentView.Superview;
 			NSSize contentSize = contentView.Bounds.size;
 			// The delta is applied to the enclosing frame view, so any extra space the frame has
 			// around the child is kept.
@@ -120,7 +120,7 @@ namespace StyleGuard
                 // With zero padding the child fills the whole frame at origin zero.
                 this.childContentView.Frame = this.ContentRectForFrameRect(frame);
                 // Auto-resizing settings: sticky to all sides of the superview
-                this.childContentView.AutoresizingMask = NSAutoresizingMask.NSViewMinXMargin | NSAutoresizingMask.NSViewWidthSizable | NSAutoresizingMask.NSViewMaxXMargin | NSAutoresizingMask.NSViewMinYMargin | NSAutoresizingMask.NSViewHeightSizable | NSAutoresizingMask.NSViewMaxYMargin;
+                this.childContentView.AutoresizingMask = NSAutoresizingMask.NSViewWidthSizable | NSAutoresizingMask.NSViewHeightSizable;
                 border.AddSubview(this.childContentView);
             }
         }

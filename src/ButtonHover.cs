@@ -41,6 +41,9 @@ namespace StyleGuard
 		
 		[ObjectiveCMessage("dealloc")]
 		public override void Dealloc () {
+			if (null != this.trackingArea) {
+				this.trackingArea.Release();
+			}
 			base.SendMessageSuper(ButtonHoverClass, "dealloc");
 		}
 		
@@ -57,6 +60,7 @@ namespace StyleGuard
 			// enter/exit fire more than once.
 			if (null != this.trackingArea) {
 				this.RemoveTrackingArea(this.trackingArea);
+				this.trackingArea.Release();
 			}
 			
 			// InVisibleRect makes the area follow the visible bounds, so the zero rect below is

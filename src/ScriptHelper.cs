@@ -242,10 +242,10 @@ namespace StyleGuard {
               "repeat with j from 1 to countPara\n" +
               "set para to paragraph j of textObject\n" +
               "set pstart to start of content of text object of para\n" +
-              "set end of paraStartEnd to pstart & \";\"\n" +
+              "set paraStartEnd to paraStartEnd & pstart & \";\"\n" +
               "if (j = countPara) then\n" +
               "set pend to end of content of text object of para\n" +
-              "set end of paraStartEnd to pend & \";\"\n" +
+              "set paraStartEnd to paraStartEnd & pend & \";\"\n" +
               "end if\n" +
               "end repeat\n" +
               "end if\n" +
@@ -802,7 +802,7 @@ namespace StyleGuard {
             name = EscapeSpecialCharacters (name);
             int end = start + length;
             string script = string.Format("tell application \"Microsoft Word\"\n" +
-                "if (exists of active document) then\n" +
+                "if (exists active document) then\n" +
                     "if not ((exists bookmark \"{0}\" of active document) and start of bookmark of bookmark \"{0}\" of active document = {1} and  end of bookmark of bookmark \"{0}\" of active document = {2})\n" +
                     "make new bookmark at active document with properties {{name:\"{0}\", start of bookmark:{1}, end of bookmark:{2}}}\n" +
                     "end if\n" +

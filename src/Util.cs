@@ -53,10 +53,9 @@ namespace StyleGuard
 
         public static string GetAppRootDirectory()
         {
-            // The directory part of the assembly's CodeBase string is returned without further
-            // conversion.
+            // The CodeBase is a file URI; its local path gives the directory.
             string executablePath = Assembly.GetExecutingAssembly().GetName().CodeBase;
-            string rootDirectory = Path.GetDirectoryName(executablePath);
+            string rootDirectory = Path.GetDirectoryName(new Uri(executablePath).LocalPath);
 			return rootDirectory;
         }
 
@@ -237,12 +236,13 @@ namespace StyleGuard
             {
                 try
                 {
-                    // Shared temp folder, so each extraction overwrites an earlier dictionary.xml.
+                    // Shared temp folder: an earlier dictionary.xml is deleted before extracting.
                     string download_folder = Path.Combine(Path.GetTempPath(), "StyleGuard");
                     if (!Directory.Exists(download_folder))
                     {
                         Directory.CreateDirectory(download_folder);
                     }
+                    File.Delete(Path.Combine(download_folder, "dictionary.xml"));
 
                     zip.Password = PrivoLix.StyleGuard.Core.StyleGuardSystem.ZipPassword;
                     foreach (ZipEntry item in zip)

@@ -57,7 +57,9 @@ namespace StyleGuard.Tests
 		{
 			using (ProgramRunner app = Open())
 			{
-				Assert.Contains("We <span class='matchedtext'>utilize</span> tools. They utilize more.", app.Show("matchView"));
+				string list = app.Show("matchView");
+				Assert.Contains("We <span class='matchedtext'>utilize</span> tools. They utilize more.", list);
+				Assert.DoesNotContain("src='http:", list);
 				string detail = app.Show("refDetail");
 				Assert.Contains("<span class=\"suggestiontext\">use</span>", detail);
 				Assert.Contains("window.external.ApplyStyle()", detail);

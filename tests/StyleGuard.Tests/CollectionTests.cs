@@ -209,6 +209,9 @@ namespace StyleGuard.Tests
 				string pro = Row(app.ShowUntil("collectionListView", ">Inactive<"), "Pro");
 				Assert.Matches("value='Activate'[^>]*display:' />", pro);
 				Assert.True(File.Exists(Path.Combine(app.DataRoot, "Pro.styleguard")));
+				app.Send("js collectionListView external.DownloadCollection('download/StyleCollections/Missing.styleguard')");
+				Until(() => app.Log.Contains("file download failed"), "failed download logged");
+				Assert.False(File.Exists(Path.Combine(app.DataRoot, "Missing.styleguard")));
 				app.Send("js collectionListView external.DownloadCollection('download/StyleCollections/AP.styleguard')");
 				Assert.Contains("Version 1.0 of AP already exists. Do you want to overwrite it with version 1.1?", app.WaitFor("buttons: Yes | No"));
 				app.Send("Yes");
@@ -298,8 +301,8 @@ namespace StyleGuard.Tests
 			using (ProgramRunner app = new ProgramRunner(website: site.Url))
 			{
 				app.ShowUntil("matchView", NoDocument);
-				// ActivationCheckTimerFired runs 200 s after the start; the notice shows at the next display update.
-				Until(() => app.Log.Contains("Storing -->UpdateMessage<--"), "version checked", 260);
+				// ActivationCheckTimerFired runs 200 ms after the start; the notice shows at the next display update.
+				Until(() => app.Log.Contains("Storing -->UpdateMessage<--"), "version checked");
 				app.Send("segment viewSegment 2");
 				app.Send("segment viewSegment 0");
 				app.ShowUntil("refDetail", "A new version of StyleGuard (2.5) is available. You are using version 2.0.");

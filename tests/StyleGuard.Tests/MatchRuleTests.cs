@@ -128,6 +128,11 @@ namespace StyleGuard.Tests
 			object[] args = { new List<AdjustedMatchItem> { shortOne, longOne, plain, richer, other } };
 			typeof(AppDelegate).GetMethod("SanitizeMatchList", Private).Invoke(app, args);
 			Assert.Equal(new[] { longOne, richer, other }, (List<AdjustedMatchItem>)args[0]);
+			// Three at one start, the longest last: only it stays.
+			AdjustedMatchItem utili = M(p, "utili", Utilize, "x"), uti = M(p, "uti", Utilize, "x"), utiliz = M(p, "utiliz", Utilize, "x");
+			args[0] = new List<AdjustedMatchItem> { utili, uti, utiliz };
+			typeof(AppDelegate).GetMethod("SanitizeMatchList", Private).Invoke(app, args);
+			Assert.Equal(new[] { utiliz }, (List<AdjustedMatchItem>)args[0]);
 		}
 
 		[Fact]
