@@ -34,10 +34,10 @@ namespace StyleGuard
 					alert.AlertStyle = NSAlertStyle.Critical;
 					// RunModal returns 1000 for the first added button and 1001 for the second, so
 					// anything other than Cancel counts as confirmation.
-					bool IsDeleteConfirmed = alert.RunModal () != 1001;
+					bool isDeleteConfirmed = alert.RunModal () != 1001;
 					alert.Release ();
 					
-					if (IsDeleteConfirmed)
+					if (isDeleteConfirmed)
 					{
 						try
 						{
@@ -133,10 +133,10 @@ namespace StyleGuard
 			alert.AlertStyle = NSAlertStyle.Critical;
 			// Same button rule as in DeleteCollection: only the second button, Cancel (1001),
 			// aborts.
-			bool IsDeleteConfirmed = alert.RunModal () != 1001;
+			bool isDeleteConfirmed = alert.RunModal () != 1001;
 			alert.Release ();
 			
-			if (IsDeleteConfirmed)
+			if (isDeleteConfirmed)
 			{
 				// Turn off StyleGuard highlighting
 				TurnOffSG ();
@@ -151,29 +151,29 @@ namespace StyleGuard
 					}
 					
 					// Temporary files
-					string temp_path = Path.Combine (Path.GetTempPath (), "StyleGuardStudio");
+					string tempPath = Path.Combine (Path.GetTempPath (), "StyleGuardStudio");
 					
-					if (Directory.Exists (temp_path))
+					if (Directory.Exists (tempPath))
 					{
-			 			Directory.Delete (temp_path, true);
+			 			Directory.Delete (tempPath, true);
 					}
 					
-					temp_path = Path.Combine (Path.GetTempPath (), "StyleGuard");
+					tempPath = Path.Combine (Path.GetTempPath (), "StyleGuard");
 								
-					if (Directory.Exists (temp_path))
+					if (Directory.Exists (tempPath))
 					{
-			 			Directory.Delete (temp_path, true);
+			 			Directory.Delete (tempPath, true);
 					}
 					
 					// StyleGuard temporary files
-					temp_path = Path.GetTempPath ();
+					tempPath = Path.GetTempPath ();
 					
-					if (Directory.Exists(temp_path))
+					if (Directory.Exists(tempPath))
 					{
 						// The Where repeats the extension check in lowercase, keeping only names
 						// that really end in ".styleguard".
-						string[] styleguard_files = Directory.GetFiles(temp_path, "*.styleguard", SearchOption.TopDirectoryOnly).Where (item => item.ToLower().EndsWith(".styleguard")).ToArray();
-						foreach (string file in styleguard_files)
+						string[] styleGuardFiles = Directory.GetFiles(tempPath, "*.styleguard", SearchOption.TopDirectoryOnly).Where (item => item.ToLower().EndsWith(".styleguard")).ToArray();
+						foreach (string file in styleGuardFiles)
 						{
 							File.Delete(file);
 						}				

@@ -227,16 +227,16 @@ namespace StyleGuard
             int nCount = list.Count;
             if ( 0 < nCount)
 			{
-                string downChar = list[0].Substring(0,1).ToUpper();
-                string key = (char.IsLetter(downChar, 0)) ? downChar : "#";
+                string sectionChar = list[0].Substring(0,1).ToUpper();
+                string key = (char.IsLetter(sectionChar, 0)) ? sectionChar : "#";
                 result[key] = 0;
                 for (int i = 1; i < nCount; i++)
                 {
                     string ch = list[i].Substring(0,1).ToUpper();
-                    if(char.IsLetter (ch, 0) && !ch.Equals (downChar))
+                    if(char.IsLetter (ch, 0) && !ch.Equals (sectionChar))
                     {
-                        downChar = ch;
-                        result[downChar] = i;
+                        sectionChar = ch;
+                        result[sectionChar] = i;
                     }
                 }
             }
@@ -393,13 +393,13 @@ namespace StyleGuard
                 enabledStylesCount += col.EnabledStyles.Count();
             }
 
-            int tmpRulesCount = ProcessDocument.EnabledRulesCount();
-            if (tmpRulesCount <= 0 && rulesLast > 0)
+            int rulesCount = ProcessDocument.EnabledRulesCount();
+            if (rulesCount <= 0 && rulesLast > 0)
             {
-                tmpRulesCount = rulesLast;
+                rulesCount = rulesLast;
             } else
             {
-                rulesLast = tmpRulesCount;
+                rulesLast = rulesCount;
             }
 
             string enabledStr = string.Empty;
@@ -444,8 +444,8 @@ namespace StyleGuard
 
             return isPopup ? 
                 string.Format("Summary:\n\n\nDocument: {0}\n\n{1}\n\nStyles: {2:N0}\n\nRules: {3:N0}\n{4}",
-                    docName, sWCStr, enabledStylesCount, tmpRulesCount, enabledStr) :
-                string.Format("{0}<br /><b>Styles:</b> {1:N0}<br /><b>Rules:</b> {2:N0}<br />", sWCStr, enabledStylesCount, tmpRulesCount);
+                    docName, sWCStr, enabledStylesCount, rulesCount, enabledStr) :
+                string.Format("{0}<br /><b>Styles:</b> {1:N0}<br /><b>Rules:</b> {2:N0}<br />", sWCStr, enabledStylesCount, rulesCount);
         }
 
         private void HandleSummaryVisibility(bool isVisible)
@@ -456,10 +456,10 @@ namespace StyleGuard
 
                 if (isSummaryVisible)
                 {
-					string sWCStr = showSummaryString(true);
+					string summary = showSummaryString(true);
 					
 					NSAlert alert= new NSAlert();
-					alert.MessageText = sWCStr;
+					alert.MessageText = summary;
 					alert.AlertStyle= NSAlertStyle.Informational;
 					alert.RunModal(); 
 					alert.Release();

@@ -481,7 +481,7 @@ namespace StyleGuard
 					StringBuilder paraText = new StringBuilder(strToProcess);
 					int linkNdx = 0;
 					int commentNdx = 0;
-					int maxIterations = 0;
+					int iterations = 0;
 					int len = hyperlinks.Count;
 					int clen = comments.Count;
 					int sumlen = len + clen;
@@ -493,7 +493,7 @@ namespace StyleGuard
 					{
 						// Walks hyperlinks and comments together in order of start position. Each
 						// pass consumes one object, so sumlen bounds the loop.
-						while (maxIterations < sumlen)
+						while (iterations < sumlen)
 						{
 							if (this.hyperlinks != null && linkNdx < len)
 								wl = this.hyperlinks[linkNdx];
@@ -526,14 +526,14 @@ namespace StyleGuard
 							// the text.
 							if (linkEnd <= para.s)
 							{
-								++maxIterations;
+								++iterations;
 								if (wl != null && wl.s == linkStart)
 									++linkNdx;
 								else
 									++commentNdx;
 								continue;
 							}
-							++maxIterations;
+							++iterations;
 							if (wl != null && wl.s == linkStart)
 							{
 								++linkNdx;
@@ -848,13 +848,13 @@ namespace StyleGuard
 				{
 					// IDs are compared lowercased against the string as given, so callers must
 					// pass a lowercase ID.
-					List<PrivoLix.StyleGuard.Core.StyleCollection> Matches = PrivoLix.StyleGuard.Core.UserSettings.AllUserStyleCollections.Where(cc => 0 == cc.ID.ToString().ToLower().CompareTo((String)collectionId)).ToList();
+					List<PrivoLix.StyleGuard.Core.StyleCollection> matches = PrivoLix.StyleGuard.Core.UserSettings.AllUserStyleCollections.Where(cc => 0 == cc.ID.ToString().ToLower().CompareTo((String)collectionId)).ToList();
 					
-					if (Matches.Count > 0)
+					if (matches.Count > 0)
 					{
 						AppDelegate.IsContextValid = false;
 						
-						PrivoLix.StyleGuard.Core.StyleCollection sc = Matches[0];
+						PrivoLix.StyleGuard.Core.StyleCollection sc = matches[0];
 						sc.Enabled = !sc.Enabled;
 						PrivoLix.StyleGuard.Core.UserSettings.Save(false);
 						List<Collection> colMatches = listCollections.Where(cc => 0 == sc.ID.ToString().ToLower().CompareTo(cc.collectionId)).ToList();

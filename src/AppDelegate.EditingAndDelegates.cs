@@ -531,7 +531,7 @@ namespace StyleGuard
 							}
 						}
 						
-						int offsetMarker = -1;
+						int commentParaIndex = -1;
 						
 						for (int i = 0; i < listPara.Count; i++) {
 							if (listPara[i].s <= cmiEnd && listPara[i].e >= cmiEnd) {
@@ -555,7 +555,7 @@ namespace StyleGuard
 								// The paragraph number is recorded so that only matches in that
 								// paragraph shift their in-paragraph offset. Matches in other
 								// paragraphs shift their paragraph start instead.
-								offsetMarker = listPara[i].n;
+								commentParaIndex = listPara[i].n;
 							} else if (listPara[i].s >= cmiEnd) {
 								// Just adjust the paragraph  markers for the other paragraphs
 								listPara[i].s++;
@@ -563,9 +563,9 @@ namespace StyleGuard
 							}
 						}
 						
-						if (offsetMarker >= 0) {
+						if (commentParaIndex >= 0) {
 							for (int i = 0; i < arrMatches.Count; i++) {
-								if (arrMatches[i].ParagraphIndex == offsetMarker) {
+								if (arrMatches[i].ParagraphIndex == commentParaIndex) {
 									if (arrMatches[i].AdjustedStart >= cmiEnd) {
 										// Adjust the match locations
 										arrMatches[i].UnadjustedStart++;
@@ -895,10 +895,10 @@ namespace StyleGuard
 					alert.Release();
 				}
 
-				string cpCollections = CreateCollectionListViewHtml();
+				string collectionListHtml = CreateCollectionListViewHtml();
 				// Asynchronous, so the collection list refreshes on the main thread without
 				// blocking this callback.
-				PerformSelectorOnMainThreadWithObjectWaitUntilDone(ObjectiveCRuntime.Selector("ShowCollectionListHtml:"), (NSString)cpCollections, false);
+				PerformSelectorOnMainThreadWithObjectWaitUntilDone(ObjectiveCRuntime.Selector("ShowCollectionListHtml:"), (NSString)collectionListHtml, false);
 	        }
 		}
 		

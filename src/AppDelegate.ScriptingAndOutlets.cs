@@ -332,12 +332,12 @@ namespace StyleGuard
 					}
 				}
 			}
-			catch(Exception axs)
+			catch(Exception ex)
 			{
 				if(!suppressException)
 				{
 					Console.WriteLine("[ERROR] Re-Throwing AppleScript Exception.");
-					throw new Exception(string.Format("Error occurred when executing applescript:\nError Description:\n{0}", axs.Message ));
+					throw new Exception(string.Format("Error occurred when executing applescript:\nError Description:\n{0}", ex.Message ));
 				}
 			}
 			finally
@@ -356,8 +356,8 @@ namespace StyleGuard
 		}
 		
 		/// <summary>
-		/// The result travels back through the shared tempBool field, so this relies on
-		/// waitUntilDone being true: the main-thread call must have finished before tempBool is
+		/// The result travels back through the shared scriptBoolResult field, so this relies on
+		/// waitUntilDone being true: the main-thread call must have finished before scriptBoolResult is
 		/// read.
 		/// </summary>
 		public bool ExecuteAppleScriptWithBoolReturn(string script, bool suppressException)
@@ -365,7 +365,7 @@ namespace StyleGuard
 			NSString s = (NSString)script;
 			// The suppress flag is passed through a field because the main-thread selector takes
 			// only the script argument; it must be set before the call, not after.
-			tempSuppressException = suppressException;
+			scriptSuppressException = suppressException;
 			if(NSThread.CurrentThread.IsMainThread)
 			{
 				ExecuteScriptWithBoolReturn(s);
@@ -375,13 +375,13 @@ namespace StyleGuard
 				PerformSelectorOnMainThreadWithObjectWaitUntilDone(ObjectiveCRuntime.Selector("ExecuteScriptWithBoolReturn:"), s, true);
 			}
 			
-			return tempBool;
+			return scriptBoolResult;
 		}
 		
 		public string ExecuteAppleScriptWithStringReturn(string script, bool suppressException)
 		{
 			NSString s = (NSString)script;
-			tempSuppressException = suppressException;
+			scriptSuppressException = suppressException;
 			if(NSThread.CurrentThread.IsMainThread)
 			{
 				ExecuteScriptWithStringReturn(s);
@@ -391,13 +391,13 @@ namespace StyleGuard
 				PerformSelectorOnMainThreadWithObjectWaitUntilDone(ObjectiveCRuntime.Selector("ExecuteScriptWithStringReturn:"), s, true);
 			}
 			
-			return tempString;
+			return scriptStringResult;
 		}
 		
 		public void ExecuteAppleScriptWithVoidReturn(string script, bool suppressException)
 		{
 			NSString s = (NSString)script;
-			tempSuppressException = suppressException;
+			scriptSuppressException = suppressException;
 			if(NSThread.CurrentThread.IsMainThread)
 			{
 				ExecuteScriptWithVoidReturn(s);
@@ -409,7 +409,7 @@ namespace StyleGuard
 		}
 		
 		/// <summary>
-		/// Leaves tempBool false when the script fails or returns null, or when its text is
+		/// Leaves scriptBoolResult false when the script fails or returns null, or when its text is
 		/// anything other than "true" or "false"; bool.Parse throws on such text and the catch
 		/// swallows it.
 		/// </summary>
@@ -417,11 +417,11 @@ namespace StyleGuard
 		public void ExecuteScriptWithBoolReturn(NSString script)
 		{
 			String res = "false";
-			tempBool = false;
+			scriptBoolResult = false;
 			try
 			{
-				res = ExecuteAppleScript(script, tempSuppressException);
-				tempBool = bool.Parse(res);
+				res = ExecuteAppleScript(script, scriptSuppressException);
+				scriptBoolResult = bool.Parse(res);
 			}
 			catch(Exception ex)
 			{
@@ -432,12 +432,12 @@ namespace StyleGuard
 		[ObjectiveCMessage("ExecuteScriptWithStringReturn:")]
 		public void ExecuteScriptWithStringReturn(NSString script)
 		{
-			// tempString is reset first so a failed script does not leave the previous call's
+			// scriptStringResult is reset first so a failed script does not leave the previous call's
 			// result behind.
-			tempString = string.Empty;;
+			scriptStringResult = string.Empty;;
 			try
 			{
-				tempString = ExecuteAppleScript(script, tempSuppressException);
+				scriptStringResult = ExecuteAppleScript(script, scriptSuppressException);
 			}
 			catch(Exception ex)
 			{
@@ -450,7 +450,7 @@ namespace StyleGuard
 		{
 			try
 			{
-				ExecuteAppleScript(script, tempSuppressException);
+				ExecuteAppleScript(script, scriptSuppressException);
 			}
 			catch(Exception ex)
 			{

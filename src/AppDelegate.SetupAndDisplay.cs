@@ -38,17 +38,17 @@ namespace StyleGuard
 			// started it again, the old storage file might remain on the system.
 			cleanInstall = !Directory.Exists(STR_USER_APP_DATA_PATH);
 			if (cleanInstall) {
-				bool createLL = false;
+				bool creatingAppDataFolder = false;
 				string path = System.Environment.GetFolderPath (System.Environment.SpecialFolder.ApplicationData, System.Environment.SpecialFolderOption.DoNotVerify);
 				
 				Console.WriteLine ("[INFO] Clean install: Create directory {0}", STR_USER_APP_DATA_PATH);
 				try {
 					if (!Directory.Exists (path)) {
-						createLL = true;
+						creatingAppDataFolder = true;
 						Directory.CreateDirectory (path);
 					}
 					if (Directory.Exists (path)) {
-						createLL = false;
+						creatingAppDataFolder = false;
 						if (!Directory.Exists (STR_USER_APP_DATA_PATH)) {
 							Directory.CreateDirectory (STR_USER_APP_DATA_PATH);
 						}
@@ -56,9 +56,9 @@ namespace StyleGuard
 				} catch (Exception ex) {
 					string msg;
 					
-					// createLL is true only while the ApplicationData folder itself is being
+					// creatingAppDataFolder is true only while the ApplicationData folder itself is being
 					// created. That lets the message name which of the two directories failed.
-					if (createLL) {
+					if (creatingAppDataFolder) {
 						msg = String.Format("Failed to create the directory:\n   {0}\n\nPlease contact customer support at support@vendor.example with the version of your Mac operating system and the detail error message for further assistance.\n\nDetail Error Message: {1}",
 						                    path, ex.Message);
 					} else {

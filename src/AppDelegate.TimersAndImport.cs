@@ -485,9 +485,9 @@ namespace StyleGuard {
 		{
 			NSAutoreleasePool pool = new NSAutoreleasePool();
 			
-			String ClientVersion = 
+			String clientVersion = 
 				(String)NSBundle.MainBundle.ObjectForInfoDictionaryKey((NSString)"CFBundleShortVersionString").CastTo<NSString>();
-			StyleGuardSystem.CheckVersion(ClientVersion);
+			StyleGuardSystem.CheckVersion(clientVersion);
 			
 			((Id)pool).Release();
 			return;
@@ -683,7 +683,7 @@ namespace StyleGuard {
 			Console.WriteLine("[INFO] list of collections = {0}", listCollections != null ? listCollections.Count.ToString() : "null");
 			if (listCollections != null && listCollections.Count > 0) {
 				for (int n = 0; n < listCollections.Count; n++) {
-					Collection ssg = listCollections[n];
+					Collection collection = listCollections[n];
 					String strData = String.Format(
 						"<div id='div{14}' onclick=\"window.external.SelectCollectionRow('{13}')\" style='border:1px solid #ddd;padding: 10px;cursor:pointer;background-color:{15};' >" +
 						"<div style='display:table-cell;vertical-align:middle;width:25px;padding:0 5px 0 0;'> <img src='{17}' alt='' /></div>" +
@@ -701,27 +701,27 @@ namespace StyleGuard {
 						"  <input type='button' value='Activate' onclick=\"window.external.GetActivationForm('{6}');\" style='width:80px;min-width:80px;padding:5px 0 0 0;display:{16}' />" +
 						" </div>" +
 						" </div></div>",
-						EncodeHtmlText(ssg.name),
-						EncodeHtmlText(ssg.version),
-						DateTime.MinValue.Equals(ssg.expires) == true ? "Never" : ssg.expires.ToShortDateString(),
-						EncodeHtmlText(ssg.license),
-						EncodeHtmlText(ssg.price),
-						ssg.status == CollectionStatus.EXPIRED ? "Expired " + ssg.expires.ToLocalTime().ToShortDateString() :
-						ssg.status == CollectionStatus.DISABLED ? "Disabled" :
-						ssg.status == CollectionStatus.ENABLED ? "Enabled" :
-						ssg.status == CollectionStatus.UPDATE ? "Update" :
-						ssg.status == CollectionStatus.DOWNLOAD ? "Download" : "Inactive",
-						EncodeJsArgument(ssg.collectionId),
-						EncodeJsArgument(ssg.status == CollectionStatus.UPDATE || ssg.status == CollectionStatus.INACTIVE_UPDATE ? ssg.updateurl : ssg.filename),
-						ssg.status == CollectionStatus.ENABLED ? "Disable" : "Enable",
-						ssg.status == CollectionStatus.DOWNLOAD ? "Download" : "Update",
-						ssg.status != CollectionStatus.DOWNLOAD ? "" : "none",
-						ssg.status == CollectionStatus.ENABLED || ssg.status == CollectionStatus.DISABLED ? "" : "none",
-						ssg.status == CollectionStatus.DOWNLOAD || ssg.status == CollectionStatus.UPDATE || ssg.status == CollectionStatus.INACTIVE_UPDATE ? "" : "none",
-						EncodeJsArgument(ssg.name),
+						EncodeHtmlText(collection.name),
+						EncodeHtmlText(collection.version),
+						DateTime.MinValue.Equals(collection.expires) == true ? "Never" : collection.expires.ToShortDateString(),
+						EncodeHtmlText(collection.license),
+						EncodeHtmlText(collection.price),
+						collection.status == CollectionStatus.EXPIRED ? "Expired " + collection.expires.ToLocalTime().ToShortDateString() :
+						collection.status == CollectionStatus.DISABLED ? "Disabled" :
+						collection.status == CollectionStatus.ENABLED ? "Enabled" :
+						collection.status == CollectionStatus.UPDATE ? "Update" :
+						collection.status == CollectionStatus.DOWNLOAD ? "Download" : "Inactive",
+						EncodeJsArgument(collection.collectionId),
+						EncodeJsArgument(collection.status == CollectionStatus.UPDATE || collection.status == CollectionStatus.INACTIVE_UPDATE ? collection.updateurl : collection.filename),
+						collection.status == CollectionStatus.ENABLED ? "Disable" : "Enable",
+						collection.status == CollectionStatus.DOWNLOAD ? "Download" : "Update",
+						collection.status != CollectionStatus.DOWNLOAD ? "" : "none",
+						collection.status == CollectionStatus.ENABLED || collection.status == CollectionStatus.DISABLED ? "" : "none",
+						collection.status == CollectionStatus.DOWNLOAD || collection.status == CollectionStatus.UPDATE || collection.status == CollectionStatus.INACTIVE_UPDATE ? "" : "none",
+						EncodeJsArgument(collection.name),
 						n,
 						(visibleCollectionIndex == n ? "#ddd" : "none"),
-						ssg.status == CollectionStatus.INACTIVE_UPDATE || ssg.status == CollectionStatus.INACTIVE ? "" : "none",
+						collection.status == CollectionStatus.INACTIVE_UPDATE || collection.status == CollectionStatus.INACTIVE ? "" : "none",
 						(dataStore.GetStoredValue(STR_DATA_PATH_KEY) + @"/Images/Book45.png")    
 						);
 					sb.Append(strData);

@@ -337,8 +337,8 @@ namespace StyleGuard
 								refTable.DeselectAll(null);
 
 								visibleCollectionIndex = 0;
-								NSString n = (NSString)CreateCollectionListViewHtml();
-								PerformSelectorOnMainThreadWithObjectWaitUntilDone(ObjectiveCRuntime.Selector("ShowCollectionListHtml:"), n, false);
+								NSString html = CreateCollectionListViewHtml();
+								PerformSelectorOnMainThreadWithObjectWaitUntilDone(ObjectiveCRuntime.Selector("ShowCollectionListHtml:"), html, false);
 
 								if (listCollections != null && listCollections.Count > 0)
 								{
@@ -416,9 +416,9 @@ namespace StyleGuard
 								{
 									savedZip.Password = StyleGuardSystem.ZipPassword;
 
-									foreach (ZipEntry etri in savedZip)
+									foreach (ZipEntry entry in savedZip)
 									{
-										if (etri.FileName == "license.xml")
+										if (entry.FileName == "license.xml")
 										{
 											string tempPath = Path.Combine(Path.GetTempPath(), "StyleGuard");
 
@@ -428,7 +428,7 @@ namespace StyleGuard
 											}
 
 
-											etri.Extract(tempPath, ExtractExistingFileAction.OverwriteSilently);
+											entry.Extract(tempPath, ExtractExistingFileAction.OverwriteSilently);
 
 											string savedLicenseFile = Path.Combine(tempPath, "license.xml");
 											string savedLicenseContent = File.ReadAllText(savedLicenseFile);

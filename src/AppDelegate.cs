@@ -54,9 +54,9 @@ namespace StyleGuard
 		private static bool AppStatusChanged = false;
 		private static bool IsUninstalling = false;
 		private static bool IsContextValid = false;
-		private static bool tempBool;
-		private static string tempString;
-		private static bool tempSuppressException;
+		private static bool scriptBoolResult;
+		private static string scriptStringResult;
+		private static bool scriptSuppressException;
 		
 		static Boolean isActivatingCollection = false;
 		static int delayIntervalActivationCheck = 200;
