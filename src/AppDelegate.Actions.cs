@@ -74,10 +74,9 @@ namespace StyleGuard
 							indexTable.ReloadData ();
 							SafeShowMatchHtml (true);
 							
-							NSString val = "true";
 							// Does not wait for completion, so the collection list download runs
 							// after this method returns.
-							this.PerformSelectorOnMainThreadWithObjectWaitUntilDone (ObjectiveCRuntime.Selector ("DownloadStyleCollectionList:"), val, false);
+							this.PerformSelectorOnMainThreadWithObjectWaitUntilDone (ObjectiveCRuntime.Selector ("DownloadStyleCollectionList:"), (NSString)"true", false);
 						} 
 						catch (Exception ex) 
 						{
@@ -127,7 +126,7 @@ namespace StyleGuard
 		{			
 			// Ask user to confirm 
 			NSAlert alert = new NSAlert ();
-			alert.MessageText = string.Format ("Are you sure you want to delete all style collections, uninstall StyleGuard and close the application?");
+			alert.MessageText = "Are you sure you want to delete all style collections, uninstall StyleGuard and close the application?";
 			alert.AddButtonWithTitle ("Uninstall");
 			alert.AddButtonWithTitle ("Cancel");
 			alert.AlertStyle = NSAlertStyle.Critical;
@@ -184,7 +183,7 @@ namespace StyleGuard
 					Console.WriteLine ("[ERROR] Error deleting application data. {0}", ex);
 					
 					NSAlert errorAlert = new NSAlert ();
-					errorAlert.MessageText = string.Format ("Error when trying to delete application data! Please close the application, navigate to the StyelGuard data folder and manually delete the files.");
+					errorAlert.MessageText = "Error when trying to delete application data! Please close the application, navigate to the StyelGuard data folder and manually delete the files.";
 					errorAlert.AddButtonWithTitle ("OK");
 					errorAlert.AlertStyle = NSAlertStyle.Warning;
 					errorAlert.RunModal ();

@@ -174,7 +174,7 @@ namespace StyleGuard
 		{
 			refCollection.Delegate = null;
 
-			int indexOfSelectedCollection = (int)refCollection.IndexOfSelectedItem;
+			int indexOfSelectedCollection = refCollection.IndexOfSelectedItem;
 			indexOfSelectedCollection = Math.Max(indexOfSelectedCollection, 0);
 			
 			refCollection.ReloadData();
@@ -322,17 +322,17 @@ namespace StyleGuard
 
             listCollections = listCollections.OrderBy(cc => cc.name).ToList();
             
-            NSString strCollectionList = (NSString)CreateCollectionListViewHtml();
+            NSString strCollectionList = CreateCollectionListViewHtml();
             
             PerformSelectorOnMainThreadWithObjectWaitUntilDone(ObjectiveCRuntime.Selector("ShowCollectionListHtml:"), strCollectionList, false);
 
             bool shouldUpdate = false;
-            if (bool.TryParse((string)strShouldUpdate, out shouldUpdate) && shouldUpdate)
+            if (bool.TryParse(strShouldUpdate, out shouldUpdate) && shouldUpdate)
             {
                 int index = Math.Max(0, Math.Min(visibleCollectionIndex, listCollections.Count - 1));
                 if (0 < listCollections.Count)
                 {
-                    NSString selectStr = (NSString)listCollections[index].name; 
+                    NSString selectStr = listCollections[index].name; 
                     PerformSelectorOnMainThreadWithObjectWaitUntilDone(ObjectiveCRuntime.Selector("SelectCollectionRow:"), selectStr, false);
                 }
             }
@@ -504,7 +504,7 @@ namespace StyleGuard
                     sb.Append("<div style='border:1px solid #ddd; margin-top: 5px; padding:5px 0 5px 0;text-align:center; background-color: #F0F0F0'>" + showSummaryString(false) + "</div>");
                     sb.Append("</body></html>");
 
-                    NSString strMatchHtml = (NSString) sb.ToString();
+                    NSString strMatchHtml = sb.ToString();
                     
                     PerformSelectorOnMainThreadWithObjectWaitUntilDone(ObjectiveCRuntime.Selector("ShowMatchHtml:"), strMatchHtml, false);
 

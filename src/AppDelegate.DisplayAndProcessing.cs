@@ -121,12 +121,12 @@ namespace StyleGuard
 				if (null != this.collectionListView.MainFrameDocument && null != this.collectionListView.MainFrameDocument.Body)
 					this.collectionListView.MainFrameDocument.Body.InnerHTML = html;
 				else
-					this.collectionListView.MainFrame.LoadHTMLStringBaseURL(html, NSURL.FileURLWithPath((NSString)this.dataStore.GetStoredValue(STR_DATA_PATH_KEY)));
+					this.collectionListView.MainFrame.LoadHTMLStringBaseURL(html, NSURL.FileURLWithPath(this.dataStore.GetStoredValue(STR_DATA_PATH_KEY)));
 				
 				WebScriptObject scriptObject = this.collectionListView.WindowScriptObject;
 				// Rebinding "external" lets the list's scripts call ToggleCollection: and
 				// DownloadCollection: on this object.
-				scriptObject.SetValueForKey(this, (NSString)"external");
+				scriptObject.SetValueForKey(this, "external");
 			}
 		}
 		
@@ -142,7 +142,7 @@ namespace StyleGuard
 		/// -MatchDescription Display
 		private void SafeShowMatchHtml(Boolean wordDocActive = true)
 		{
-			NSString html = (NSString)this.CreateMatchViewHtml(wordDocActive);
+			NSString html = this.CreateMatchViewHtml(wordDocActive);
 			
 			// Web views must be updated on the main thread. Other threads block until the update
 			// finishes.
@@ -174,10 +174,10 @@ namespace StyleGuard
 				if (null != this.matchView.MainFrameDocument && null != this.matchView.MainFrameDocument.Body)
 					this.matchView.MainFrameDocument.Body.InnerHTML = html;
 				else
-					this.matchView.MainFrame.LoadHTMLStringBaseURL(html, NSURL.FileURLWithPath((NSString)this.dataStore.GetStoredValue(STR_DATA_PATH_KEY)));
+					this.matchView.MainFrame.LoadHTMLStringBaseURL(html, NSURL.FileURLWithPath(this.dataStore.GetStoredValue(STR_DATA_PATH_KEY)));
 				
 				WebScriptObject scriptObject = this.matchView.WindowScriptObject;
-				scriptObject.SetValueForKey(this, (NSString)"external");
+				scriptObject.SetValueForKey(this, "external");
 			}
 		}
 		
@@ -190,7 +190,7 @@ namespace StyleGuard
 		/// </param>
 		private void SafeShowDetailHtml(string strHtml)
 		{
-			NSString html = (NSString)strHtml;
+			NSString html = strHtml;
 			
 			if (NSThread.CurrentThread.IsMainThread)
 				this.ShowDetailHtml(html);
@@ -210,15 +210,15 @@ namespace StyleGuard
 			this.refDetail.StopLoading(null);
 			// The whole page is reloaded unless it is already at ExpectedBaseUrl; otherwise only
 			// the body is replaced.
-			if (null != this.refDetail.MainFrame && (null == this.refDetail.MainFrameURL || this.refDetail.MainFrameURL.Compare((NSString)ExpectedBaseUrl) != NSComparisonResult.NSOrderedSame))
-				this.refDetail.MainFrame.LoadHTMLStringBaseURL(html, NSURL.FileURLWithPath((NSString)this.dataStore.GetStoredValue(STR_DATA_PATH_KEY)));
+			if (null != this.refDetail.MainFrame && (null == this.refDetail.MainFrameURL || this.refDetail.MainFrameURL.Compare(ExpectedBaseUrl) != NSComparisonResult.NSOrderedSame))
+				this.refDetail.MainFrame.LoadHTMLStringBaseURL(html, NSURL.FileURLWithPath(this.dataStore.GetStoredValue(STR_DATA_PATH_KEY)));
 			else if (null != this.refDetail.MainFrameDocument)
 				this.refDetail.MainFrameDocument.Body.InnerHTML = html;
 			
 			// "external" is set again after every load so page scripts can call the exported
 			// selectors on this object.
 			WebScriptObject scriptObject = this.refDetail.WindowScriptObject;
-			scriptObject.SetValueForKey(this, (NSString)"external");
+			scriptObject.SetValueForKey(this, "external");
 		}
 
 		/// <summary>
@@ -242,8 +242,8 @@ namespace StyleGuard
 			{
 				try
 				{
-					string bookmarkId = StyleGuard.AppDelegate.SG_BOOKMARK;
-					StyleGuard.AdjustedMatchItem ami = this.arrMatches[matchIndex];
+					string bookmarkId = SG_BOOKMARK;
+					AdjustedMatchItem ami = this.arrMatches[matchIndex];
 					int start = ami.AdjustedStart;
 					int length = ami.Length;
 					int offset = 0;
@@ -257,15 +257,15 @@ namespace StyleGuard
 							break;
 					}
 
-					string selTextToScan = StyleGuard.ScriptHelper.GetTextInWord(this, start + offset, start + offset + length);
+					string selTextToScan = ScriptHelper.GetTextInWord(this, start + offset, start + offset + length);
 
 					if (selTextToScan != null)
 					{
 						if (selTextToScan.Equals(ami.Match.text))
 						{
-							StyleGuard.ScriptHelper.addBookmarkToWord(this, bookmarkId, start + offset, length);
+							ScriptHelper.addBookmarkToWord(this, bookmarkId, start + offset, length);
 							if (selectBookmarkText)
-								StyleGuard.ScriptHelper.selectBookmark(this, bookmarkId);
+								ScriptHelper.selectBookmark(this, bookmarkId);
 							
 							// A successful shifted try stores the shift, so the next lookup starts
 							// at the corrected position.
@@ -295,8 +295,8 @@ namespace StyleGuard
 		{
 			try
 			{
-				string bookmarkId = StyleGuard.AppDelegate.SG_BOOKMARK;
-				StyleGuard.ScriptHelper.removeBookmarkFromWord(this, bookmarkId);
+				string bookmarkId = SG_BOOKMARK;
+				ScriptHelper.removeBookmarkFromWord(this, bookmarkId);
 			}
 			catch (Exception ex)
 			{
@@ -314,20 +314,20 @@ namespace StyleGuard
 		/// <param name='ami'>
 		/// Ami.
 		/// </param>
-		private string GetMatchDescriptionHtml(StyleGuard.AdjustedMatchItem ami)
+		private string GetMatchDescriptionHtml(AdjustedMatchItem ami)
 		{
-			PrivoLix.StyleGuard.Core.MatchedItem m = ami.Match;
-			PrivoLix.StyleGuard.Core.Style parentStyle = m.styleRule.ParentStyle;
+			MatchedItem m = ami.Match;
+			Style parentStyle = m.styleRule.ParentStyle;
 			string ruleSuggestion = m.suggestion;
 			string styleDescription = parentStyle.FormattedDescription;
-			string styleImage = ((PrivoLix.StyleGuard.Core.StyleBase)parentStyle).ParentCollection.LogoFileRuntime;
+			string styleImage = parentStyle.ParentCollection.LogoFileRuntime;
 			styleImage = string.IsNullOrEmpty(styleImage) ? DEFAULT_STYLE_COLLECTION_LOGO : styleImage;
-			string styleName = ((PrivoLix.StyleGuard.Core.StyleBase)parentStyle).Name;
+			string styleName = parentStyle.Name;
 			// Later assignments win: a disabled category overrides the priority message, which
 			// overrides the style name.
-			styleName = parentStyle.Importance < PrivoLix.StyleGuard.Core.UserSettings.Importance ? "This style is inactive because the priority is below your setting." : styleName;
-			styleName = !((PrivoLix.StyleGuard.Core.StyleBase)parentStyle).ParentCollection.CategoryList[parentStyle.Category] ? "This style is inactive because its category is disabled." : styleName;
-			Boolean selectedTextMatchesError = StyleGuard.ScriptHelper.GetTextInWord(this, ami.AdjustedStart, ami.AdjustedStart + m.length) == m.text;
+			styleName = parentStyle.Importance < UserSettings.Importance ? "This style is inactive because the priority is below your setting." : styleName;
+			styleName = !parentStyle.ParentCollection.CategoryList[parentStyle.Category] ? "This style is inactive because its category is disabled." : styleName;
+			Boolean selectedTextMatchesError = ScriptHelper.GetTextInWord(this, ami.AdjustedStart, ami.AdjustedStart + m.length) == m.text;
 			Boolean hasSuggestion = !String.IsNullOrEmpty(m.suggestion) && !m.suggestion.Equals(m.text);
 			Boolean noReplace = selectedTextMatchesError && hasSuggestion;
 			// Ignore buttons appear only when the selected text still matches and this rule has
@@ -335,7 +335,7 @@ namespace StyleGuard
 			Boolean showIgnoreButtons = selectedTextMatchesError && hasSuggestion && ((this.dictMatches.ContainsKey(m.styleRule.ID)) && this.dictMatches[m.styleRule.ID] > 1);
 			Boolean noEntries = m.styleRule.IsInformational || (m.styleRule.Category == RuleCategory.SpellCheck && m.text.Equals(m.suggestion));
 			
-			System.Console.WriteLine("ruleSuggestion = \"{0}\", AdditionalDescription = \"{1}\"", ruleSuggestion, m.styleRule.AdditionalDescription);
+			Console.WriteLine("ruleSuggestion = \"{0}\", AdditionalDescription = \"{1}\"", ruleSuggestion, m.styleRule.AdditionalDescription);
 			
 			if (hasSuggestion) {
 				//Fix for trailing blank
@@ -346,8 +346,8 @@ namespace StyleGuard
 				ruleSuggestion = "Follow usage guideline";
 			}
 			
-			string html = String.Format(PrivoLix.StyleGuard.Core.StyleGuardSystem.SuggestionTemplate,
-				PrivoLix.StyleGuard.Core.StyleGuardSystem.DataPath,
+			string html = String.Format(StyleGuardSystem.SuggestionTemplate,
+				StyleGuardSystem.DataPath,
 				styleName, //ST_0
 				ruleSuggestion, //ST_1
 				m.styleRule.AdditionalDescription, //ST_2
@@ -414,8 +414,8 @@ namespace StyleGuard
 				this.UpdateProgressMeter(false);
 				try
 				{
-					this.hyperlinks = StyleGuard.ScriptHelper.GetHyperlinks(this);
-					this.comments = StyleGuard.ScriptHelper.GetComments(this);
+					this.hyperlinks = ScriptHelper.GetHyperlinks(this);
+					this.comments = ScriptHelper.GetComments(this);
 					StringBuilder parasWithTrackChanges = new StringBuilder();
 					// Collects the paragraph numbers missing from listPara as a comma list. For n
 					// values 1, 2, 5 the result is "3,4".
@@ -440,7 +440,7 @@ namespace StyleGuard
 					int progress = 0;
 					while (para <= endPara)
 					{							
-						StyleGuard.ScriptHelper.WordParagraph wp = this.listPara[para];
+						ScriptHelper.WordParagraph wp = this.listPara[para];
 						this.ProcessParagraphText(wp);
 						this.progressMeter.DoubleValue = (progress * 100) / totalParas;
 						
@@ -467,7 +467,7 @@ namespace StyleGuard
 			}
 		}
 		
-		private string AdjustParagraphTextForHyperlinksAndComments(string strToProcess, StyleGuard.ScriptHelper.WordParagraph para)
+		private string AdjustParagraphTextForHyperlinksAndComments(string strToProcess, ScriptHelper.WordParagraph para)
 		{
 			// Pads the paragraph text with '\x8' filler characters wherever Word counts characters
 			// that the plain paragraph text lacks (hyperlink field codes, comment anchors). This
@@ -545,17 +545,17 @@ namespace StyleGuard
 								int posInsert = wl.s - para.s;
 								if (posInsert < 0)
 								{
-									System.Console.WriteLine(String.Format("[ERROR] AdjustParagraphTextForHyperlinksAndComments: hyperlink (s={0}, e={1}, txt=-->{2}<--); para (n={3}; s={4}; e={5}; t=-->{6}<--", wl.s, wl.e, wl.txt, para.n, para.s, para.e, para.t));
+									Console.WriteLine(String.Format("[ERROR] AdjustParagraphTextForHyperlinksAndComments: hyperlink (s={0}, e={1}, txt=-->{2}<--); para (n={3}; s={4}; e={5}; t=-->{6}<--", wl.s, wl.e, wl.txt, para.n, para.s, para.e, para.t));
 									break;
 								}
 								if (posInsert >= paraText.Length)
 								{
-									System.Console.WriteLine(String.Format("[ERROR] AdjustParagraphTextForHyperlinksAndComments: posInsert = {7}; hyperlink (s={0}, e={1}, txt=-->{2}<--); para (n={3}; s={4}; e={5}; t=-->{6}<--", wl.s, wl.e, wl.txt, para.n, para.s, para.e, para.t, posInsert));
+									Console.WriteLine(String.Format("[ERROR] AdjustParagraphTextForHyperlinksAndComments: posInsert = {7}; hyperlink (s={0}, e={1}, txt=-->{2}<--); para (n={3}; s={4}; e={5}; t=-->{6}<--", wl.s, wl.e, wl.txt, para.n, para.s, para.e, para.t, posInsert));
 									break;
 								}
 								if (string.IsNullOrEmpty(wl.txt) && posInsert != paraText.Length)
 								{
-									System.Console.WriteLine(String.Format("[ERROR] AdjustParagraphTextForHyperlinksAndComments: posInsert = {7}; sb.Length = {8}; hyperlink (s={0}, e={1}, txt=-->{2}<--); para (n={3}; s={4}; e={5}; t=-->{6}<--", wl.s, wl.e, wl.txt, para.n, para.s, para.e, para.t, posInsert, paraText.Length));
+									Console.WriteLine(String.Format("[ERROR] AdjustParagraphTextForHyperlinksAndComments: posInsert = {7}; sb.Length = {8}; hyperlink (s={0}, e={1}, txt=-->{2}<--); para (n={3}; s={4}; e={5}; t=-->{6}<--", wl.s, wl.e, wl.txt, para.n, para.s, para.e, para.t, posInsert, paraText.Length));
 									break;
 								}
 								// The reported start may sit up to three characters after where
@@ -563,8 +563,7 @@ namespace StyleGuard
 								// is moved back to the text.
 								if (!String.IsNullOrEmpty(wl.txt) && paraText[posInsert] != wl.txt[0])
 								{
-									string sTemp = paraText.ToString();
-									if (posInsert > 0 && sTemp.Substring(posInsert-1, wl.txt.Length) == wl.txt)
+									if (posInsert > 0 && paraText.ToString().Substring(posInsert-1, wl.txt.Length) == wl.txt)
 										--posInsert;
 									else if (posInsert > 1 && paraText.ToString().Substring(posInsert-2, wl.txt.Length) == wl.txt)
 										posInsert -= 2;
@@ -573,14 +572,14 @@ namespace StyleGuard
 								}
 								if (paraText.ToString().Substring(posInsert, wl.txt.Length) != wl.txt)
 								{
-									System.Console.WriteLine(String.Format("[ERROR] In AdjustParagraphTextForHyperlinksAndComments: found text -->{0}<--- but hyperlink text is actually -->{1}<--", paraText.ToString().Substring(posInsert, wl.txt.Length), wl.txt));
+									Console.WriteLine(String.Format("[ERROR] In AdjustParagraphTextForHyperlinksAndComments: found text -->{0}<--- but hyperlink text is actually -->{1}<--", paraText.ToString().Substring(posInsert, wl.txt.Length), wl.txt));
 									break;
 								}
 								if (paraText.Length > posInsert)
 									paraText.Insert(posInsert, new string('\x8', replaceTextCount));
 								else if (paraText.Length < posInsert)
 								{
-									System.Console.WriteLine(String.Format("[ERROR] Insert Left - sb.Length({1}) < posInsert({2}); sb = -->{0}<--", paraText.ToString(), paraText.Length, posInsert));
+									Console.WriteLine(String.Format("[ERROR] Insert Left - sb.Length({1}) < posInsert({2}); sb = -->{0}<--", paraText.ToString(), paraText.Length, posInsert));
 									break;
 								}
 								else
@@ -592,7 +591,7 @@ namespace StyleGuard
 									paraText.Insert(posInsert, TWO_FILLER_CHARACTERS);
 								else if (paraText.Length < posInsert)
 								{
-									System.Console.WriteLine(String.Format("[ERROR] Insert right - sb.Length({1}) < posInsert({2}); sb = -->{0}<--", paraText.ToString(), paraText.Length, posInsert));
+									Console.WriteLine(String.Format("[ERROR] Insert right - sb.Length({1}) < posInsert({2}); sb = -->{0}<--", paraText.ToString(), paraText.Length, posInsert));
 									break;
 								}
 								else
@@ -611,7 +610,7 @@ namespace StyleGuard
 											paraText.Insert(posInsert, '\x8');
 										else if (paraText.Length < posInsert)
 										{
-											System.Console.WriteLine(String.Format("[ERROR] Insert comment - sb.Length < posInsert; sb = -->{0}<-- with length = {1}, posInsert = {2}", paraText.ToString(), paraText.Length, posInsert));
+											Console.WriteLine(String.Format("[ERROR] Insert comment - sb.Length < posInsert; sb = -->{0}<-- with length = {1}, posInsert = {2}", paraText.ToString(), paraText.Length, posInsert));
 											paraText.Append('\x8');
 										}
 										else
@@ -636,7 +635,7 @@ namespace StyleGuard
 		/// Maps a position in the paragraph text adjusted for hyperlinks and comments
 		/// back to the position of the same occurrence of a string in the unadjusted text.
 		/// </summary>
-		private int AdjustParagraphTextPositionRemoveHyperlinksAndComments(string strPara, StyleGuard.ScriptHelper.WordParagraph para, string strAt, int posAt)
+		private int AdjustParagraphTextPositionRemoveHyperlinksAndComments(string strPara, ScriptHelper.WordParagraph para, string strAt, int posAt)
 		{
 			// Finds which occurrence of strAt sits at posAt in the padded text, then returns the
 			// start of that same occurrence in the unpadded text. If posAt is not an occurrence,
@@ -667,18 +666,18 @@ namespace StyleGuard
 		/// Removes matches that start at the same position, keeping the longer one
 		/// (or, for equal lengths, the one with the longer suggestion).
 		/// </summary>
-		private void SanitizeMatchList(ref List<StyleGuard.AdjustedMatchItem> matches)
+		private void SanitizeMatchList(ref List<AdjustedMatchItem> matches)
 		{
 			// Needs the list sorted by AdjustedStart; each item is compared with the one kept so
 			// far at its start. Indices are sorted and removed from the end, so earlier removals
 			// do not shift the later ones.
 			int[] removeIndices = new int[matches.Count];
 			int removeCount = 0;
-			StyleGuard.AdjustedMatchItem previous = null;
+			AdjustedMatchItem previous = null;
 			int previousIndex = -1;
 			for (int i = 0; i < matches.Count; ++i)
 			{
-				StyleGuard.AdjustedMatchItem current = matches[i];
+				AdjustedMatchItem current = matches[i];
 				if (previous != null && current.AdjustedStart == previous.AdjustedStart)
 				{
 					if (current.Length > previous.Length)
@@ -713,22 +712,22 @@ namespace StyleGuard
 		/// <param name="para">
 		/// WordParagraph object
 		/// </param>
-		private void ProcessParagraphText(StyleGuard.ScriptHelper.WordParagraph para)
+		private void ProcessParagraphText(ScriptHelper.WordParagraph para)
 		{
 			//	remove any matches in the document for this particular paragraph, since they will
 			//	be re-analyzed below
 			int paraIndex = para.n;
 			// Drops this paragraph's earlier matches and their per-rule counts first, so
 			// re-running a paragraph never counts its matches twice.
-			List<StyleGuard.AdjustedMatchItem> arrMatchesForPara = arrMatches.Where(mm => mm.ParagraphIndex == paraIndex).ToList();
-			foreach (StyleGuard.AdjustedMatchItem ami in arrMatchesForPara)
+			List<AdjustedMatchItem> arrMatchesForPara = arrMatches.Where(mm => mm.ParagraphIndex == paraIndex).ToList();
+			foreach (AdjustedMatchItem ami in arrMatchesForPara)
 			{
 				this.dictMatches[ami.Match.styleRule.ID]--;
 				arrMatches.Remove(ami);
 			}
 			
 			string strToProcess = para.t;
-			List<StyleGuard.AdjustedMatchItem> listTempMatches = new List<StyleGuard.AdjustedMatchItem>();
+			List<AdjustedMatchItem> listTempMatches = new List<AdjustedMatchItem>();
 			
 			if (!string.IsNullOrWhiteSpace(strToProcess))
 			{
@@ -762,12 +761,12 @@ namespace StyleGuard
 						}
 						strToProcess = sb.ToString();
 					}
-					List<PrivoLix.StyleGuard.Core.MatchedItem> matchedItems = PrivoLix.StyleGuard.Core.ProcessDocument.AnalyzeText(strToProcess, 0);
+					List<MatchedItem> matchedItems = ProcessDocument.AnalyzeText(strToProcess, 0);
 					if (matchedItems.Count > 0)
 					{
-						foreach (PrivoLix.StyleGuard.Core.MatchedItem mi in matchedItems)
+						foreach (MatchedItem mi in matchedItems)
 						{
-							StyleGuard.AdjustedMatchItem ami = new StyleGuard.AdjustedMatchItem(mi, para.s, para.n);
+							AdjustedMatchItem ami = new AdjustedMatchItem(mi, para.s, para.n);
 							listTempMatches.Add(ami);
 							int mdCount = 1;
 							if (dictMatches.ContainsKey(mi.styleRule.ID))
@@ -790,9 +789,9 @@ namespace StyleGuard
 				}
 				else
 				{
-					System.Console.WriteLine(String.Format("[ERROR] ProcessParagraphText has unknown text. Length with known hidden elements like hyperlink and comments accounted for = {0}, actual length = {1} for para #{2}", strToProcess.Length, para.e - para.s, para.n));
-					System.Console.WriteLine(String.Format("[ERROR] +++ text = -->{0}<--", strToProcess));
-					System.Console.WriteLine(String.Format("[ERROR] +++ strToProcess.Length = {0}; para.s = {1}; para.e = {2}; ((para.e - para.s) - 1) = {3}", strToProcess.Length, para.s, para.e, para.e - para.s - 1));
+					Console.WriteLine(String.Format("[ERROR] ProcessParagraphText has unknown text. Length with known hidden elements like hyperlink and comments accounted for = {0}, actual length = {1} for para #{2}", strToProcess.Length, para.e - para.s, para.n));
+					Console.WriteLine(String.Format("[ERROR] +++ text = -->{0}<--", strToProcess));
+					Console.WriteLine(String.Format("[ERROR] +++ strToProcess.Length = {0}; para.s = {1}; para.e = {2}; ((para.e - para.s) - 1) = {3}", strToProcess.Length, para.s, para.e, para.e - para.s - 1));
 				}
 			}	
 		}
@@ -808,9 +807,9 @@ namespace StyleGuard
 		private void SegmentChanged(Id sender)
 		{
 			if (sender == this.viewSegment)
-				this.HandleViewChange((NSString)this.viewSegment.SelectedSegment.ToString()); //viewSegment
+				this.HandleViewChange(this.viewSegment.SelectedSegment.ToString()); //viewSegment
 			else if (sender == this.mainSegment)
-					this.HandleMainClick((NSString)this.mainSegment.SelectedSegment.ToString()); //mainSegment
+					this.HandleMainClick(this.mainSegment.SelectedSegment.ToString()); //mainSegment
 		}
 
 		// MARK: - Remote Control Methods
@@ -824,10 +823,10 @@ namespace StyleGuard
 		[ObjectiveCMessage("DownloadCollection:")]
 		public void DownloadCollection(NSString downloadUrl)
 		{
-			System.Console.WriteLine("[INFO] DownloadCollection Called: {0}", downloadUrl);
+			Console.WriteLine("[INFO] DownloadCollection Called: {0}", downloadUrl);
 			
-			if (!String.IsNullOrEmpty((String)downloadUrl)) {
-				string fullUri = System.IO.Path.Combine(AppDelegate.URL_STYLE_GUARD_WEBSITE, (String)downloadUrl);
+			if (!String.IsNullOrEmpty(downloadUrl)) {
+				string fullUri = Path.Combine(URL_STYLE_GUARD_WEBSITE, downloadUrl);
 				this.DownloadFileAsync(fullUri);
 			}
 		}
@@ -844,25 +843,25 @@ namespace StyleGuard
 		{
 			try
 			{
-				if (!String.IsNullOrEmpty((String)collectionId))
+				if (!String.IsNullOrEmpty(collectionId))
 				{
 					// IDs are compared lowercased against the string as given, so callers must
 					// pass a lowercase ID.
-					List<PrivoLix.StyleGuard.Core.StyleCollection> matches = PrivoLix.StyleGuard.Core.UserSettings.AllUserStyleCollections.Where(cc => 0 == cc.ID.ToString().ToLower().CompareTo((String)collectionId)).ToList();
+					List<StyleCollection> matches = UserSettings.AllUserStyleCollections.Where(cc => 0 == cc.ID.ToString().ToLower().CompareTo((String)collectionId)).ToList();
 					
 					if (matches.Count > 0)
 					{
-						AppDelegate.IsContextValid = false;
+						IsContextValid = false;
 						
-						PrivoLix.StyleGuard.Core.StyleCollection sc = matches[0];
+						StyleCollection sc = matches[0];
 						sc.Enabled = !sc.Enabled;
-						PrivoLix.StyleGuard.Core.UserSettings.Save(false);
+						UserSettings.Save(false);
 						List<Collection> colMatches = listCollections.Where(cc => 0 == sc.ID.ToString().ToLower().CompareTo(cc.collectionId)).ToList();
 						if (colMatches.Count > 0)
 							colMatches[0].status = (colMatches[0].status == CollectionStatus.DISABLED) ? CollectionStatus.ENABLED : CollectionStatus.DISABLED;
 						// The search dictionary is rebuilt before reprocessing so the toggled
 						// collection is honoured.
-						PrivoLix.StyleGuard.Core.ProcessDocument.BuildSearchDictionary();
+						ProcessDocument.BuildSearchDictionary();
 						
 						//	2015-03-18 - the recorded search string needs to
 						//	be cleared, so that when the user refreshes the match detail after a collection has
@@ -886,7 +885,7 @@ namespace StyleGuard
 						this.indexTable.ReloadData();
 						
 						
-						NSString html = (NSString)CreateCollectionListViewHtml();
+						NSString html = CreateCollectionListViewHtml();
 						
 						// Posted without waiting, so this method returns before the list view is
 						// redrawn.
@@ -896,7 +895,7 @@ namespace StyleGuard
 			}
 			catch (Exception ex)
 			{
-				System.Console.WriteLine("[ERROR] ToggleCollection failed. " + ex.Message);
+				Console.WriteLine("[ERROR] ToggleCollection failed. " + ex.Message);
 			}
 		}
 		#endregion Remote Control Methods

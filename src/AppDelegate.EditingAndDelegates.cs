@@ -170,7 +170,7 @@ namespace StyleGuard
 		private bool GetLock(int millisecondsTimeOut)
 		{
 			/* Wait for acquire lock */
-			if(!Monitor.TryEnter(AppDelegate.timerLock, millisecondsTimeOut)){
+			if(!Monitor.TryEnter(timerLock, millisecondsTimeOut)){
 				return false;
 			}
 			
@@ -179,7 +179,7 @@ namespace StyleGuard
 		
 		private void ReleaseLock()
 		{
-			Monitor.Exit(AppDelegate.timerLock);
+			Monitor.Exit(timerLock);
 		}
 		
 		/// <summary>
@@ -716,30 +716,30 @@ namespace StyleGuard
 		{
 			if (tv == refTable) {
 				// "Style Reference" table is selected
-				if ((0 <= (int) tv.SelectedRow) && (filteredStyles.Count > tv.SelectedRow)) {
+				if ((0 <= tv.SelectedRow) && (filteredStyles.Count > tv.SelectedRow)) {
 					indexTable.DeselectAll(null);
-					Style style = filteredStyles[(int) tv.SelectedRow];
+					Style style = filteredStyles[tv.SelectedRow];
 					string html = StyleGuardSystem.StyleToHtml(style, null, null, RuleCategory.Undetermined, null, false);
 					ShowDetailHtml(html);
 				}
 			} else if (tv == indexTable) {
 				// "Style Reference" section table is selected
-				int row = (int) tv.SelectedRow;
-				if (!this.isSearching && 0 <= (int) tv.SelectedRow && secNames.Count > (int) tv.SelectedRow) {
+				int row = tv.SelectedRow;
+				if (!this.isSearching && 0 <= tv.SelectedRow && secNames.Count > tv.SelectedRow) {
 					// Outside a search, a section row maps to the row of that section's first
 					// style in refTable.
-					row = secIndexPos[secNames[(int) tv.SelectedRow]];
+					row = secIndexPos[secNames[tv.SelectedRow]];
 				}
 				if (0 <= row && this.filteredStyles.Count > row) {
 					NSIndexSet indexSet = NSIndexSet.IndexSetWithIndex(row);
 					refTable.SelectRowIndexesByExtendingSelection(indexSet, false);
 					// Scroll to the visible area - consider row height!
-					int visibleRows = ((int) refTable.SelectedRow) + ((int) tv.NumberOfRows) - 6;
+					int visibleRows = refTable.SelectedRow + tv.NumberOfRows - 6;
 					if (visibleRows >= refTable.NumberOfRows) {
-						visibleRows = (int) refTable.NumberOfRows - 1;
+						visibleRows = refTable.NumberOfRows - 1;
 					}
 					refTable.ScrollRowToVisible(visibleRows);
-					refTable.ScrollRowToVisible((0 < ((int) refTable.SelectedRow) - 3) ? ((int) refTable.SelectedRow) - 3 : 0);
+					refTable.ScrollRowToVisible((0 < refTable.SelectedRow - 3) ? refTable.SelectedRow - 3 : 0);
 				}
 			}
 		}
@@ -753,7 +753,7 @@ namespace StyleGuard
 			bool result = true;
 			if (aTableView == indexTable) {
 				// Sections whose first style is at row 0 cannot be selected.
-				result = !(0 == secIndexPos[secNames[(int) rowIndex]]);
+				result = !(0 == secIndexPos[secNames[rowIndex]]);
 			}			
 			return result;
 		}
@@ -805,11 +805,11 @@ namespace StyleGuard
 			if (isRefVisible) {
 				// Only filter records if the page is visible
 				this.filteredStyles = String.IsNullOrWhiteSpace(filterText) ? 
-					this.styles.OrderBy<Style, string>(ss => ss.Name).ToList() :
+					this.styles.OrderBy(ss => ss.Name).ToList() :
 					(from st in this.styles
 					where st.Name.IndexOf(filterText, StringComparison.OrdinalIgnoreCase) != -1 || -1 != st.Description.IndexOf(filterText, StringComparison.OrdinalIgnoreCase)
 					orderby st.Name
-					select st).ToList<Style>();
+					select st).ToList();
 				refTable.ReloadData();
 			}
 		}
@@ -909,8 +909,7 @@ namespace StyleGuard
 		[ObjectiveCMessage("webView:decidePolicyForNewWindowAction:request:newFrameName:decisionListener:")]
 		public virtual void WebViewDecidePolicyForNewWindowActionRequestNewFrameNameDecisionListener (WebView webView, NSDictionary actionInformation, NSURLRequest request, NSString frameName, IWebPolicyDecisionListener listener)
 		{
-			NSDictionary addressInfo = (NSDictionary) actionInformation;
-			NSURL addressURL = addressInfo.ObjectForKey<NSURL>(WebPolicyDelegate.WebActionOriginalURLKey);
+			NSURL addressURL = actionInformation.ObjectForKey<NSURL>(WebPolicyDelegate.WebActionOriginalURLKey);
 			NSString addressString = addressURL.AbsoluteString;
 			
 			NSRange httpRange = addressString.RangeOfString(new NSString("http://"));

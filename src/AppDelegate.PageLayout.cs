@@ -101,10 +101,9 @@ namespace StyleGuard
 				// 1440x900 screen the origin becomes (1440-290, (900-620)/2) = (1150, 140).
 				if(needToMoveWindow)
 				{
-					float oldScreenWidth = currentScreenWidth;
 					// MaxSize equals the new window size here, so it gives the width of the frame
 					// just applied.
-					float moveX = (oldScreenWidth - this.window.MaxSize.width);
+					float moveX = (currentScreenWidth - this.window.MaxSize.width);
 					float oldScreenHeight = NSScreen.MainScreen.Frame.MaxY - NSScreen.MainScreen.Frame.MinY;
 					float moveY = (oldScreenHeight-this.window.MaxSize.height)/2;
 					this.window.SetFrameOrigin(new NSPoint(moveX,moveY));
@@ -177,8 +176,7 @@ namespace StyleGuard
 				// width; uses > where the narrow branch uses >=.
 				if(this.window.Frame.MaxX > currentScreenWidth)
 				{
-					float newScreenWidth = currentScreenWidth;
-					float moveX = (newScreenWidth - this.window.MaxSize.width);
+					float moveX = (currentScreenWidth - this.window.MaxSize.width);
 					float newScreenHeight = NSScreen.MainScreen.Frame.MaxY - NSScreen.MainScreen.Frame.MinY;
 					float moveY = (newScreenHeight-this.window.MaxSize.height)/2;
 					this.window.SetFrameOrigin(new NSPoint(moveX,moveY));
@@ -190,8 +188,7 @@ namespace StyleGuard
 			// new content.
 			if(isMatchListVisible)
 			{
-				NSString strHtml = "";
-				strHtml = CreateMatchViewHtml(true);
+				NSString strHtml = CreateMatchViewHtml(true);
 				this.PerformSelectorOnMainThreadWithObjectWaitUntilDone(ObjectiveCRuntime.Selector("ShowMatchHtml:"),strHtml,true);
 				// Skipped for an empty match list, since there is nothing to scroll to.
 				if(0 < arrMatches.Count)

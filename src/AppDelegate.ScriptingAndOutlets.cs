@@ -162,19 +162,19 @@ namespace StyleGuard
 			for(int i = 0; i < listCollections.Count; i++)
 			{
 				Collection c = listCollections[i];
-				if(c.name.ToString().CompareTo((string)name) == 0)
+				if(c.name.CompareTo((string)name) == 0)
 				{
 					visibleCollectionIndex = i;
-					NSString ss = (NSString)CreateCollectionListViewHtml();
+					NSString html = CreateCollectionListViewHtml();
 					// The list is re-rendered first, so the new visibleCollectionIndex shows up in
 					// it. The call does not wait for the main thread.
-					PerformSelectorOnMainThreadWithObjectWaitUntilDone(ObjectiveCRuntime.Selector("ShowCollectionListHtml:"), ss, false);
+					PerformSelectorOnMainThreadWithObjectWaitUntilDone(ObjectiveCRuntime.Selector("ShowCollectionListHtml:"), html, false);
 
 					// The collection name and description are HTML-encoded before they go into the
 					// markup. An empty description shows a fixed placeholder.
-					string t = string.Format("<html xmlns=\"http://www.w3.org/1999/xhtml\"><head><link href=\"{0}/styles.css\" rel=\"stylesheet\" type=\"text/css\" /></head><body><div style='padding-bottom: 10px;color:#777777'><h2>{1}</h2><br>{2}</div></body></html>", dataStore.GetStoredValue(STR_DATA_PATH_KEY), System.Net.WebUtility.HtmlEncode(c.name.ToString()), string.IsNullOrEmpty(c.desc) ? "No description available." : System.Net.WebUtility.HtmlEncode(c.desc));
+					string detailHtml = string.Format("<html xmlns=\"http://www.w3.org/1999/xhtml\"><head><link href=\"{0}/styles.css\" rel=\"stylesheet\" type=\"text/css\" /></head><body><div style='padding-bottom: 10px;color:#777777'><h2>{1}</h2><br>{2}</div></body></html>", dataStore.GetStoredValue(STR_DATA_PATH_KEY), System.Net.WebUtility.HtmlEncode(c.name), string.IsNullOrEmpty(c.desc) ? "No description available." : System.Net.WebUtility.HtmlEncode(c.desc));
 										
-					SafeShowDetailHtml(t);
+					SafeShowDetailHtml(detailHtml);
 					
 					break;
 				}
@@ -187,7 +187,7 @@ namespace StyleGuard
 			// Text that does not parse leaves the selection unchanged. Parsed values are not
 			// range-checked here.
 			int messageIndex = 0;
-			if(int.TryParse((string)strRowIndex, out messageIndex))
+			if(int.TryParse(strRowIndex, out messageIndex))
 			{
 				visibleMatchIndex = messageIndex;
 				// Visible Match Index Changed
@@ -247,7 +247,7 @@ namespace StyleGuard
 				// This waits for the view switch to finish before the table is reloaded and a row
 				// selected.
 				PerformSelectorOnMainThreadWithObjectWaitUntilDone(ObjectiveCRuntime.Selector("HandleViewChange:"), new NSString("1"), true);
-				refSearch.StringValue = (NSString)string.Empty;
+				refSearch.StringValue = string.Empty;
 				filteredStyles = styles.OrderBy(ss => ss.Name).ToList();
 				refTable.ReloadData();
 				
@@ -296,7 +296,7 @@ namespace StyleGuard
 				}
 				lockTaken = true;
 				
-				appleScript = new NSAppleScript((NSString)script);
+				appleScript = new NSAppleScript(script);
 				descriptor = appleScript.ExecuteAndReturnError(out appleScriptError);
 			
 				if(appleScriptError == null)
@@ -305,15 +305,15 @@ namespace StyleGuard
 					{
 						// Create a UTI type from the OSType code descriptor returned by AppleScript to base new logic on that could handle other things like lists
 						NSString utiString = UTType.UTCreateStringForOSType(descriptor.DescriptorType);
-						if( ((string)utiString.ToString()).Equals("list") || ((string)utiString.ToString()).Equals("reco") ) // Could be a list or record
+						if( utiString.ToString().Equals("list") || utiString.ToString().Equals("reco") ) // Could be a list or record
 						{
 							// List and record results have no single string value, so their
 							// Description text is returned as is.
-							result = ((string)descriptor.Description.SubstringToIndex(descriptor.Description.Length));
+							result = descriptor.Description.SubstringToIndex(descriptor.Description.Length);
 						}
 						else
 						{
-							result = ((string)descriptor.StringValue.SubstringToIndex(descriptor.StringValue.Length));
+							result = descriptor.StringValue.SubstringToIndex(descriptor.StringValue.Length);
 						}
 					}
 				}
@@ -362,7 +362,7 @@ namespace StyleGuard
 		/// </summary>
 		public bool ExecuteAppleScriptWithBoolReturn(string script, bool suppressException)
 		{
-			NSString s = (NSString)script;
+			NSString s = script;
 			// The suppress flag is passed through a field because the main-thread selector takes
 			// only the script argument; it must be set before the call, not after.
 			scriptSuppressException = suppressException;
@@ -380,7 +380,7 @@ namespace StyleGuard
 		
 		public string ExecuteAppleScriptWithStringReturn(string script, bool suppressException)
 		{
-			NSString s = (NSString)script;
+			NSString s = script;
 			scriptSuppressException = suppressException;
 			if(NSThread.CurrentThread.IsMainThread)
 			{
@@ -396,7 +396,7 @@ namespace StyleGuard
 		
 		public void ExecuteAppleScriptWithVoidReturn(string script, bool suppressException)
 		{
-			NSString s = (NSString)script;
+			NSString s = script;
 			scriptSuppressException = suppressException;
 			if(NSThread.CurrentThread.IsMainThread)
 			{
@@ -434,7 +434,7 @@ namespace StyleGuard
 		{
 			// scriptStringResult is reset first so a failed script does not leave the previous call's
 			// result behind.
-			scriptStringResult = string.Empty;;
+			scriptStringResult = string.Empty;
 			try
 			{
 				scriptStringResult = ExecuteAppleScript(script, scriptSuppressException);
@@ -472,7 +472,7 @@ namespace StyleGuard
 				UserSettings.AllUserStyleCollections.Where(cc => cc.Activated == true)
 				.OrderBy(ec => ec.Name)
 				.Select(ec => ec.Name))
-				.ToList()[(int)index];
+				.ToList()[index];
 		}
 		
 		[ObjectiveCMessage("numberOfItemsInComboBox:")]
@@ -480,16 +480,14 @@ namespace StyleGuard
 		{
 			// This counts the same activated collections as the item lookup above, so the count
 			// and the items stay in step.
-			return (NSInteger)((
-				UserSettings.AllUserStyleCollections.Where(cc => cc.Activated == true).Select(ec => ec.Name))
-				).Count();
+			return UserSettings.AllUserStyleCollections.Where(cc => cc.Activated == true).Select(ec => ec.Name).Count();
 		}
 		
 		[ObjectiveCMessage("comboBoxSelectionDidChange:")]
 		public virtual void ComboBoxSelectionDidChange(NSNotification notification)
 		{			
 			// Clear search field
-			refSearch.StringValue = (NSString)string.Empty;
+			refSearch.StringValue = string.Empty;
 			
 			// The search field is cleared before the styles reload, so the new list starts
 			// unfiltered. The selection and detail view are then reset and the table is scrolled

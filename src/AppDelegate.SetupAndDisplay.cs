@@ -39,7 +39,7 @@ namespace StyleGuard
 			cleanInstall = !Directory.Exists(STR_USER_APP_DATA_PATH);
 			if (cleanInstall) {
 				bool creatingAppDataFolder = false;
-				string path = System.Environment.GetFolderPath (System.Environment.SpecialFolder.ApplicationData, System.Environment.SpecialFolderOption.DoNotVerify);
+				string path = Environment.GetFolderPath (Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify);
 				
 				Console.WriteLine ("[INFO] Clean install: Create directory {0}", STR_USER_APP_DATA_PATH);
 				try {
@@ -75,7 +75,7 @@ namespace StyleGuard
 			}
 			
 			// compare the app version number.
-			string current = NSBundle.MainBundle.ObjectForInfoDictionaryKey ((NSString)"CFBundleVersion").CastTo<NSString> ();
+			string current = NSBundle.MainBundle.ObjectForInfoDictionaryKey ("CFBundleVersion").CastTo<NSString> ();
 			if (!copyDataFiles) {
 				string path = GetStorageFilePath ();
 				if (File.Exists (path)) {
@@ -112,8 +112,8 @@ namespace StyleGuard
 								// Stored values are loaded into dataStore before anything else
 								// reads "appver" from it.
 								dataStore.StoreValue (
-									((XmlNode)node.Attributes ["key"]).Value,
-									((XmlNode)node.Attributes ["value"]).Value);
+									node.Attributes ["key"].Value,
+									node.Attributes ["value"].Value);
 							}
 							
 							Version previous = null;
@@ -139,7 +139,7 @@ namespace StyleGuard
 			if (copyDataFiles) {
 				// Defaults for a fresh or repaired storage. These are written to disk immediately,
 				// so a later failure still leaves a valid storage file.
-				dataStore.StoreValue (STR_DATA_PATH_KEY, System.IO.Path.Combine (STR_USER_APP_DATA_PATH, "Data"));
+				dataStore.StoreValue (STR_DATA_PATH_KEY, Path.Combine (STR_USER_APP_DATA_PATH, "Data"));
 				dataStore.StoreValue ("appver", current);
 				dataStore.StoreValue ("IsAdmin", "true");
 				Console.WriteLine ("[INFO] Storage file does not exist: Create storage.xml file: {0}", GetStorageFilePath ());
@@ -150,7 +150,7 @@ namespace StyleGuard
 
 			// copy the Data folder
 			NSBundle bundle = NSBundle.MainBundle;
-			NSString zipPath = bundle.PathForResourceOfType ((NSString)"StyleGuard", (NSString)"zip");
+			NSString zipPath = bundle.PathForResourceOfType ("StyleGuard", "zip");
 			string errorMsg = String.Empty;
 			
 			try {
@@ -185,9 +185,9 @@ namespace StyleGuard
 							// This only logs diagnostics. It walks up the parent chain and reports
 							// each missing ancestor, stopping at ".config" or when no parent is
 							// left.
-							for (string queryParent = System.IO.Path.GetDirectoryName (STR_USER_APP_DATA_PATH);
+							for (string queryParent = Path.GetDirectoryName (STR_USER_APP_DATA_PATH);
 							     !string.IsNullOrEmpty (queryParent);
-							     queryParent = System.IO.Path.GetDirectoryName (queryParent)) {
+							     queryParent = Path.GetDirectoryName (queryParent)) {
 								if (!Directory.Exists (queryParent)) {
 									Console.Write (" and -->{0}<--", queryParent);
 								}
@@ -342,7 +342,7 @@ namespace StyleGuard
 				if (Util.IsWordLaunched () && ScriptHelper.IsWordDocActive (this)) {
 					RemoveBookmarkForMatch ();
 				}
-			} catch (System.Exception) {
+			} catch (Exception) {
 			}
 			
 			if (consoleOut != null) {
@@ -567,7 +567,7 @@ namespace StyleGuard
 				try {
 					string resultListHtml = CreateMatchViewHtml (true);
 
-					ShowMatchHtml ((NSString)resultListHtml);
+					ShowMatchHtml (resultListHtml);
 
 					// Details are shown only for a checkable document with a valid selected match.
 					// Otherwise, a stored update message is shown if one exists, and the detail
@@ -575,12 +575,12 @@ namespace StyleGuard
 					if (Util.IsDocumentCheckable (docProperties) && null != arrMatches && visibleMatchIndex >= 0 && visibleMatchIndex < arrMatches.Count) {
 						AdjustedMatchItem matchedItem = arrMatches [visibleMatchIndex];
 						string resultHtml = GetMatchDescriptionHtml (matchedItem);
-						ShowDetailHtml ((NSString)resultHtml);
+						ShowDetailHtml (resultHtml);
 					} else {
 						string updateMsg = dataStore.GetStoredValue ("UpdateMessage");
 
 						if (null != updateMsg && !string.IsNullOrEmpty (updateMsg)) {
-							ShowDetailHtml ((NSString)("<div style='font-family:Verdana;font-size:8pt'>" + updateMsg + "</div>"));
+							ShowDetailHtml ("<div style='font-family:Verdana;font-size:8pt'>" + updateMsg + "</div>");
 						} else {
 							ClearDetailHtml ();
 						}

@@ -117,7 +117,7 @@ namespace StyleGuard {
 						if (!rc) {
 							curDocFullPath = ScriptHelper.GetWordDocPath (this);
 							curDocShortName = ScriptHelper.GetWordDocName(this, false);
-							System.Console.WriteLine ("[ERROR] ScriptHelper.GetNameAndCounts returned false");
+							Console.WriteLine ("[ERROR] ScriptHelper.GetNameAndCounts returned false");
 						}
 
 						//Check to see if document has changed.
@@ -125,7 +125,7 @@ namespace StyleGuard {
 						bool isDocChanged = ! (curDocFullPath.Equals (curDocPath) );
 
 						if (isDocChanged) {
-							System.Console.WriteLine ("[INFO] TimerFired: Document changed from: \"{0}\" to: \"{1}\"", curDocPath, curDocFullPath);
+							Console.WriteLine ("[INFO] TimerFired: Document changed from: \"{0}\" to: \"{1}\"", curDocPath, curDocFullPath);
 
 							UpdateTitle (curDocShortName);
 							if (this.isMatchListVisible) {
@@ -284,7 +284,7 @@ namespace StyleGuard {
 										try {
 											listNew = ImportParagraphs (listPara);
 										} catch (Exception e) {
-											System.Console.WriteLine ("[ERROR] Data import failed. " + e.Message + "\n\nInnerException:\n" + e.InnerException);
+											Console.WriteLine ("[ERROR] Data import failed. " + e.Message + "\n\nInnerException:\n" + e.InnerException);
 										}
 										UpdateStatusImage (null);
 										
@@ -395,7 +395,7 @@ namespace StyleGuard {
 												try {
 													ProcessParagraphs(listChgStart, listChgEnd);
 												} catch (Exception e) {
-													System.Console.WriteLine ("[ERROR] ProcessParagraphs failed. " + e.Message);
+													Console.WriteLine ("[ERROR] ProcessParagraphs failed. " + e.Message);
 													this.forceProcess = true.ToString();
 												}
 											}
@@ -427,20 +427,20 @@ namespace StyleGuard {
 						}
 					}
 				} catch (Exception e) {
-					System.Console.WriteLine("[ERROR] TimerFired main loop 1 failed. " + e.Message);
+					Console.WriteLine("[ERROR] TimerFired main loop 1 failed. " + e.Message);
 					IsProcessingText = false;
 				} finally {
 					// This runs on every cycle that got the lock, including failed ones, so a
 					// pending bookmark request or app status change is consumed once.
 					this.shouldSelectNextBookmark = false;
-					AppDelegate.AppStatusChanged = false;
+					AppStatusChanged = false;
 
-					System.Console.WriteLine("[INFO] Exit timer lock");
+					Console.WriteLine("[INFO] Exit timer lock");
 					this.ReleaseLock();
 				}
 				return;
 			} catch (Exception e) {
-				System.Console.WriteLine("[ERROR] TimerFired main loop 2 failed. " + e.Message);
+				Console.WriteLine("[ERROR] TimerFired main loop 2 failed. " + e.Message);
 			}
 		}
 
@@ -474,7 +474,7 @@ namespace StyleGuard {
 			// Validation is posted to the main thread without waiting, so this timer callback
 			// returns right away.
 			this.PerformSelectorOnMainThreadWithObjectWaitUntilDone(ObjectiveCRuntime.Selector("ValidateLicense:"), null, false);
-			((Id)pool).Release();
+			pool.Release();
 			
 			return;
 		}
@@ -486,10 +486,10 @@ namespace StyleGuard {
 			NSAutoreleasePool pool = new NSAutoreleasePool();
 			
 			String clientVersion = 
-				(String)NSBundle.MainBundle.ObjectForInfoDictionaryKey((NSString)"CFBundleShortVersionString").CastTo<NSString>();
+				NSBundle.MainBundle.ObjectForInfoDictionaryKey("CFBundleShortVersionString").CastTo<NSString>();
 			StyleGuardSystem.CheckVersion(clientVersion);
 			
-			((Id)pool).Release();
+			pool.Release();
 			return;
 		}
 
@@ -522,12 +522,12 @@ namespace StyleGuard {
 				indexTable.ReloadData();
 				SafeShowMatchHtml(true);
 			
-				NSString html = (NSString) this.CreateCollectionListViewHtml();
+				NSString html = this.CreateCollectionListViewHtml();
 				this.PerformSelectorOnMainThreadWithObjectWaitUntilDone(ObjectiveCRuntime.Selector("ShowCollectionListHtml:"), html, false);
 			}
 			catch(Exception e)
 			{
-				System.Console.WriteLine ("[ERROR] HandleStyleCollectionChange failed. " + e.Message);
+				Console.WriteLine ("[ERROR] HandleStyleCollectionChange failed. " + e.Message);
 			}
 		}
 		
@@ -588,7 +588,7 @@ namespace StyleGuard {
 
 						//Change point has been found, apply change and update successful matches
 						if (pFound != null) {
-							System.Console.WriteLine ("[INFO] ImportParagraphs(listOld): Found change beyond pFound {0} (pStart = {1}; pEnd = {2}); n = {3}, s = {4}, e = {5}; listOld.Count = {6}", pFoundIdx, pStart, pEnd, pFound.n, pFound.s, pFound.e, listOld.Count);
+							Console.WriteLine ("[INFO] ImportParagraphs(listOld): Found change beyond pFound {0} (pStart = {1}; pEnd = {2}); n = {3}, s = {4}, e = {5}; listOld.Count = {6}", pFoundIdx, pStart, pEnd, pFound.n, pFound.s, pFound.e, listOld.Count);
 
 							//Check for edge case of the change being in the last paragraph of the document
 							if((pFoundIdx + 1) >= listOld.Count) {
@@ -601,7 +601,7 @@ namespace StyleGuard {
 								if ((pFoundIdx + 2) < listOld.Count) {
 									curPara = ScriptHelper.GetParaTextFromWord (this, listOld [pFoundIdx+2].n);
 									if (curPara.t == listPara [pFoundIdx+2].t) {
-										System.Console.WriteLine ("[INFO] ImportParagraphs(listOld): ONLY one paragraph changed");
+										Console.WriteLine ("[INFO] ImportParagraphs(listOld): ONLY one paragraph changed");
 										// The offset shift of the second paragraph after the last
 										// match, which is itself unchanged, is the length change
 										// of the edited paragraph. Example: old start 500, new
@@ -609,7 +609,7 @@ namespace StyleGuard {
 										int pLen = curPara.s - listOld [pFoundIdx+2].s;
 										if (pLen != 0) {
 											//Update start for all paragraphs after change
-											System.Console.WriteLine ("[INFO] ImportParagraphs(listOld): paragraph with index {0} or after moved by {1} characters", pMid + 1, pLen);
+											Console.WriteLine ("[INFO] ImportParagraphs(listOld): paragraph with index {0} or after moved by {1} characters", pMid + 1, pLen);
 											// Walks down to the paragraph after the edited one,
 											// shifting both the start and end of each later
 											// paragraph.
@@ -622,7 +622,7 @@ namespace StyleGuard {
 								}
 							}
 						} else {
-							System.Console.WriteLine ("[ERROR] ImportParagraphs(listOld): NOT Found change at pMid {2}; (pStart = {0}; pEnd = {1}); n = {3}, s = {4}, e = {5}", pStart, pEnd, pMid, curPara.n, curPara.s, curPara.e);
+							Console.WriteLine ("[ERROR] ImportParagraphs(listOld): NOT Found change at pMid {2}; (pStart = {0}; pEnd = {1}); n = {3}, s = {4}, e = {5}", pStart, pEnd, pMid, curPara.n, curPara.s, curPara.e);
 							listPara = null;
 						}
 					}
@@ -634,9 +634,9 @@ namespace StyleGuard {
 					
 					if (listPara != null) {
 						this.docParaCount = paraCount;
-						System.Console.WriteLine ("[INFO] ImportParagraphs end: list.count = {0}; docParaCount = {1}", listPara.Count, this.docParaCount);
+						Console.WriteLine ("[INFO] ImportParagraphs end: list.count = {0}; docParaCount = {1}", listPara.Count, this.docParaCount);
 					} else {
-						System.Console.WriteLine ("[INFO] ImportParagraphs end: listNew is null; paraCount = {0}", paraCount);
+						Console.WriteLine ("[INFO] ImportParagraphs end: listNew is null; paraCount = {0}", paraCount);
 						this.docParaCount = -1;
 					}
 				}
@@ -703,7 +703,7 @@ namespace StyleGuard {
 						" </div></div>",
 						EncodeHtmlText(collection.name),
 						EncodeHtmlText(collection.version),
-						DateTime.MinValue.Equals(collection.expires) == true ? "Never" : collection.expires.ToShortDateString(),
+						DateTime.MinValue.Equals(collection.expires) ? "Never" : collection.expires.ToShortDateString(),
 						EncodeHtmlText(collection.license),
 						EncodeHtmlText(collection.price),
 						collection.status == CollectionStatus.EXPIRED ? "Expired " + collection.expires.ToLocalTime().ToShortDateString() :

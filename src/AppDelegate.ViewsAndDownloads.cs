@@ -29,22 +29,21 @@ namespace StyleGuard
 			{
 				if (wordDocActive && docProperties >= 0 && !Util.IsDocumentCheckable(docProperties))
 				{
-					int prop = docProperties;
 					string issue;
 					string resolution;
-					if ((prop & 0x01) > 0)
+					if ((docProperties & 0x01) > 0)
 					{
 						issue = "Current document is <i>protected</i>";
 						resolution = "On the <i>Tools</i> menu, click <i>Unprotect Document</i>.";
 					}
-					else if ((prop & 0x0c) > 0)
+					else if ((docProperties & 0x0c) > 0)
 					{
 						issue = "Current document is not set to <i>Final Showing Markup</i>";
 						resolution = "On the <i>Review tab</i>, under <i>Tracking</i>, select <i>Final Showing Markup</i>.";
 					}
 					else
 					{
-						issue = "Current document has unknown properties (" + prop + ")";
+						issue = "Current document has unknown properties (" + docProperties + ")";
 						resolution = "Please email error to <i>support@helpdesk.example</i>.";
 					}
 
@@ -150,23 +149,23 @@ namespace StyleGuard
 		#endregion
 		#region Xcode
 
-		[ObjectiveCMessageAttribute("HandleMainClick:")]
+		[ObjectiveCMessage("HandleMainClick:")]
 		public void HandleMainClick(NSString strSegment)
 		{
 			int whichSegment = strSegment.IntValue;
 			if (currentMainSegment == whichSegment) return;
 			switch (whichSegment)
 			{
-				case (0):
+				case 0:
 					TogglePage(true);
 					break;
-				case (1):
+				case 1:
 					ToggleStatus();
 					break;
-				case (2):
+				case 2:
 					ToggleInformational();
 					break;
-				case (3):
+				case 3:
 					HandleSummaryVisibility(true);
 					break;
 				default:
@@ -174,22 +173,22 @@ namespace StyleGuard
 			}
 		}
 
-		[ObjectiveCMessageAttribute("HandleActionButton:")]
+		[ObjectiveCMessage("HandleActionButton:")]
 		public void HandleActionButton(NSString strSegment)
 		{
 			int whichSegment = strSegment.IntValue;
 			switch (whichSegment)
 			{
-				case (0):
+				case 0:
 					Comment();
 					break;
-				case (1):
+				case 1:
 					ApplyStyle();
 					break;
-				case (2):
+				case 2:
 					ApplyStyleAll();
 					break;
-				case (4):
+				case 4:
 					IgnoreStyleAll();
 					break;
 				default:
@@ -197,7 +196,7 @@ namespace StyleGuard
 			}
 		}
 
-		[ObjectiveCMessageAttribute("HandleViewChange:")]
+		[ObjectiveCMessage("HandleViewChange:")]
 		public void HandleViewChange(NSString strSegment)
 		{
 			try
@@ -206,7 +205,7 @@ namespace StyleGuard
 				isActivatingCollection = false;
 				switch (whichSegment)
 				{
-					case (0):
+					case 0:
 						{
 							viewSegment.SelectedSegment = 0;
 							if (!isMatchListVisible)
@@ -261,7 +260,7 @@ namespace StyleGuard
 							}
 						}
 						break;
-					case (1):
+					case 1:
 						{
 							viewSegment.SelectedSegment = 1;
 
@@ -301,7 +300,7 @@ namespace StyleGuard
 							}
 							break;
 						}
-					case (2):
+					case 2:
 						{
 							viewSegment.SelectedSegment = 2;
 
@@ -401,7 +400,7 @@ namespace StyleGuard
 						alert.AlertStyle = NSAlertStyle.NSWarningAlertStyle;
 						alert.Icon = Util.GetImage(DEFAULT_STYLE_COLLECTION_LOGO);
 						NSInteger response = alert.RunModal();
-						writeFile = overWrite = ((int)response != NSAlertSecondButtonReturn);
+						writeFile = overWrite = (response != NSAlertSecondButtonReturn);
 						Console.WriteLine("[INFO] User responded {0} to \"{1}\"", writeFile ? "YES" : "NO", alert.MessageText);
 						alert.Release();
 					}
@@ -470,9 +469,8 @@ namespace StyleGuard
 				UserSettings.Load(true);
 				reloadStyles();
 
-				HandleViewChange((NSString)"2");
-				NSString param = (NSString)"true";
-				PerformSelectorOnMainThreadWithObjectWaitUntilDone(ObjectiveCRuntime.Selector("DownloadStyleCollectionList:"), param, false);
+				HandleViewChange("2");
+				PerformSelectorOnMainThreadWithObjectWaitUntilDone(ObjectiveCRuntime.Selector("DownloadStyleCollectionList:"), (NSString)"true", false);
 			}
 		}
 

@@ -61,8 +61,8 @@ namespace StyleGuard
 		static Boolean isActivatingCollection = false;
 		static int delayIntervalActivationCheck = 200;
 		
-		static readonly String STR_APP_DATA_ROOT_PATH = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData, System.Environment.SpecialFolderOption.DoNotVerify), "PrivoLix");
-		static readonly String STR_USER_APP_DATA_PATH = System.IO.Path.Combine(STR_APP_DATA_ROOT_PATH, "StyleGuard");
+		static readonly String STR_APP_DATA_ROOT_PATH = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "PrivoLix");
+		static readonly String STR_USER_APP_DATA_PATH = Path.Combine(STR_APP_DATA_ROOT_PATH, "StyleGuard");
 
 		List<Collection> InstalledSC = null;
 		List<Collection> AvailableSC = null;
@@ -147,8 +147,8 @@ namespace StyleGuard
 			}
 			
 			Console.WriteLine ("=============== StyleGuard Application Version {0} ({1}) Started ===============",
-				NSBundle.MainBundle.ObjectForInfoDictionaryKey((NSString)"CFBundleShortVersionString").CastTo<NSString>(),
-				NSBundle.MainBundle.ObjectForInfoDictionaryKey((NSString)"CFBundleVersion").CastTo<NSString>());
+				NSBundle.MainBundle.ObjectForInfoDictionaryKey("CFBundleShortVersionString").CastTo<NSString>(),
+				NSBundle.MainBundle.ObjectForInfoDictionaryKey("CFBundleVersion").CastTo<NSString>());
 			
 			OperatingSystem osInfo = Environment.OSVersion;
 			// Darwin kernel major N maps to OS X 10.(N-4): Darwin 13.x is reported as 10.9, Darwin
@@ -204,7 +204,7 @@ namespace StyleGuard
             // The proxy window is reused after closing, so it must not be released when it closes.
             NoProxyWindow.IsReleasedWhenClosed = false;
             
-            refCollection.ToolTip = (NSString)"Select Collection To View Style List";
+            refCollection.ToolTip = "Select Collection To View Style List";
             progressView.SetFrameSize(NSSize.NSMakeSize(20, 20));
 			webProgressView.IsHidden = true;
 
@@ -240,8 +240,8 @@ namespace StyleGuard
 			progressMeter.Frame = NSRect.NSMakeRect(imgStatus.Frame.origin.x + imgStatus.Frame.size.width + 20, windowView.Bounds.size.height - (float)topSpacing, progressMeter.Frame.size.width, progressMeter.Frame.size.height);
 			labelFileDownload.Frame = NSRect.NSMakeRect(411, 610, 102, 17);
             fileDownloadProgressMeter.Frame = NSRect.NSMakeRect(516, 610, 206, 20);
-			imgStatus.ToolTip = (NSString)"Reading Microsoft Word Document";
-			progressMeter.ToolTip	= (NSString)"% Document Processed";
+			imgStatus.ToolTip = "Reading Microsoft Word Document";
+			progressMeter.ToolTip	= "% Document Processed";
 			btnClose.Image = Util.GetImage("close_exited.png");
 			btnMinimize.Image = Util.GetImage("minimize_exited.png");
 			btnClose.ImageMouseEntered = "close_entered.png";
@@ -316,16 +316,15 @@ namespace StyleGuard
 			matchView.MainFrame.LoadHTMLStringBaseURL (string.Empty, NSURL.FileURLWithPath(dataStore.GetStoredValue(STR_DATA_PATH_KEY)));
 			collectionListView.MainFrame.LoadHTMLStringBaseURL (string.Empty, NSURL.FileURLWithPath(dataStore.GetStoredValue(STR_DATA_PATH_KEY)));
 
-			NSString tag = (NSString)"true";
 			// waitUntilDone is false, so the collection list download is only queued and
 			// awakeFromNib carries on without waiting for it.
-			PerformSelectorOnMainThreadWithObjectWaitUntilDone(ObjectiveCRuntime.Selector("DownloadStyleCollectionList:"), tag, false);
+			PerformSelectorOnMainThreadWithObjectWaitUntilDone(ObjectiveCRuntime.Selector("DownloadStyleCollectionList:"), (NSString)"true", false);
 			
 			if (viewSegment.SelectedSegment == 0) {
-				HandleViewChange((NSString)"0");
+				HandleViewChange("0");
 			}
             else if (viewSegment.SelectedSegment == 2) {
-				HandleViewChange((NSString)"2");
+				HandleViewChange("2");
 			}
 
             //Setup our refresh timer
