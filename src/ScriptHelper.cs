@@ -7,7 +7,6 @@ using System.Linq;
 using System.Text;
 using Newtonsoft.Json;
 
-using StyleGuard;
 
 namespace StyleGuard {
     public static class ScriptHelper {
@@ -28,18 +27,17 @@ namespace StyleGuard {
 
         public static bool IsWordDocActive(AppDelegate app)
         {
-            bool result = app.ExecuteAppleScriptWithBoolReturn("try\n" +
+            return app.ExecuteAppleScriptWithBoolReturn("try\n" +
                    "tell application \"Microsoft Word\" \n" +
                    "exists active document\n" +
                    "end tell\n" +
                    "on error\n" +
                    "false\n" +
                    "end try", true);
-            return result;
         }
 
         /// <summary>
-        /// The result is a bit mask. It is -1 when there is no active document or the script fails.
+        /// The result is a bit mask. It is -1 when there is no active document, 0 when the script fails.
         /// Otherwise 0 plus: 1 if the document is protected, 2 if tracking is on, 4 if the view
         /// shows the original, and 8 if revisions and comments are hidden. Bits 4 and 8 are checked
         /// only when revisions exist. Example: protected with tracking on gives 3.
@@ -80,7 +78,7 @@ namespace StyleGuard {
                 // flags". It does not keep -1.
                 int.TryParse (res, out ret);
             } catch (Exception ex) {
-                System.Console.WriteLine("[ERROR] Error in AppleScript: unable to get document properties. " + ex.Message);
+                Console.WriteLine("[ERROR] Error in AppleScript: unable to get document properties. " + ex.Message);
 
             }
             return ret;
@@ -99,7 +97,7 @@ namespace StyleGuard {
                   "end try", true);
             } catch (Exception ex)
             {
-                System.Console.WriteLine("[ERROR] Error in AppleScript: unable to fetch Word document text. " + ex.Message);
+                Console.WriteLine("[ERROR] Error in AppleScript: unable to fetch Word document text. " + ex.Message);
 
             }
             return retVal;
@@ -117,13 +115,13 @@ namespace StyleGuard {
             }
             catch (Exception ex)
             {
-                System.Console.WriteLine("[ERROR] Error in AppleScript: unable to set Mac StyleGuard application visibility. " + ex.Message);
+                Console.WriteLine("[ERROR] Error in AppleScript: unable to set Mac StyleGuard application visibility. " + ex.Message);
             }
         }
 
         /// <summary>
-        /// Returns -1 when there is no active document, the script fails, or the output is not an
-        /// integer.
+        /// Returns -1 when there is no active document, and 0 when the script fails or the output is
+        /// not an integer.
         /// </summary>
         public static int GetDocumentWordCount (AppDelegate app)
         {
@@ -140,7 +138,7 @@ namespace StyleGuard {
                     "n", true);
             } catch (Exception ex)
             {
-                System.Console.WriteLine("[ERROR] Error in AppleScript: unable to fetch Word document word count. " + ex.Message);
+                Console.WriteLine("[ERROR] Error in AppleScript: unable to fetch Word document word count. " + ex.Message);
 
             }
             int word_count = -1;
@@ -168,7 +166,7 @@ namespace StyleGuard {
                     "n", true);
             } catch (Exception ex)
             {
-                System.Console.WriteLine("[ERROR] Error in AppleScript: unable to fetch Word document paragraph count. " + ex.Message);
+                Console.WriteLine("[ERROR] Error in AppleScript: unable to fetch Word document paragraph count. " + ex.Message);
 
             }
             int num_paras = -1;
@@ -194,7 +192,7 @@ namespace StyleGuard {
             }
             catch (Exception ex)
             {
-                System.Console.WriteLine("[ERROR] Error in AppleScript: unable to find the Word document protection level. " + ex.Message);
+                Console.WriteLine("[ERROR] Error in AppleScript: unable to find the Word document protection level. " + ex.Message);
 
             }
             bool is_protected = false;
@@ -217,7 +215,7 @@ namespace StyleGuard {
                     "n", true);
             } catch (Exception ex)
             {
-                System.Console.WriteLine("[ERROR] Error in AppleScript: unable to fetch Word document character-count. " + ex.Message);
+                Console.WriteLine("[ERROR] Error in AppleScript: unable to fetch Word document character-count. " + ex.Message);
             }
             int char_count = -1;
             int.TryParse (retVal, out char_count);
@@ -257,7 +255,7 @@ namespace StyleGuard {
                 retVal = app.ExecuteAppleScriptWithStringReturn (script, true);
             } catch (Exception ex)
             {
-                System.Console.WriteLine("[ERROR] Error in AppleScript: unable to update text in Word document. " + ex.Message);
+                Console.WriteLine("[ERROR] Error in AppleScript: unable to update text in Word document. " + ex.Message);
 
             }
             return retVal;
@@ -287,7 +285,7 @@ namespace StyleGuard {
             }
             catch (Exception ex)
             {
-                System.Console.WriteLine("[ERROR] Error in AppleScript: unable to get paragraph start and end in Word document. " + ex.Message);
+                Console.WriteLine("[ERROR] Error in AppleScript: unable to get paragraph start and end in Word document. " + ex.Message);
 
             }
             return retVal;
@@ -409,7 +407,7 @@ namespace StyleGuard {
                 }
             } catch (Exception ex)
             {
-                System.Console.WriteLine ("[ERROR] Error in AppleScript: unable to fetch Word document paragraph text list. Error: {0}", ex.Message);
+                Console.WriteLine ("[ERROR] Error in AppleScript: unable to fetch Word document paragraph text list. Error: {0}", ex.Message);
 
             }
             return retVal;
@@ -433,8 +431,7 @@ namespace StyleGuard {
                 "end try\n" +
                 "newpara", index);
             string txt = app.ExecuteAppleScriptWithStringReturn(script, true);
-            // The script returns "{}" when the paragraph does not exist, so the reshaping is
-            // skipped for that value.
+            // An empty or "{}" result means no paragraph, so the reshaping is skipped for it.
             if (!string.IsNullOrEmpty(txt) && txt.CompareTo("{}") != 0) {
                 StringBuilder sb = new StringBuilder (txt);
                 // Make output similar to diplomat file representation. i.e. not-quite-json
@@ -481,7 +478,7 @@ namespace StyleGuard {
                 app.ExecuteAppleScriptWithVoidReturn (script, true);
             } catch (Exception ex)
             {
-                System.Console.WriteLine("[ERROR] Error in AppleScript: unable to update text in Word document. " + ex.Message);
+                Console.WriteLine("[ERROR] Error in AppleScript: unable to update text in Word document. " + ex.Message);
             }
         }
 
@@ -524,11 +521,11 @@ namespace StyleGuard {
             // = 5, curMatchIndex = 1 and a replacement 3 characters longer, the start moves by
             // (5-1-1)*3 = 9. The selection then covers the replacement plus one character, so that
             // find can select it.
-            int nnn = startUpdateRange [curMatchIndex] + (count - curMatchIndex - 1) * (replacement [curMatchIndex].Length - original [curMatchIndex].Length);
+            int newMatchStart = startUpdateRange [curMatchIndex] + (count - curMatchIndex - 1) * (replacement [curMatchIndex].Length - original [curMatchIndex].Length);
             sb.AppendFormat ("\n" +
               "set selection start of selection of active window to {0}\n" +
               "set selection end of selection of active window to {1}\n" +
-              "execute find find object of selection of active window find text \"{2}\"", nnn, nnn + replacement [curMatchIndex].Length + 1, EscapeSpecialCharacters (replacement [curMatchIndex]));
+              "execute find find object of selection of active window find text \"{2}\"", newMatchStart, newMatchStart + replacement [curMatchIndex].Length + 1, EscapeSpecialCharacters (replacement [curMatchIndex]));
             sb.Append ("\n" +
               "end tell\n" +
               "end if\n" +
@@ -536,20 +533,20 @@ namespace StyleGuard {
               "listDelta");
             List<int> result = new List<int> ();
             try {
-                string ss = app.ExecuteAppleScriptWithStringReturn (sb.ToString (), true);
-                if (!string.IsNullOrEmpty (ss)) {
-                    sb = new StringBuilder (ss);
+                string deltaListText = app.ExecuteAppleScriptWithStringReturn (sb.ToString (), true);
+                if (!string.IsNullOrEmpty (deltaListText)) {
+                    sb = new StringBuilder (deltaListText);
                     // The descriptor of a list of one-item lists, such as [ [ 2 ], [ 0 ] ], is
                     // flattened here into the JSON array [2,0].
                     sb.Replace ("<NSAppleEventDescriptor: [ ", "");
                     sb.Replace (" ], [", ",");
                     sb.Replace ("] ]>", "]");
-                    ss = sb.ToString ();
-                    result = JsonConvert.DeserializeObject<List<int>> (ss);
+                    deltaListText = sb.ToString ();
+                    result = JsonConvert.DeserializeObject<List<int>> (deltaListText);
                 }
             } catch (Exception ex)
             {
-                System.Console.WriteLine ("[ERROR] Error in AppleScript: unable to update text in Word document. " + ex.Message);
+                Console.WriteLine ("[ERROR] Error in AppleScript: unable to update text in Word document. " + ex.Message);
             }
             return result;
         }
@@ -579,7 +576,7 @@ namespace StyleGuard {
             }
             catch (Exception ex)
             {
-                System.Console.WriteLine("[ERROR] Error in AppleScript: unable to check and update text in Word document. " + ex.Message);
+                Console.WriteLine("[ERROR] Error in AppleScript: unable to check and update text in Word document. " + ex.Message);
             }
         }
 
@@ -598,7 +595,7 @@ namespace StyleGuard {
                 txt = app.ExecuteAppleScriptWithStringReturn (script, true);
             } catch (Exception ex)
             {
-                System.Console.WriteLine ("[ERROR] Error in AppleScript: unable to fetch text in Word document. " + ex.Message);
+                Console.WriteLine ("[ERROR] Error in AppleScript: unable to fetch text in Word document. " + ex.Message);
 
             }
             // The script can return null when there is no document, so null is turned into an
@@ -615,21 +612,21 @@ namespace StyleGuard {
             string txt = "0";
             try
             {
-                string script = string.Format("tell application \"Microsoft Word\"\n" +
+                string script = "tell application \"Microsoft Word\"\n" +
                     "if (exists active document) then\n" +
                     "selection start of selection of active window\n" +
                     "end if\n" +
-                    "end tell");
+                    "end tell";
                 txt = app.ExecuteAppleScriptWithStringReturn(script, true);
             }
             catch (Exception ex)
             {
-                System.Console.WriteLine("[ERROR] Error in AppleScript: unable to selection end position from Word document. " + ex.Message);
+                Console.WriteLine("[ERROR] Error in AppleScript: unable to selection end position from Word document. " + ex.Message);
 
             }
-            int txt_val = 0;
-            int.TryParse(txt, out txt_val);
-            return txt_val;
+            int position = 0;
+            int.TryParse(txt, out position);
+            return position;
         }
 
         /// <summary>
@@ -651,7 +648,7 @@ namespace StyleGuard {
           }
           catch (Exception)
           {
-              System.Console.WriteLine(string.Format("[ERROR] Error in AppleScript: unable to set selection to ({0}, {1}).", start, end));
+              Console.WriteLine(string.Format("[ERROR] Error in AppleScript: unable to set selection to ({0}, {1}).", start, end));
           }
         }
 
@@ -669,7 +666,7 @@ namespace StyleGuard {
                 app.ExecuteAppleScriptWithVoidReturn (script, true);
             } catch (Exception ex)
             {
-                System.Console.WriteLine("[ERROR] Error in AppleScript: unable to set cursor position in Word document. " + ex.Message);
+                Console.WriteLine("[ERROR] Error in AppleScript: unable to set cursor position in Word document. " + ex.Message);
 
             }
         }
@@ -688,7 +685,7 @@ namespace StyleGuard {
                 app.ExecuteAppleScriptWithVoidReturn (script, true);
             } catch (Exception ex)
             {
-                System.Console.WriteLine("[ERROR] Error in AppleScript: unable to select word range in Word document. " + ex.Message);
+                Console.WriteLine("[ERROR] Error in AppleScript: unable to select word range in Word document. " + ex.Message);
 
             }
         }
@@ -707,7 +704,7 @@ namespace StyleGuard {
                 result = app.ExecuteAppleScriptWithStringReturn (showScript, true);
             } catch (Exception ex)
             {
-                System.Console.WriteLine("[ERROR] Error in AppleScript: unable to check if bookmarks are enabled in Word document. " + ex.Message);
+                Console.WriteLine("[ERROR] Error in AppleScript: unable to check if bookmarks are enabled in Word document. " + ex.Message);
 
             }
             bool visible = false;
@@ -729,7 +726,7 @@ namespace StyleGuard {
                 result = app.ExecuteAppleScriptWithStringReturn (showScript, true);
             } catch (Exception ex)
             {
-                System.Console.WriteLine("[ERROR] Error in AppleScript: unable to check if bookmarks are enabled in Word document. " + ex.Message);
+                Console.WriteLine("[ERROR] Error in AppleScript: unable to check if bookmarks are enabled in Word document. " + ex.Message);
 
             }
             bool visible = false;
@@ -749,7 +746,7 @@ namespace StyleGuard {
                 app.ExecuteAppleScriptWithVoidReturn (script, true);
             } catch (Exception ex)
             {
-                System.Console.WriteLine ("[ERROR] Error in AppleScript: unable to select bookmark in Word document. " + ex.Message);
+                Console.WriteLine ("[ERROR] Error in AppleScript: unable to select bookmark in Word document. " + ex.Message);
 
             }
         }
@@ -761,12 +758,12 @@ namespace StyleGuard {
             // end is exclusive: start 10 with length 5 covers 10 to 15.
             int end = start + length;
             try {
-                string expectedSpecial = string.Empty;
+                string textCheckOpening = string.Empty;
                 // When expected text is given, the bookmark is added only if the range content
                 // matches it. The comparison is wrapped in "considering case", so matching is
                 // case-sensitive. With null, there is no text check.
                 if (expectedText != null) {
-                    expectedSpecial = string.Format ("\n" +
+                    textCheckOpening = string.Format ("\n" +
                         "set isSameText to true\n" +
                         "tell active document\n" +
                         "set theRange to create range start {0} end {1}\n" +
@@ -783,7 +780,7 @@ namespace StyleGuard {
                     "make new bookmark at active document with properties {{name:\"{0}\", start of bookmark:{1}, end of bookmark:{2}}}\n" +
                     "end if\n" +
                     "end if{4}\n" +
-                    "end tell{6}", name, start, end, expectedText != null ? expectedSpecial : string.Empty, (expectedText != null) ? "\n" +
+                    "end tell{6}", name, start, end, textCheckOpening, (expectedText != null) ? "\n" +
                     "end if" : string.Empty, (expectedText != null) ? "\n" +
                                  "considering case" : string.Empty, (expectedText != null) ? "\n" +
                                  "end considering" : string.Empty
@@ -792,7 +789,7 @@ namespace StyleGuard {
             }
             catch (Exception ex)
             {
-                System.Console.WriteLine("[ERROR] Error in AppleScript: unable to check and add bookmark in Word document. " + ex.Message);
+                Console.WriteLine("[ERROR] Error in AppleScript: unable to check and add bookmark in Word document. " + ex.Message);
 
             }
         }
@@ -812,7 +809,7 @@ namespace StyleGuard {
                 app.ExecuteAppleScriptWithVoidReturn (script, true);
             } catch (Exception ex)
             {
-                System.Console.WriteLine("[ERROR] Error in AppleScript: unable to add bookmark in Word document. " + ex.Message);
+                Console.WriteLine("[ERROR] Error in AppleScript: unable to add bookmark in Word document. " + ex.Message);
 
             }
         }
@@ -853,7 +850,7 @@ namespace StyleGuard {
             }
             catch (Exception ex)
             {
-                System.Console.WriteLine("[ERROR] Error in AppleScript: unable to get list of open Word documents.\n" +
+                Console.WriteLine("[ERROR] Error in AppleScript: unable to get list of open Word documents.\n" +
                     "+++strDocList: -->{0}<--\n\n{1}", strDocList, ex.Message);
             }
             return documentList;
@@ -871,7 +868,7 @@ namespace StyleGuard {
                 app.ExecuteAppleScriptWithVoidReturn (script, true);
             } catch (Exception ex)
             {
-                System.Console.WriteLine("[ERROR] Error in AppleScript: unable to remove bookmark from currently active Word document. " + ex.Message);
+                Console.WriteLine("[ERROR] Error in AppleScript: unable to remove bookmark from currently active Word document. " + ex.Message);
 
             }
         }
@@ -883,7 +880,7 @@ namespace StyleGuard {
         /// <param name="app">A reference to the current app object so we can access
         /// the ExecuteAppleScriptWithVoidReturn function. Synonymous with "this" in
         /// the app.</param>
-        /// <param name="document">The name of the currently opened document from which to remove the named bookmark.  If null or empty, the currently open bookmark is used.</param>
+        /// <param name="document">The name of the currently opened document from which to remove the named bookmark.  If null or empty, the active document is used.</param>
         /// <param name="bookmark">The name of a bookmark to remove.</param>
         /// /// </summary>
         public static void removeBookmarkFromWordDocument(AppDelegate app, string document, string bookmark)
@@ -920,7 +917,7 @@ namespace StyleGuard {
             }
             catch (Exception ex)
             {
-                System.Console.WriteLine("[ERROR] Error in AppleScript: unable to remove bookmark from Word document. " + ex.Message);
+                Console.WriteLine("[ERROR] Error in AppleScript: unable to remove bookmark from Word document. " + ex.Message);
 
             }
             return;
@@ -947,7 +944,7 @@ namespace StyleGuard {
                 app.ExecuteAppleScriptWithVoidReturn (script, true);
             } catch (Exception ex)
             {
-                System.Console.WriteLine("[ERROR] Error in AppleScript: unable to set bookmark visibility in Word document. " + ex.Message);
+                Console.WriteLine("[ERROR] Error in AppleScript: unable to set bookmark visibility in Word document. " + ex.Message);
 
             }
         }
@@ -973,7 +970,7 @@ namespace StyleGuard {
                 app.ExecuteAppleScriptWithVoidReturn (script, true);
             } catch (Exception ex)
             {
-                System.Console.WriteLine("[ERROR] Error in AppleScript: unable to set comments visibility in Word document. " + ex.Message);
+                Console.WriteLine("[ERROR] Error in AppleScript: unable to set comments visibility in Word document. " + ex.Message);
 
             }
         }
@@ -1002,7 +999,7 @@ namespace StyleGuard {
             }
             catch (Exception ex)
             {
-                System.Console.WriteLine("[ERROR] Error in AppleScript: unable to add comment in Word document. " + ex.Message);
+                Console.WriteLine("[ERROR] Error in AppleScript: unable to add comment in Word document. " + ex.Message);
 
             }
         }
@@ -1030,7 +1027,7 @@ namespace StyleGuard {
             }
             catch (Exception ex)
             {
-                System.Console.WriteLine("[ERROR] Error in AppleScript: unable to select word range in Word document. " + ex.Message);
+                Console.WriteLine("[ERROR] Error in AppleScript: unable to select word range in Word document. " + ex.Message);
             }
             return txt;
         }
@@ -1048,7 +1045,7 @@ namespace StyleGuard {
             }
             catch (Exception ex)
             {
-                System.Console.WriteLine("[ERROR] Error in AppleScript: unable to select word range in Word document. " + ex.Message);
+                Console.WriteLine("[ERROR] Error in AppleScript: unable to select word range in Word document. " + ex.Message);
 
             }
             return txt;
@@ -1062,14 +1059,14 @@ namespace StyleGuard {
         public static NSDictionary ArrayValueOf(NSAppleEventDescriptor descriptor) {
             NSMutableDictionary dict = NSMutableDictionary.Dictionary;
 
-            for (NSInteger i = (NSInteger) 1; (int) i <= (int) descriptor.NumberOfItems ; i = (NSInteger) ((int) i + 1)) {
+            for (NSInteger i = 1; i <= descriptor.NumberOfItems ; i = i + 1) {
                 NSAppleEventDescriptor item = descriptor.DescriptorAtIndex (i);
                 NSInteger numOfSubItems = item.NumberOfItems;
 
-                if ((int) numOfSubItems > 0 && (int) numOfSubItems % 2 == 0) {
-                    for (NSUInteger j = (NSUInteger) 1; (int) j <= (int) item.NumberOfItems / 2; j = (NSUInteger) ((int) j + 1)) {
-                        NSString key = item.DescriptorAtIndex ((NSInteger)(2 * (int) j - 1)).StringValue;
-                        NSString value = item.DescriptorAtIndex ((NSInteger)(2 * (int) j)).StringValue;
+                if (numOfSubItems > 0 && numOfSubItems % 2 == 0) {
+                    for (NSUInteger j = (NSUInteger) 1; (int) j <= item.NumberOfItems / 2; j = (NSUInteger) ((int) j + 1)) {
+                        NSString key = item.DescriptorAtIndex (2 * (int) j - 1).StringValue;
+                        NSString value = item.DescriptorAtIndex (2 * (int) j).StringValue;
 
                         if (null != key && null != value) {
                             dict.SetObjectForKey (value, key);
@@ -1095,7 +1092,7 @@ namespace StyleGuard {
             }
             catch (Exception ex)
             {
-                System.Console.WriteLine("[ERROR] Error in AppleScript: unable to get the path of the currently active Word document. " + ex.Message);
+                Console.WriteLine("[ERROR] Error in AppleScript: unable to get the path of the currently active Word document. " + ex.Message);
 
             }
             return retVal;
@@ -1107,18 +1104,18 @@ namespace StyleGuard {
         public static string GetWordDocName(AppDelegate app, bool isProtected)
         {
             string retVal = string.Empty;
-            string script = string.Format("tell application \"Microsoft Word\"\n" +
+            string script = "tell application \"Microsoft Word\"\n" +
                   "if (exists active document) then\n" +
                   "name of active document\n" +
                   "end if\n" +
-                  "end tell", new object[0]);
+                  "end tell";
             try
             {
                 retVal = app.ExecuteAppleScriptWithStringReturn(script, true);
             }
             catch (Exception ex)
             {
-                System.Console.WriteLine("[ERROR] Error in AppleScript: unable to get the path of the currently active Word document. " + ex.Message);
+                Console.WriteLine("[ERROR] Error in AppleScript: unable to get the path of the currently active Word document. " + ex.Message);
             }
             return retVal;
         }
@@ -1153,7 +1150,7 @@ namespace StyleGuard {
             }
             catch (Exception ex)
             {
-                System.Console.WriteLine("[ERROR] Error in AppleScript: unable fetch hyerlinks in the currently active Word document. " + ex.Message);
+                Console.WriteLine("[ERROR] Error in AppleScript: unable fetch hyerlinks in the currently active Word document. " + ex.Message);
 
             }
             IList<HyperlinkObject> links = null;
@@ -1164,7 +1161,6 @@ namespace StyleGuard {
 
                 // Make output similar to diplomat file representation. i.e. not-quite-json
                 sb.Replace ("<NSAppleEventDescriptor: ", string.Empty);
-                sb.Replace ("'utxt'(\"", "'utxt'(\"");
                 sb.Replace ("'utxt'(\"txt\"), 'utxt'(\"", "\"txt\" : \"");
                 // Tips that were missing or empty turn into an empty "tip" string. These rules
                 // come before the general tip rule so that it does not swallow them.
@@ -1187,9 +1183,9 @@ namespace StyleGuard {
                 }
                 catch (Exception ex)
                 {
-                    System.Console.WriteLine("[ERROR] Hyperlink list string JSON deserialization failed.");
-                    System.Console.WriteLine("[ERROR] Hyperlink -->{0}<--", retVal);
-                    System.Console.WriteLine("[ERROR] {0}", ex.Message);
+                    Console.WriteLine("[ERROR] Hyperlink list string JSON deserialization failed.");
+                    Console.WriteLine("[ERROR] Hyperlink -->{0}<--", retVal);
+                    Console.WriteLine("[ERROR] {0}", ex.Message);
                 }
             }
             // Every failure path, including a script error or a parse error, ends in an empty list
@@ -1251,7 +1247,7 @@ namespace StyleGuard {
             }
             catch (Exception ex)
             {
-                System.Console.WriteLine("[ERROR] Error in AppleScript: unable fetch deletions in the currently active Word document. " + ex.Message);
+                Console.WriteLine("[ERROR] Error in AppleScript: unable fetch deletions in the currently active Word document. " + ex.Message);
             }
             IList<DeletionObject> deletions = null;
             if (!string.IsNullOrEmpty (retVal) && retVal.CompareTo ("<NSAppleEventDescriptor: [  ]>") != 0)
@@ -1259,8 +1255,8 @@ namespace StyleGuard {
                 // Make output similar to diplomat file representation. i.e. not-quite-json
                 StringBuilder sb = new StringBuilder (retVal);
                 sb.Replace ("<NSAppleEventDescriptor: ", string.Empty);
-                // s and e become JSON strings here, so DeletionObject must accept string values
-                // for them.
+                // s and e become quoted numbers here; Json.NET converts them to DeletionObject's int
+                // fields.
                 sb.Replace ("'usrf':[ 'utxt'(\"s\"), ", "\"s\":\"");
                 sb.Replace (", 'utxt'(\"e\"), ", "\", \"e\":\"");
                 sb.Replace (" ] }", "\" }");
@@ -1270,8 +1266,8 @@ namespace StyleGuard {
                 try {
                     deletions = JsonConvert.DeserializeObject<IList<DeletionObject>> (retVal);
                 } catch (Exception ex) {
-                    System.Console.WriteLine ("[ERROR] Deletion list string JSON deserialization failed. " + ex.Message);
-                    System.Console.WriteLine ("[ERROR] Deletion list string = -->{0}<---", retVal);
+                    Console.WriteLine ("[ERROR] Deletion list string JSON deserialization failed. " + ex.Message);
+                    Console.WriteLine ("[ERROR] Deletion list string = -->{0}<---", retVal);
                 }
             }
             if (deletions == null) {
@@ -1317,8 +1313,8 @@ namespace StyleGuard {
                 // Clean up retVal
                 StringBuilder sb = new StringBuilder (retVal);
                 sb.Remove (sb.Length - 1, 1);                // remove the last '>'
-                // The path and name are text, while the two counts are numbers. The number parts
-                // are quoted as JSON text after the last text item, so all four read as strings.
+                // The path and name are text, while the two counts are numbers. The last text item
+                // is closed after its quote; the numbers stay unquoted and read as strings.
                 sb.Replace ("<NSAppleEventDescriptor: [ 'utxt'(", "[");
                 sb.Replace ("), 'utxt'(", ",");
                 sb.Replace ("\"), ", "\", ");
@@ -1334,7 +1330,7 @@ namespace StyleGuard {
                 ret = !string.IsNullOrWhiteSpace (docPath) && !string.IsNullOrWhiteSpace (docName) &&
                 int.TryParse (attributes [2], out charCount) && int.TryParse (attributes [3], out wordCount);
             } catch (Exception ex) {
-                System.Console.WriteLine ("[ERROR] Error in AppleScript: Exception in GetNameAndCounts " + ex.Message);
+                Console.WriteLine ("[ERROR] Error in AppleScript: Exception in GetNameAndCounts " + ex.Message);
             }
             return ret;
         }

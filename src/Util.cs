@@ -54,9 +54,8 @@ namespace StyleGuard
         public static string GetAppRootDirectory()
         {
             // The CodeBase is a file URI; its local path gives the directory.
-            string executablePath = Assembly.GetExecutingAssembly().GetName().CodeBase;
-            string rootDirectory = Path.GetDirectoryName(new Uri(executablePath).LocalPath);
-			return rootDirectory;
+            string codeBase = Assembly.GetExecutingAssembly().GetName().CodeBase;
+            return Path.GetDirectoryName(new Uri(codeBase).LocalPath);
         }
 
         public static bool IsWordLaunched()
@@ -67,7 +66,7 @@ namespace StyleGuard
 			{
 				NSDictionary application = NSWorkspace.SharedWorkspace.LaunchedApplications[i].CastTo<NSDictionary>();
 				NSString bundleId = application.ObjectForKey(KEY_BUNDLE_IDENTIFIER).SafeCastTo<NSString>();
-				// A null bundle identifier compares greater than null, so an entry without an
+				// Word's bundle identifier compares greater than null, so an entry without an
 				// identifier never matches.
 				if (BUNDLE_ID_MSWORD.CompareTo(bundleId) == 0)
 				{
@@ -185,12 +184,12 @@ namespace StyleGuard
             NSRect res = layoutManager.UsedRectForTextContainer(textContainer);
             return res.size.height;
         }
-        public static List<StyleGuard.Collection> DownloadStyleCollectionList()
+        public static List<Collection> DownloadStyleCollectionList()
         {
             try
             {
                 Console.WriteLine("[INFO] Util.DownloadStyleCollectionList: {0}", Path.Combine(AppDelegate.URL_STYLE_GUARD_DOWNLOAD_COLLECTIONS, "styles.xml"));
-                List<StyleGuard.Collection> collectionList = null;
+                List<Collection> collectionList = null;
 
                 // The URL is joined with Path.Combine, which uses "/" on macOS.
                 string strURL = Path.Combine(AppDelegate.URL_STYLE_GUARD_DOWNLOAD_COLLECTIONS, "styles.xml");
@@ -211,19 +210,19 @@ namespace StyleGuard
                         xml =
                             string.Format("<StyleCollectionList>{0}</StyleCollectionList>", xml);
 
-                        collectionList = StyleGuard.Collection.ParseXML(xml);
-                        foreach (StyleGuard.Collection col in collectionList)
+                        collectionList = Collection.ParseXML(xml);
+                        foreach (Collection col in collectionList)
                         {
                             // Every listed collection is marked as downloadable.
-                            col.status = StyleGuard.CollectionStatus.DOWNLOAD;
+                            col.status = CollectionStatus.DOWNLOAD;
                         }
                     }
                 }
                 return collectionList;
             }
-            catch (Exception xml)
+            catch (Exception ex)
             {
-                Console.WriteLine("[ERROR] DownloadStyleCollectionList (styles.xml) failed. \n\nDetail Message:{0}", xml.Message);
+                Console.WriteLine("[ERROR] DownloadStyleCollectionList (styles.xml) failed. \n\nDetail Message:{0}", ex.Message);
                 // Any network or parse failure returns null, as an empty response does.
                 return null;
             }
@@ -237,19 +236,19 @@ namespace StyleGuard
                 try
                 {
                     // Shared temp folder: an earlier dictionary.xml is deleted before extracting.
-                    string download_folder = Path.Combine(Path.GetTempPath(), "StyleGuard");
-                    if (!Directory.Exists(download_folder))
+                    string downloadFolder = Path.Combine(Path.GetTempPath(), "StyleGuard");
+                    if (!Directory.Exists(downloadFolder))
                     {
-                        Directory.CreateDirectory(download_folder);
+                        Directory.CreateDirectory(downloadFolder);
                     }
-                    File.Delete(Path.Combine(download_folder, "dictionary.xml"));
+                    File.Delete(Path.Combine(downloadFolder, "dictionary.xml"));
 
-                    zip.Password = PrivoLix.StyleGuard.Core.StyleGuardSystem.ZipPassword;
+                    zip.Password = StyleGuardSystem.ZipPassword;
                     foreach (ZipEntry item in zip)
                     {
                         if (item.FileName == "dictionary.xml")
                         {
-                            item.Extract(download_folder, ExtractExistingFileAction.OverwriteSilently);
+                            item.Extract(downloadFolder, ExtractExistingFileAction.OverwriteSilently);
                             break;
                         }
                     }
@@ -257,7 +256,7 @@ namespace StyleGuard
                     XmlDocument doc = new XmlDocument();
                     // No external entities or DTDs are resolved while loading.
                     doc.XmlResolver = null;
-                    doc.Load(Path.Combine(download_folder, "dictionary.xml"));
+                    doc.Load(Path.Combine(downloadFolder, "dictionary.xml"));
 
                     // A missing Styles element or attribute throws. It is caught below and the
                     // method returns null.
@@ -320,17 +319,14 @@ namespace StyleGuard
         /// <summary>
         /// Converts a core collection into the string-based form used for XML.
         /// </summary>
-        public Collection(PrivoLix.StyleGuard.Core.StyleCollection sc)
+        public Collection(StyleCollection sc)
         {
             //this trickiness is because of the way the styles.xml only serialized a string
-            Guid g = sc.ID;
-            collectionId = g.ToString();
+            collectionId = sc.ID.ToString();
             name = sc.Name;
             author = sc.Author;
-            double d = sc.LicenseLengthInDays;
-            license = d.ToString();
-            double p = sc.Price;
-            price = p.ToString();
+            license = sc.LicenseLengthInDays.ToString();
+            price = sc.Price.ToString();
             desc = sc.Description;
             logo = sc.Logo;
             filename = sc.FileName;
@@ -398,14 +394,14 @@ namespace StyleGuard
         [XmlAttribute("uploaddate")]
         public string UploadDate { get; set; }
 
-        public static List<StyleGuard.Collection> ParseXML(string xml)
+        public static List<Collection> ParseXML(string xml)
         {
-            StyleGuard.StyleCollectionList list = null;
+            StyleCollectionList list = null;
             if (!string.IsNullOrEmpty(xml))
             {
                 StringReader sr = new StringReader(xml);
-                XmlSerializer xs = new XmlSerializer(typeof(StyleGuard.StyleCollectionList));
-                list = (StyleGuard.StyleCollectionList)xs.Deserialize(sr);
+                XmlSerializer xs = new XmlSerializer(typeof(StyleCollectionList));
+                list = (StyleCollectionList)xs.Deserialize(sr);
             }
             // Returns null for empty input or a missing AvailableCollections array.
             return (list != null) ? list.colList : null;
@@ -424,17 +420,17 @@ namespace StyleGuard
         public StyleCollectionList() { }
 
         [XmlArray("AvailableCollections")]
-        [XmlArrayItem("Collection", typeof(StyleGuard.Collection))]
-        public StyleGuard.Collection[] col { get; set; }
+        [XmlArrayItem("Collection", typeof(Collection))]
+        public Collection[] col { get; set; }
 
         [XmlIgnore]
-        public List<StyleGuard.Collection> colList
+        public List<Collection> colList
         {
             get
             {
                 // A new list is built on each access, so changes to it are not written back to
                 // col.
-                return (col != null) ? new List<StyleGuard.Collection>(col) : null;
+                return (col != null) ? new List<Collection>(col) : null;
             }
         }
     }
