@@ -58,8 +58,8 @@ namespace StyleGuard
 			newSize.width -= oldViewSize.width;
 			newSize.height -= oldViewSize.height;
 			
-			AppWindowFrame contentView = (AppWindowFrame)childContentView.Superview;
-			NSSize contentSize = contentView.Bounds.size;
+			AppWindowFrame frameView = (AppWindowFrame)childContentView.Superview;
+			NSSize contentSize = frameView.Bounds.size;
 			// The delta is applied to the enclosing frame view, so any extra space the frame has
 			// around the child is kept.
 			contentSize.width += newSize.width;

@@ -77,7 +77,7 @@ namespace StyleGuard
 			NSWindow window = this.Window;
 			// The press point is taken in screen coordinates so the offset stays right while the
 			// window itself moves.
-			NSPoint windowOrigin = this.ConvertPointFromBaseToScreen(window, theEvent.LocationInWindow);
+			NSPoint mouseDownPoint = this.ConvertPointFromBaseToScreen(window, theEvent.LocationInWindow);
 			NSRect originalFrame = window.Frame;
 			while (true) {
 				// This loop consumes drag events itself until mouse-up, so dragging blocks other
@@ -89,8 +89,8 @@ namespace StyleGuard
 				// Each step starts from the frame at mouse-down, so moves don't pile up; a
 				// 10-point drag moves the window 10 points.
 				NSRect newFrame = originalFrame;
-				float deltaX = newPoint.x - windowOrigin.x;
-				float deltaY = newPoint.y - windowOrigin.y;
+				float deltaX = newPoint.x - mouseDownPoint.x;
+				float deltaY = newPoint.y - mouseDownPoint.y;
             	newFrame.origin.x += deltaX;
             	newFrame.origin.y += deltaY;
                 window.SetFrameDisplayAnimate(newFrame, true, false);
@@ -104,8 +104,7 @@ namespace StyleGuard
 		private NSPoint ConvertPointFromBaseToScreen(NSWindow window, NSPoint pointInWindow) {
 			NSPoint point;
 			
-			NSRect windowFrame = window.Frame;
-			NSPoint windowOrigin = windowFrame.origin;
+			NSPoint windowOrigin = window.Frame.origin;
 			
 			// Adds the window origin to the point, e.g. (5,5) in a window at (100,200) becomes
 			// (105,205).

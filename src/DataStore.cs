@@ -7,7 +7,7 @@ namespace StyleGuard
     /// <summary>
     /// Settings are held in memory only and exported as XML on demand.
     /// </summary>
-    public class DataStore : PrivoLix.StyleGuard.Core.IStore
+    public class DataStore : IStore
     {
 
         private Dictionary<string, string> DictStore;

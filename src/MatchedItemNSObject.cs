@@ -15,6 +15,6 @@ namespace StyleGuard
 
         public MatchedItemNSObject(MatchedItem newItem) { item = newItem; }
 
-        public PrivoLix.StyleGuard.Core.MatchedItem item { get; set; }
+        public MatchedItem item { get; set; }
 	}
 }

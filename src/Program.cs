@@ -11,7 +11,6 @@ namespace StyleGuard
 			// We also want to load the ScriptingBridge to let NSBundle find the necesseray classes
 			ObjectiveCRuntime.LoadFramework("AppKit");
 			ObjectiveCRuntime.LoadFramework("Foundation");
-			// ScriptingBridge is loaded so NSBundle can find the classes it needs.
 			ObjectiveCRuntime.LoadFramework("ScriptingBridge");
 			ObjectiveCRuntime.LoadFramework("WebKit");
 			

@@ -19,7 +19,7 @@ namespace PrivoLix.StyleGuard.Core
 		/// <summary>Styles below this importance are left out; 1 is the lowest.</summary>
 		public static int Importance { get; set; } = 1;
 
-		/// <summary>Every collection file in StylesPath, ordered by name.</summary>
+		/// <summary>The collection files in StylesPath read at the last Load(true), ordered by collection name.</summary>
 		public static List<StyleCollection> AllUserStyleCollections
 		{
 			get { return collections; }
