@@ -576,14 +576,14 @@ namespace StyleGuard
 									break;
 								}
 								if (paraText.Length > posInsert)
-									paraText.Insert(posInsert, new string('\x8', replaceTextCount));
+									paraText.Insert(posInsert, new string(FILLER_CHARACTER, replaceTextCount));
 								else if (paraText.Length < posInsert)
 								{
 									Console.WriteLine(String.Format("[ERROR] Insert Left - sb.Length({1}) < posInsert({2}); sb = -->{0}<--", paraText.ToString(), paraText.Length, posInsert));
 									break;
 								}
 								else
-									paraText.Append('\x8', replaceTextCount);
+									paraText.Append(FILLER_CHARACTER, replaceTextCount);
 									
 								posInsert += replaceTextCount + wl.txt.Length;
 								// The two trailing fillers follow the link text.
@@ -607,14 +607,14 @@ namespace StyleGuard
 									if (posInsert >= 0)
 									{
 										if (paraText.Length > posInsert)
-											paraText.Insert(posInsert, '\x8');
+											paraText.Insert(posInsert, FILLER_CHARACTER);
 										else if (paraText.Length < posInsert)
 										{
 											Console.WriteLine(String.Format("[ERROR] Insert comment - sb.Length < posInsert; sb = -->{0}<-- with length = {1}, posInsert = {2}", paraText.ToString(), paraText.Length, posInsert));
-											paraText.Append('\x8');
+											paraText.Append(FILLER_CHARACTER);
 										}
 										else
-											paraText.Append('\x8');
+											paraText.Append(FILLER_CHARACTER);
 									}
 								}
 							}
@@ -757,7 +757,7 @@ namespace StyleGuard
 							int delStart = Math.Max(del.s - para.s, 0);
 							int delEnd = Math.Min(del.e - para.s, strToProcess.Length);
 							for (int i = delStart; i < delEnd; ++i)
-								sb[i] = '\x8';
+								sb[i] = FILLER_CHARACTER;
 						}
 						strToProcess = sb.ToString();
 					}

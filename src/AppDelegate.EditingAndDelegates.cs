@@ -89,7 +89,7 @@ namespace StyleGuard
 						// One '\b' is added per deleted character so the cached paragraph keeps
 						// the same length as the document text. For example, replacing "colour"
 						// with "color" appends 5 chars plus 6 '\b' chars.
-						delete.Append('\b', mi.Match.text.Length);
+						delete.Append(FILLER_CHARACTER, mi.Match.text.Length);
 						newText += delete.ToString();
 						DeletionObject delObject = new DeletionObject(startPos + mi.Match.suggestion.Length, startPos + mi.Match.suggestion.Length + mi.Match.text.Length);
 						deletions.Add(delObject);
@@ -537,7 +537,7 @@ namespace StyleGuard
 							if (listPara[i].s <= cmiEnd && listPara[i].e >= cmiEnd) {
 								// This is the paragraph where the updates are
 								Console.WriteLine("Comment: mi.UnadjustedStart = {0}; mi.Match.text = \"{1}\"; mi.Match.Length = {2}; listPara.Length = {3}", cmi.UnadjustedStart, cmi.Match.text, cmi.Match.length, listPara[i].t.Length);
-								Console.WriteLine("ListPara = \"{0}\"", listPara[i].t.Replace('\x05', '~'));
+								Console.WriteLine("ListPara = \"{0}\"", listPara[i].t.Replace(COMMENT_CHARACTER, '~'));
 								string newText = String.Empty;
 								
 								// The '\x05' marker is placed right after the matched text so the
@@ -548,7 +548,7 @@ namespace StyleGuard
 									newText = listPara[i].t.Substring(0, commentPosition + cmi.Match.length);
 								}
 								
-								newText += '\x05';
+								newText += COMMENT_CHARACTER;
 								newText += listPara[i].t.Substring(commentPosition + cmi.Match.length);
 								listPara[i].t = newText;
 								listPara[i].e++;

@@ -722,7 +722,7 @@ namespace StyleGuard {
 						n,
 						(visibleCollectionIndex == n ? "#ddd" : "none"),
 						collection.status == CollectionStatus.INACTIVE_UPDATE || collection.status == CollectionStatus.INACTIVE ? "" : "none",
-						(dataStore.GetStoredValue(STR_DATA_PATH_KEY) + @"/Images/Book45.png")    
+						(dataStore.GetStoredValue(STR_DATA_PATH_KEY) + "/Images/" + DEFAULT_STYLE_COLLECTION_LOGO)    
 						);
 					sb.Append(strData);
 				}
