@@ -1,4 +1,4 @@
-// Jobs J3-J12 and J23: a document opened in the Word stand-in, checked by the program's timer and
+// Checking jobs and quit: a document opened in the Word stand-in, checked by the program's timer and
 // worked on through the page scripts, as the README's start command and the console drive it.
 using System;
 using System.IO;

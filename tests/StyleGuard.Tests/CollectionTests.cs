@@ -1,4 +1,4 @@
-// Jobs J13-J21: style reference and collections, the program driven by the console, the vendor site
+// Style reference and collections: the program driven by the console, the vendor site
 // stand-in (stubs/vendor-site/serve.py) served on a loopback port the test picks.
 using System;
 using System.Diagnostics;

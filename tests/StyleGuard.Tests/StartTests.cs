@@ -1,4 +1,4 @@
-// Jobs J1, J2, J10, J12, J22, J23: the program started as the README starts it, driven by the console.
+// Start, later start, turning checking off, summary, window buttons, uninstall and quit: the program started as the README starts it, driven by the console.
 using System.IO;
 using System.Linq;
 using Ionic.Zip;
